@@ -1,0 +1,59 @@
+using System.IO;
+using System.Text;
+using ApkVerifier.Structs.ZipBlocks;
+using ApkVerifier.Utils;
+
+namespace ApkVerifier.Parser
+{
+    public class ApkHeader
+    {
+        public int EocdOffset;
+        public ZipEndOfCentralDirectoryBlock Eocd;
+    }
+
+    class CentralDirectoryParser
+    {
+        public ApkHeader GetApkHeaders(Stream rawApkFile)
+        {
+            using (BinaryReader rawApkReader = new BinaryReader(rawApkFile, Encoding.UTF8, true))
+            {
+                var eocdOffset = GetEocdOffset(rawApkReader);
+                var eocd = ParseEocd(rawApkReader, eocdOffset);
+
+                return new ApkHeader
+                {
+                    EocdOffset = eocdOffset,
+                    Eocd = eocd
+                };
+            }
+        }
+
+        private int GetEocdOffset(BinaryReader br)
+        {
+            var eocdFinderSearch = new BoyerMoore(new byte[] { 0x50, 0x4b, 0x05, 0x06 });
+
+            var streamLenght = (int)br.BaseStream.Length;
+            int bufferSize = 65535;
+
+            if (streamLenght < bufferSize)
+                bufferSize = streamLenght;
+
+            var bytesBuffer = new byte[bufferSize];
+
+            br.BaseStream.Seek(-bufferSize, SeekOrigin.End);
+            br.Read(bytesBuffer, 0, bytesBuffer.Length);
+
+            var pos = eocdFinderSearch.Search(bytesBuffer, 0);
+
+            return streamLenght - (bufferSize - pos);
+        }
+
+        private ZipEndOfCentralDirectoryBlock ParseEocd(BinaryReader br, int eocdOffset)
+        {
+            br.BaseStream.Position = eocdOffset;
+
+            ZipEndOfCentralDirectoryBlock.TryReadBlock(br, out var eocd);
+            return eocd;
+        }
+    }
+}

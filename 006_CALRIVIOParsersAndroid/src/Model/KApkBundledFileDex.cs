@@ -1,0 +1,46 @@
+using System.Runtime.Serialization;
+using CALRIVIO.Parsers.Android.Localization;
+using CALRIVIO.UILayout;
+using CALRIVIO.UILayout.Model;
+using CALRIVIO.UILayout.Model.UI;
+
+namespace CALRIVIO.Parsers.Android.Model;
+
+[DataContract]
+public class KApkBundledFileDex : KRawData
+{
+	[DataMember(Name = "name", EmitDefaultValue = false)]
+	public string Name;
+	[DataMember(Name = "file", EmitDefaultValue = false)]
+	public KDexRawData File;
+
+	public KApkBundledFileDex() : base() { }
+	public KApkBundledFileDex(string name, KDexRawData file) => (Name, File) = (name, file);
+
+	#region GUI
+	/// <summary>
+	/// Returns null when there is no dex data or its layout is not a list, so callers must drop
+	/// null entries.
+	/// </summary>
+	KUIVal ToUI(LocalizationLoader ll, LocalizationApk loc, int id)
+	{
+		string name = CleanupString(Name);
+		if (File?.ToUI(ll)?
+			.WithNavName(name)
+			.WithNavKey($"{id}.{name}") is KUIList x)
+		{
+			x.Name = name;
+			x.Style ??= new();
+			// Entries sit inside a boxed parent list, so the box style is swapped for a flat,
+			// collapsible one.
+			x.Style.Remove(ListStyle.Boxes);
+			x.Style.Add(ListStyle.Flat);
+			x.Style.Add(ListStyle.Collapsible);
+			return x;
+		}
+		return null;
+	}
+	public KUIVal ToUI(LocalizationLoader ll, int id) => ToUI(ll, ll.Load<LocalizationApk>(), id);
+	public override KUIVal ToUI(LocalizationLoader ll) => ToUI(ll, 0);
+	#endregion
+}

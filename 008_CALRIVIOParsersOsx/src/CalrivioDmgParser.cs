@@ -1,0 +1,19 @@
+using CALRIVIO.Parsers.Logging;
+using CALRIVIO.UILayout;
+using CALRIVIO.UILayout.Model;
+using CALRIVIO.Parsers.Utility;
+
+namespace CALRIVIO.Parsers.Osx;
+
+/// <summary>
+/// Placeholder parser type with only a constructor, so it adds no parsing behaviour beyond what the
+/// base class provides.
+/// </summary>
+public class CalrivioDmgParser : AbstractParser
+{
+   private const string Tag = nameof(CalrivioDmgParser);
+
+   public CalrivioDmgParser(ICalrivioLogger log) : base(log)
+   {
+   }
+}

@@ -1,0 +1,7 @@
+using System.IO;
+
+public interface ICalrivioOutput
+{
+    Stream Create();
+    Stream OpenLocalization(string lang);
+}

@@ -1,0 +1,6 @@
+using CALRIVIO.Parsers;
+
+internal class ParsingNotSupportedException : NotImplementedException
+{
+    public ParsingNotSupportedException(string msg) : base(msg) {}
+}
