@@ -70,97 +70,6 @@ namespace DexInspector
             _classesMap = dexClasses.ToDictionary(x => x.Name);
             _classesIdMap = dexClasses.ToDictionary(x => x.TypeId);
         }
-        public enum DexError
-        {
-            ERR_NONE,
-            ERR_GENERIC,
-            ERR_NO_DATA,
-            ERR_SMALL_HEADER,
-            ERR_BAD_HEADER,
-            ERR_TOO_BIG,
-            ERR_BAD_MAGIC,
-            ERR_BAD_ETAG,
-            ERR_BAD_CHECKSUM,
-            ERR_CUTTED,
-
-            ERR_DATA_TOO_SMALL,
-            ERR_DATA_TOO_BIG,
-            ERR_LINK_TOO_SMALL,
-            ERR_LINK_TOO_BIG,
-            ERR_MAP_TOO_SMALL,
-            ERR_MAP_TOO_BIG,
-            ERR_MAP_ENTRY_INVALID_TYPE,
-            ERR_MAP_ENTRY_INVALID,
-            ERR_STRING_IDS_TOO_SMALL,
-            ERR_STRING_IDS_TOO_BIG,
-
-            ERR_BAD_STRING,
-            ERR_TYPE_IDS_TOO_SMALL,
-            ERR_TYPE_IDS_TOO_BIG,
-            ERR_TOO_MANY_TYPES,
-            ERR_BAD_TYPE,
-            ERR_PROTO_IDS_TOO_SMALL,
-            ERR_PROTO_IDS_TOO_BIG,
-            ERR_TOO_MANY_PROTOS,
-            ERR_BAD_PROTO,
-            ERR_FIELD_IDS_TOO_SMALL,
-            ERR_FIELD_IDS_TOO_BIG,
-            ERR_BAD_FIELD_ID,
-            ERR_METHOD_IDS_TOO_SMALL,
-            ERR_METHOD_IDS_TOO_BIG,
-            ERR_BAD_METHOD_ID,
-            ERR_CLASS_DEFS_TOO_SMALL,
-            ERR_CLASS_DEFS_TOO_BIG,
-            ERR_BAD_CLASS_DEF,
-            ERR_BAD_CLASS_DEF_ID,
-            ERR_BAD_CLASS_DEF_SUPER_ID,
-            ERR_BAD_CLASS_DEF_INTERFACES,
-            ERR_BAD_CLASS_DATA_STATIC_FIELD,
-            ERR_BAD_CLASS_DATA_INSTANCE_FIELD,
-            ERR_BAD_CLASS_DATA_DIRECT_METHOD,
-            ERR_BAD_CLASS_DATA_DIRECT_METHOD_ID,
-            ERR_BAD_CLASS_DATA_DIRECT_METHOD_CODE_OFF,
-            ERR_BAD_CLASS_DATA_DIRECT_METHOD_CODE_SIZE,
-            ERR_BAD_CLASS_DATA_DIRECT_METHOD_CODE,
-            ERR_BAD_CLASS_DATA_VIRTUAL_METHOD,
-            ERR_BAD_CLASS_DATA_VIRTUAL_METHOD_ID,
-            ERR_BAD_CLASS_DATA_VIRTUAL_METHOD_CODE_OFF,
-            ERR_BAD_CLASS_DATA_VIRTUAL_METHOD_CODE_SIZE,
-            ERR_BAD_CLASS_DATA_VIRTUAL_METHOD_CODE,
-            ERR_BAD_CLASS_DATA
-        }
-
-        public enum DexFacts
-        {
-            UNSORTED_STRING_TABLE,
-            DEXLIB2_MAP_TYPE_ORDER,
-            NULL_INTERFACES,
-            DX_MAP_TYPE_ORDER,
-            DEXMERGE_MAP_TYPE_ORDER,
-            JACK_4_12,
-            JACK_3x,
-            JACK_4x,
-            JACK_5x,
-            JACK_ANON_METHODS,
-            JACK_EMITTER,
-            JAVAC_ANON_METHODS,
-            OVERLAPPED_STRINGS
-        }
-        public enum Compiler
-        {
-            UNKNOWN,
-            DX,
-            DEXMERGE,
-            DEXLIB_1,
-            DEXLIB_2,
-            DEXLIB_2b,
-            JACK,
-            JACK_3,
-            JACK_4,
-            JACK_4_12,
-            JACK_5
-        }
-
         private static Dictionary<Compiler, string> compilerDictionary = new Dictionary<Compiler, string>
         {
             {Compiler.UNKNOWN, "unknown"},
@@ -324,31 +233,6 @@ namespace DexInspector
         // Defines
         public static readonly byte[] dexHead = System.Text.Encoding.UTF8.GetBytes("dex\n");
         private const int MOD_ADLER = 65521;
-
-        // MapTypes
-        private enum MapTypes
-        {
-            TYPE_HEADER_ITEM = 0x0000,
-            TYPE_STRING_ID_ITEM = 0x0001,
-            TYPE_TYPE_ID_ITEM = 0x0002,
-            TYPE_PROTO_ID_ITEM = 0x0003,
-            TYPE_FIELD_ID_ITEM = 0x0004,
-            TYPE_METHOD_ID_ITEM = 0x0005,
-            TYPE_CLASS_DEF_ITEM = 0x0006,
-            TYPE_CALL_SITE_ID_ITEM = 0x0007,
-            TYPE_METHOD_HANDLE_ITEM = 0x0008,
-            TYPE_MAP_LIST = 0x1000,
-            TYPE_TYPE_LIST = 0x1001,
-            TYPE_ANNOTATION_SET_REF_LIST = 0x1002,
-            TYPE_ANNOTATION_SET_ITEM = 0x1003,
-            TYPE_CLASS_DATA_ITEM = 0x2000,
-            TYPE_CODE_ITEM = 0x2001,
-            TYPE_STRING_DATA_ITEM = 0x2002,
-            TYPE_DEBUG_INFO_ITEM = 0x2003,
-            TYPE_ANNOTATION_ITEM = 0x2004,
-            TYPE_ENCODED_ARRAY_ITEM = 0x2005,
-            TYPE_ANNOTATIONS_DIRECTORY_ITEM = 0x2006,
-        }
 
         HashSet<ushort> mapTypes = new HashSet<ushort>(
             Enum.GetValues(typeof(MapTypes)).Cast<int>()

@@ -105,7 +105,7 @@ public class CalrivioDexParser : AbstractParser
 			long? methods = dex.Classes?.SelectMany(x => x.Methods).Count();
 			long? nativeMethods = dex.Classes?
 				.SelectMany(x => x.Methods)
-				.Where(x => x.Access.HasFlag(AccessFlags.Native))
+				.Where(x => x.Access.HasFlag(AccessFlagsMethod.Native))
 				.Count();
 			var components = DexComponents(dex)?.ToList();
 			return new(compiler, classes, methods, nativeMethods, components, fileSize, dex.DexSize);

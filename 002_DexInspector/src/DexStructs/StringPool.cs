@@ -9,7 +9,7 @@ namespace DexInspector.DexStructs {
   /// </summary>
   public class StringPool : IReadOnlyList<string> {
     private DexFile Owner;
-    public readonly (int, int)[] DexStrings;
+    public readonly (int Offset, int Length)[] DexStrings;
     private string[] dexStringCache;
     /// <summary>
     /// The shared read buffer grows to the largest string requested and is never shrunk.
