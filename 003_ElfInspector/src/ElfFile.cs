@@ -375,6 +375,10 @@ namespace ElfInspector
                         break;
                     }
 
+                    case RelocType.R_386_RELATIVE:
+                        resultAbsAddr = r.Addend;
+                        break;
+
                     case RelocType.R_386_JMP_SLOT:
                     case RelocType.R_386_GLOB_DAT:
                     {
@@ -501,9 +505,9 @@ namespace ElfInspector
                     if (fOffs <= 0 || fOffs != Reader.BaseStream.Seek(fOffs, SeekOrigin.Begin))
                         continue;
 
-                    ulong eAddr = (ulong) fOffs + dSize;
+                    ulong eAddr = dAddr + dSize;
 
-                    ulong curAddr = (ulong) fOffs;      // or dAddr
+                    ulong curAddr = dAddr;
                     while (curAddr < eAddr)
                     {
                         ulong cAddr = 0;
@@ -567,7 +571,7 @@ namespace ElfInspector
 
             if (tblOffs < 0)
             {
-                int shId = ( m_elfHdr.e_shstrndx != 0 && m_elfHdr.e_shstrndx <= m_elfSects.Count
+                int shId = ( m_elfHdr.e_shstrndx != 0 && m_elfHdr.e_shstrndx < m_elfSects.Count
                               ? m_elfHdr.e_shstrndx : -1 );
 
                 var strSec = m_elfSects.Where((x, i) => (i != shId && x.H.sh_type == 3)).FirstOrDefault();
@@ -628,7 +632,7 @@ namespace ElfInspector
             if (sTblOffs <= 0 || sTblOffs >= FileSize)
                 return;
 
-            var numEntriesOffs = hTblOffs + (gnuHash ? 0 : 8);
+            var numEntriesOffs = hTblOffs + (gnuHash ? 0 : 4);
             if (numEntriesOffs == br.BaseStream.Seek(numEntriesOffs, SeekOrigin.Begin))
             {
                 numSyms = BSwap(br.ReadUInt32());
@@ -797,7 +801,7 @@ namespace ElfInspector
 
         private void ReadReloc(int entrySize, int tableSize, long ptr)
         {
-            var minSize = IsElf64 ? 12 : 8;
+            var minSize = IsElf64 ? 16 : 8;
             if (entrySize < minSize)
                 return;
 
@@ -830,7 +834,7 @@ namespace ElfInspector
                     addr = BSwap(BitConverter.ToUInt64(bytes, 0));
                     var rto = BSwap(BitConverter.ToUInt64(bytes, 8));
                     if (entrySize > 16)
-                        addend = BSwap(BitConverter.ToUInt32(bytes, 16));
+                        addend = BSwap(BitConverter.ToUInt64(bytes, 16));
 
                     sym = (uint) (rto >> 32);
                     type = (uint) (rto & 0xFFFFFFFF);
@@ -920,6 +924,17 @@ namespace ElfInspector
 
             LoadingErrors = new List<Exception>();
             LoadSuccess = false;
+
+            // Left as they are when loading stops early
+            m_elfSegms = new List<Elf64Phdr>();
+            m_elfSects = new List<Elf64Shdr>();
+            m_elfDynEnts = new List<Elf64_Dyn>();
+            m_elfSyms = new List<Elf64_Sym>();
+            m_elfEntrys = new List<ElfEntryPoint>();
+            Needed = new List<string>();
+            Linkers = new List<string>();
+            Symbols = new List<Symbol>();
+            Relocs = new List<Reloc>();
 
             Swap = new BSwapper(IsElfBE);
         }
