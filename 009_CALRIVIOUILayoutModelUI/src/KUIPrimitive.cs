@@ -293,6 +293,8 @@ namespace CALRIVIO.UILayout.Model.UI
         }
         public override string ToString() => $"{Value} ({Type})";
 
+        public static implicit operator KUIPrimitive(string? s) => new KUIPrimitive(s);
+
         /// <summary>
         /// JSON scalars map to the matching constructor, and integers are read as long. An object
         /// goes through ParseDirect. Arrays and other tokens throw InvalidCastException.
@@ -309,10 +311,10 @@ namespace CALRIVIO.UILayout.Model.UI
         };
 
         /// <summary>
-        /// Finds the DataMember name of a KUIList field, or else a property, by reflection. First()
+        /// Finds the DataMember name of a KUIPrimitive field, or else a property, by reflection. First()
         /// throws if the member exists without that attribute.
         /// </summary>
-        internal static string? JsonName(string name) => typeof(KUIList).GetField(name)?.GetCustomAttributes(typeof(DataMemberAttribute), false).First() as DataMemberAttribute is { Name: { } fn } ? fn : (typeof(KUIList).GetProperty(name)?.GetCustomAttributes(typeof(DataMemberAttribute), false).First() as DataMemberAttribute)?.Name;
+        internal static string? JsonName(string name) => typeof(KUIPrimitive).GetField(name)?.GetCustomAttributes(typeof(DataMemberAttribute), false).First() as DataMemberAttribute is { Name: { } fn } ? fn : (typeof(KUIPrimitive).GetProperty(name)?.GetCustomAttributes(typeof(DataMemberAttribute), false).First() as DataMemberAttribute)?.Name;
 
 
         /// <summary>
@@ -326,7 +328,7 @@ namespace CALRIVIO.UILayout.Model.UI
                 Value = (KUIVal.Parse(serializer, jo![JsonName(nameof(Value))]) as KUIPrimitive)?.Value,
                 LocId = jo[JsonName(nameof(LocId))]?.ToObject<KUILocalization>(serializer),
                 Format = jo[JsonName(nameof(Format))]?.ToObject<PrimitiveFormat?>(serializer),
-                Hint = KUIVal.Parse(serializer, jo[JsonName(nameof(Value))]) as KUIPrimitive,
+                Hint = jo[JsonName(nameof(Hint))] is { } hint ? KUIVal.Parse(serializer, hint) as KUIPrimitive : null,
                 Props = jo[JsonName(nameof(Props))]?.ToObject<Dictionary<string, string>>(serializer),
                 _Controls = KUIControl.Parse(serializer, jo[JsonName(nameof(Controls))] as JObject) ?? new KUIControl(),
             };

@@ -34,7 +34,7 @@ namespace CALRIVIO.UILayout.Model.UI
     /// <summary>
     /// One table row, keyed by column DataIndex. A null cell is allowed.
     /// </summary>
-    public class KUITableRow : Dictionary<string, KUIPrimitive?>
+    public class KUITableRow : Dictionary<string, KUIVal?>
     {
 
     }
@@ -97,8 +97,8 @@ namespace CALRIVIO.UILayout.Model.UI
         };
 
         /// <summary>
-        /// Field-only lookup, so Header, being a property, maps to null here.
+        /// Looks up fields, then properties such as Header.
         /// </summary>
-        internal static string? JsonName(string name) => typeof(KUITable).GetField(name)?.GetCustomAttributes(typeof(DataMemberAttribute), false).First() as DataMemberAttribute is { } fn ? fn.Name : null;
+        internal static string? JsonName(string name) => ((System.Reflection.MemberInfo?)typeof(KUITable).GetField(name) ?? typeof(KUITable).GetProperty(name))?.GetCustomAttributes(typeof(DataMemberAttribute), false).First() as DataMemberAttribute is { } fn ? fn.Name : null;
     }
 }

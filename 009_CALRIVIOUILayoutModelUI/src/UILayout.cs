@@ -232,7 +232,9 @@ namespace CALRIVIO.UILayout.Model.UI
 	public enum PivotStyle
 	{
 		[EnumMember ( Value = "dotted" )]
-		Dotted
+		Dotted,
+		[EnumMember ( Value = "dashed" )]
+		Dashed
 	}
 
 	[JsonConverter ( typeof ( StringEnumConverter ) )]
@@ -258,7 +260,45 @@ namespace CALRIVIO.UILayout.Model.UI
 		[EnumMember ( Value = "loadCollapsed" )]
 		LoadCollapsed,
 		[EnumMember ( Value = "separator" )]
-		Separator
+		Separator,
+		[EnumMember ( Value = "boxes" )]
+		Boxes,
+		[EnumMember ( Value = "flat" )]
+		Flat,
+		[EnumMember ( Value = "dontShowLabels" )]
+		DontShowLabels,
+		[EnumMember ( Value = "custom" )]
+		CUSTOM,
+		[EnumMember ( Value = "named" )]
+		NAMED,
+		[EnumMember ( Value = "item" )]
+		ITEM,
+		[EnumMember ( Value = "header" )]
+		HEADER,
+		[EnumMember ( Value = "summary" )]
+		SUMMARY,
+		[EnumMember ( Value = "collection" )]
+		COLLECTION,
+		[EnumMember ( Value = "spoiler" )]
+		Spoiler,
+		[EnumMember ( Value = "fitToPage" )]
+		FitToPage,
+		[EnumMember ( Value = "fixHugeContent" )]
+		FixHugeContent,
+		[EnumMember ( Value = "row" )]
+		Row,
+		[EnumMember ( Value = "spacious" )]
+		Spacious,
+		[EnumMember ( Value = "lightText" )]
+		LightText,
+		[EnumMember ( Value = "developerMode" )]
+		developerMode,
+		[EnumMember ( Value = "plain" )]
+		plain,
+		[EnumMember ( Value = "listWithHeader" )]
+		ListWithHeader,
+		[EnumMember ( Value = "expanded" )]
+		Expanded
 	}
 
 	[JsonConverter( typeof ( StringEnumConverter ) )]
@@ -285,7 +325,16 @@ namespace CALRIVIO.UILayout.Model.UI
 		VerticalBorders,
 
 		[EnumMember ( Value = "horizontalBorders" )]
-		HorizontalBorders
+		HorizontalBorders,
+
+		[EnumMember ( Value = "striped" )]
+		Striped,
+		[EnumMember ( Value = "normal" )]
+		NORMAL,
+		[EnumMember ( Value = "hasColumnHeaders" )]
+		HasColumnHeaders,
+		[EnumMember ( Value = "small" )]
+		Small
 	}
 
 	/// <summary>

@@ -50,7 +50,7 @@ public class Localizer : LocalizationLoader
             if(obj == null) throw new InvalidDataException($"Localization '{fileName}' is not json object");
             var allItems = obj
                 .Properties()
-                .Select(x => (x.Name, x.Value == null || x.Value.Type == JTokenType.Null ? null : x.Value.ToString().Replace("/", ".")))
+                .Select(x => (Name: x.Name.Replace("/", "."), x.Value == null || x.Value.Type == JTokenType.Null ? null : x.Value.ToString()))
                 .GroupBy(x => CollectionNameForKey(x.Name))
                 .ToDictionary(x => x.Key, x => x.ToDictionary(y => y.Name, y => y.Item2));
             yield return (lang, allItems!);

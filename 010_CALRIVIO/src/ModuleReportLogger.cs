@@ -6,7 +6,7 @@ public class ModuleReportLogger : CalrivioGenericLogger
 {
     private readonly KModuleResult Root;
     private readonly ICalrivioLogger? Console;
-    public ModuleReportLogger(KModuleResult root, LogLevel logLevel, ICalrivioLogger console) : base(logLevel > LogLevel.Warning ? LogLevel.Warning : logLevel)
+    public ModuleReportLogger(KModuleResult root, LogLevel logLevel, ICalrivioLogger console) : base(logLevel > LogLevel.WARNING ? LogLevel.WARNING : logLevel)
     {
         Console = console;
         Root = root;

@@ -7,7 +7,7 @@ public class ReportLogger : CalrivioGenericLogger
 {
     public readonly ICalrivioLogger? Console;
     public readonly CalrivioResult Root;
-    public ReportLogger(CalrivioResult root, LogLevel logLevel, ICalrivioLogger console) : base(logLevel > LogLevel.Warning ? LogLevel.Warning : logLevel)
+    public ReportLogger(CalrivioResult root, LogLevel logLevel, ICalrivioLogger console) : base(logLevel > LogLevel.WARNING ? LogLevel.WARNING : logLevel)
     {
         Console = console;
         Root = root;

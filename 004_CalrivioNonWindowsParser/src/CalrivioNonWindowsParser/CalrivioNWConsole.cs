@@ -1,13 +1,15 @@
 using System.CommandLine.Binding;
+using System.CommandLine.NamingConventionBinder;
 using System.Globalization;
 using System.Reflection;
 using CALRIVIO.Parsers;
-using CALRIVIO.Parsers.Android.Context;
+// using CALRIVIO.Parsers.Android.Context; // joins with part 006
 using CALRIVIO.Parsers.Context;
-using CALRIVIO.Parsers.Linux.Context;
+// using CALRIVIO.Parsers.Linux.Context; // joins with part 007
 using CALRIVIO.Parsers.Logging;
-using CALRIVIO.Parsers.Osx.Context;
+// using CALRIVIO.Parsers.Osx.Context; // joins with part 008
 using CALRIVIO.Parsers.Provider;
+using CALRIVIO.UtilityEngine;
 
 namespace CalrivioNonWindowsParser;
 
@@ -23,10 +25,10 @@ public class CalrivioNWConsole : CalrivioConsole {
     protected override IEnumerable<ParserContext> CreateParsers(CalrivioContext    ctx,
                                                                 ICalrivioLogger    rootLog){
         return new ParserContext[]{
-                   new ApkContext(rootLog),
-                   new DexContext(rootLog),
-                   new ElfContext(rootLog),
-                   new MachoContext(rootLog),
+                   // new ApkContext(rootLog), // joins with part 006
+                   // new DexContext(rootLog), // joins with part 006
+                   // new ElfContext(rootLog), // joins with part 007
+                   // new MachoContext(rootLog), // joins with part 008
                };
     }
 
@@ -87,9 +89,9 @@ public class CalrivioNWConsole : CalrivioConsole {
 
                 // --ddps takes precedence over a socket path, so passing both still runs in
                 // direct-facing mode.
-                OperatingMode opMode = ddpsMode               ?   OperatingMode.DirectFacing
-                                     : srvSocket != null      ? OperatingMode.SocketCommunication
-                                     :                          OperatingMode.SimpleConsole
+                OperatingMode opMode = ddpsMode               ?   OperatingMode.DDPS
+                                     : srvSocket != null      ? OperatingMode.UnixSocket
+                                     :                          OperatingMode.File
                                      ;
 
                 var ctx = new CalrivioContext(prodSafeN, prodVerN, specVer, scnPath, jsonIndnt, ignoreLocale, srvSocket, opMode);

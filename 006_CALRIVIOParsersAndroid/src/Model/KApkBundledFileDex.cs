@@ -35,7 +35,7 @@ public class KApkBundledFileDex : KRawData
 			// collapsible one.
 			x.Style.Remove(ListStyle.Boxes);
 			x.Style.Add(ListStyle.Flat);
-			x.Style.Add(ListStyle.Collapsible);
+			x.Style.Add(ListStyle.Expandable);
 			return x;
 		}
 		return null;

@@ -34,7 +34,7 @@ public class KApkBundledFileElf : KRawData
 			// Nested inside a boxed parent, so each entry is shown flat and collapsible instead.
 			x.Style.Remove(ListStyle.Boxes);
 			x.Style.Add(ListStyle.Flat);
-			x.Style.Add(ListStyle.Collapsible);
+			x.Style.Add(ListStyle.Expandable);
 			return x;
 		}
 		return null;

@@ -65,7 +65,7 @@ public class KApkCompInfo : KRawData
 		Name = CleanupString(Name),
 		Style = new()
 		{
-			ListStyle.Flat, ListStyle.Collapsible
+			ListStyle.Flat, ListStyle.Expandable
 		},
 		ItemsToShow = 2,
 		Content = Filters.Select(x => new KUIList

@@ -271,7 +271,7 @@ namespace CALRIVIO.Parsers.Android.Model
                     new KUITable()
                     {
                         ItemsToShow = 10,
-                        Style = new HashSet<TableStyle>() {TableStyle.STRIPED, TableStyle.NORMAL}
+                        Style = new HashSet<TableStyle>() {TableStyle.Striped, TableStyle.NORMAL}
                     }.AddColumns(cols)
                     .AddRows(labeled.Select(x =>
                     {
@@ -313,7 +313,7 @@ namespace CALRIVIO.Parsers.Android.Model
                         new KUICodeBlock()
                         {
                             ItemsToShow = 40,
-                            Language = CodeLanguage.XML,
+                            Language = CodeLanguage.Xml,
                             Content = Xml
                         }
                     }

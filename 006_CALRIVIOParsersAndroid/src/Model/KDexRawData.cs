@@ -102,8 +102,8 @@ public class KDexRawData : KRawData
                         new KUIKeyValuePair(loc.ClassCount, Classes),
                         new KUIKeyValuePair(loc.MethodCount, Methods),
                         new KUIKeyValuePair(loc.NativeMethods, NativeMethods),
-                        new KUIKeyValuePair(loc.FileSize, new KUIPrimitive(FileSize) { Format = PrimitiveFormat.BYTE_SIZE}),
-                        new KUIKeyValuePair(loc.DexSize, new KUIPrimitive(DexSize) { Format = PrimitiveFormat.BYTE_SIZE})
+                        new KUIKeyValuePair(loc.FileSize, new KUIPrimitive(FileSize) { Format = PrimitiveFormat.FileSize}),
+                        new KUIKeyValuePair(loc.DexSize, new KUIPrimitive(DexSize) { Format = PrimitiveFormat.FileSize})
                     ]
                 },
                 UIClassTypes(ll, loc)

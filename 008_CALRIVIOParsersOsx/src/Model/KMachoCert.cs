@@ -89,12 +89,12 @@ namespace CALRIVIO.Parsers.Osx.Model
         private KUIPrimitive CertStatus(LocalizationMacho loc)
         {
             if (SelfSigned)
-                return loc.SelfSigned.Clone().AddTag(TagControl.Warning);
+                return loc.SelfSigned.Clone().AddTag(TagControl.Yellow);
 
             if (Valid)
-                return new KUIPrimitive(Valid.ToString()!).AddTag(TagControl.Warning);
+                return new KUIPrimitive(Valid.ToString()!).AddTag(TagControl.Yellow);
 
-            return new KUIPrimitive(Valid.ToString()!).AddTag(TagControl.Negative);
+            return new KUIPrimitive(Valid.ToString()!).AddTag(TagControl.Red);
         }
 
         /// <summary>

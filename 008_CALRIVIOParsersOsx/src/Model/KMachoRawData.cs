@@ -81,7 +81,7 @@ namespace CALRIVIO.Parsers.Osx.Model
                         new KUITable() { 
                             // A new style set is built for each table, so no set is shared between
                             // tables.
-                            Style = new HashSet<TableStyle> { TableStyle.Zebra, TableStyle.Small }, 
+                            Style = new HashSet<TableStyle> { TableStyle.Striped, TableStyle.Small }, 
                             ItemsToShow = 10 }
                                 .AddColumns(new KMachoSegment.RowHeader(loc).ToHeader())
                                 .AddRows(Segments.Select(x => x.ToTableRow(loc)).ToArray())]
@@ -105,7 +105,7 @@ namespace CALRIVIO.Parsers.Osx.Model
                     Style = [ListStyle.ListWithHeader],
                     Content = [
                         new KUITable() { 
-                            Style = new HashSet<TableStyle> { TableStyle.Zebra, TableStyle.Small }, 
+                            Style = new HashSet<TableStyle> { TableStyle.Striped, TableStyle.Small }, 
                             ItemsToShow = 10 }
                                 .AddColumns(new KMachoSection.RowHeader(loc).ToHeader())
                                 .AddRows(Sections.Select(x => x.ToTableRow(loc)).ToArray())]
@@ -148,7 +148,7 @@ namespace CALRIVIO.Parsers.Osx.Model
                     Style = [ListStyle.ListWithHeader],
                     Content = [
                             new KUITable() {
-                                Style = new HashSet<TableStyle> { TableStyle.Zebra, TableStyle.Small }, 
+                                Style = new HashSet<TableStyle> { TableStyle.Striped, TableStyle.Small }, 
                                 ItemsToShow = 25 }
                                 .AddColumns(new KMachoImport.RowHeader(loc).ToHeader())
                                 .AddRows(Imports!.Select(x => x.ToTableRow(loc)).ToArray())]
@@ -174,7 +174,7 @@ namespace CALRIVIO.Parsers.Osx.Model
                     Style = [ListStyle.ListWithHeader],
                     Content = [
                            new KUITable() {
-                               Style = new HashSet<TableStyle> { TableStyle.Zebra, TableStyle.Small }, 
+                               Style = new HashSet<TableStyle> { TableStyle.Striped, TableStyle.Small }, 
                                ItemsToShow = 25 }
                             .AddColumns(new KMachoExport.RowHeaderExport(loc).ToHeader())
                             .AddRows(Exports!.Select(x => x.ToTableRowExport(loc)).ToArray())]
@@ -198,7 +198,7 @@ namespace CALRIVIO.Parsers.Osx.Model
                     Style = [ListStyle.ListWithHeader],
                     Content = [
                         new KUITable() { 
-                            Style = new HashSet<TableStyle> { TableStyle.Zebra, TableStyle.Small }, 
+                            Style = new HashSet<TableStyle> { TableStyle.Striped, TableStyle.Small }, 
                             ItemsToShow = 10 }
                                 .AddColumns(new KMachoLoadCommand.RowHeader(loc).ToHeader())
                                 .AddRows(LoadCommands.Select(x => x.ToTableRow(loc)).ToArray())]

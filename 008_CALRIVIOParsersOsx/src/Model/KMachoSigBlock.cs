@@ -39,7 +39,7 @@ namespace CALRIVIO.Parsers.Osx.Model
                     {
                         // At most 20 items of the XML are shown at first.
                         ItemsToShow = 20,
-                        Language = CodeLanguage.xml,
+                        Language = CodeLanguage.Xml,
                         Content = Entitlements,
                     }
                 ],

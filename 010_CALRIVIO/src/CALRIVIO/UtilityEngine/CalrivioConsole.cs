@@ -188,7 +188,7 @@ public abstract class CalrivioConsole : IDisposable
 	{
 		bool good = false;
 		CalrivioResult kres = new();
-		ReportLogger logger = new(kres, LogLevel.Verbose, console);
+		ReportLogger logger = new(kres, LogLevel.ALL, console);
 		try
 		{
 			if (lazyInput == null)

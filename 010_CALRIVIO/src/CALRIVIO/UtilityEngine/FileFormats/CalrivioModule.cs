@@ -30,7 +30,7 @@ namespace CALRIVIO.UtilityEngine.FileFormats
             try {
                 var parser = Ctx.CreateParser(reportLogger) ?? throw new NullReferenceException("Could not create parser");
                 reportLogger.Info(Tag, $"Parsing file with {parser.GetType()}");
-                var rawData = parser.LoadFromStream(fs, verbose: true, token) ?? throw new NullReferenceException($"Failed to parse file (null returned)");
+                var rawData = parser.LoadFromStream(fs, leaveOpen: true, token) ?? throw new NullReferenceException($"Failed to parse file (null returned)");
                 reportLogger.Info(Tag, $"Formatting layout");
                 var fileTree = rawData.ToUI(localizer) ?? throw new NullReferenceException("Layout cannot be null");
                 res.SetOk(rawData, fileTree);
@@ -39,12 +39,12 @@ namespace CALRIVIO.UtilityEngine.FileFormats
             catch (UnknownFormatException e)
             {
                 reportLogger.Fatal(Tag, $"Unknown file format", e);
-                res.SetFailed(StatusCode.UnknownFormat);
+                res.SetFailed(StatusCode.NotSupported);
             }
             catch (Exception e)
             {
                 reportLogger.Fatal(Tag, $"Generic error creating layout", e);
-                res.SetFailed(StatusCode.GenericError);
+                res.SetFailed(StatusCode.Failed);
             }
             return res;
         }

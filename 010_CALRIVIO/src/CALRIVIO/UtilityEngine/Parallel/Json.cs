@@ -24,7 +24,7 @@ public enum ScannerCommand
 	Terminate,
 }
 
-[System.Text.Json.Serialization.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
+[Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
 public enum ResponseStatus
 {
 	[EnumMember(Value = "unknown")]
