@@ -120,9 +120,9 @@ namespace ManifestNet
 				{
 					var a = comp.Node?.GetAttr("android", "targetActivity");
 					var targetClass = a?.Value.ToString();
-					if (targetClass == null)
+					if (string.IsNullOrEmpty(targetClass))
 						continue;
-					var targetActivity = Components.Where(x => x.Name == targetClass).FirstOrDefault();
+					var targetActivity = Components.Where(x => x.Name == BuildClassName(Package ?? "", targetClass)).FirstOrDefault();
 					if (targetActivity == null)
 						continue;
 					Aliases[comp] = targetActivity;

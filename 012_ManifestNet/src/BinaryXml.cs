@@ -35,7 +35,7 @@ namespace ManifestNet
 			SystemResources = new ResourceXml(new MemoryStream(), null, false);
 			SystemResources.Packages = new Dictionary<uint, ResPackage>();
 
-			var curPackage = new ResPackage("android", 0, SystemResources);
+			var curPackage = new ResPackage("android", 1, SystemResources);
 			SystemResources.Packages[curPackage.Id] = curPackage;
 
 

@@ -53,7 +53,7 @@ namespace ManifestNet
             // Rewind so the chosen reader starts at the chunk header.
             reader.BaseStream.Seek(0, SeekOrigin.Begin);
 
-            if (header.type != ResType.Table && header.headerSize < 12)
+            if (header.type != (ushort)ResType.RES_TABLE_TYPE && header.headerSize < 12)
                 return new ManifestXml(reader.BaseStream, Pkg, leaveOpen);
 
             return new ResourceXml(reader.BaseStream, Pkg, leaveOpen);

@@ -230,7 +230,7 @@ namespace ManifestNet
                         buf.MoveBounds(bounds.offset, bounds.barrier + sizeof(ushort) + sizeof(ushort) + sizeof(uint));
                         subchunk = ResChunk_header.Read(reader);
                     }
-                    var suppSize = Math.Max(subchunk.size, sizeof(ushort) + sizeof(ushort) + sizeof(uint));
+                    long suppSize = Math.Max(subchunk.size, sizeof(ushort) + sizeof(ushort) + sizeof(uint));
                     // A chunk's extent is the larger of its size and headerSize, so a chunk whose
                     // size is below its header still covers its header; the read already consumed
                     // the 8-byte header, hence the subtraction.
