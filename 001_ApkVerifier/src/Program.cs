@@ -9,7 +9,7 @@ using ApkVerifier.Crypto;
 using ApkVerifier.Entities;
 using ApkVerifier.Parser;
 using ApkVerifier.Structs.ApkSigBlock;
-using ApkVerifier.Util;
+using ApkVerifier.Utils;
 using CommonZip.Zip;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.X509;
@@ -258,6 +258,9 @@ namespace ApkVerifier {
                                 // Files under META-INF are not covered by the manifest digests.
                                 if (v(entry.FullName))
                                     continue;
+                                // Directory entries have no content and no manifest section.
+                                if (entry.FullName.EndsWith("/"))
+                                    continue;
 
                                 if (!fileManifest.ContainsKey(entry.FullName))
                                     throw new SecurityException("File '" + entry.FullName + "' is not in manifest");
@@ -356,7 +359,7 @@ namespace ApkVerifier {
                 return null;
             if (usedHash == "MD5")
                 return MD5.Create();
-            if (usedHash == "SHA1")
+            if (usedHash == "SHA1" || usedHash == "SHA-1")
                 return SHA1.Create();
             if (usedHash == "SHA-256")
                 return SHA256.Create();

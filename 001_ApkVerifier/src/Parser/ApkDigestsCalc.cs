@@ -18,7 +18,7 @@ namespace ApkVerifier.Parser
         public byte[] GetContentDigests(SliceApk slicedApk, CalcDigestAlgorithm hashAlgorithm)
         {
 
-            var chunkedValues = new HashSet<byte[]>();
+            var chunkedValues = new List<byte[]>();
 
             foreach (var itemZip in SliceBufferToChunks(slicedApk.BeforeSignedBytes))
             {
@@ -51,7 +51,7 @@ namespace ApkVerifier.Parser
                 }
             }
 
-            return contentBytes;
+            return HashUtils.CalcHash(contentBytes, hashAlgorithm);
 
         }
 
@@ -66,7 +66,7 @@ namespace ApkVerifier.Parser
 
         private IEnumerable<byte[]> SliceBufferToChunks(byte[] buffer)
         {
-            var chunksArray = new HashSet<byte[]>();
+            var chunksArray = new List<byte[]>();
 
             int chunkSize = CONTENT_DIGESTED_CHUNK_MAX_SIZE_BYTES;
 

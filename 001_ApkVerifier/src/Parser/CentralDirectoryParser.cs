@@ -43,7 +43,13 @@ namespace ApkVerifier.Parser
             br.BaseStream.Seek(-bufferSize, SeekOrigin.End);
             br.Read(bytesBuffer, 0, bytesBuffer.Length);
 
-            var pos = eocdFinderSearch.Search(bytesBuffer, 0);
+            // The end record is the last match; earlier ones can be inside entry data.
+            var pos = -1;
+            for (var found = eocdFinderSearch.Search(bytesBuffer, 0); found >= 0;
+                 found = eocdFinderSearch.Search(bytesBuffer, found + 1))
+                pos = found;
+            if (pos < 0)
+                throw new InvalidDataException("No zip end of central directory record");
 
             return streamLenght - (bufferSize - pos);
         }

@@ -26,6 +26,8 @@ namespace ApkVerifier.Parser
                 var eocdLenght = file.Length - eocdOffset;
                 br.BaseStream.Position = eocdOffset;
                 Eocd = br.ReadBytes((int)eocdLenght);
+                // The signed end record's central directory offset points at the signing block.
+                BitConverter.TryWriteBytes(Eocd.AsSpan(16, 4), (uint)sigBlockOffset);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using ApkVerifier.Structs.concept;
 
 namespace ApkVerifier.Structs.ApkSigBlock
 {
@@ -9,6 +10,7 @@ namespace ApkVerifier.Structs.ApkSigBlock
     /// </summary>
     public class ApkSignatureV2 : IApkSignature
     {
+        public const uint BLOCK_TYPE = 0x7109871A;
         public readonly uint VersionMagic;
         private byte[] _rawBlock;
         private readonly byte[] _signedData;
@@ -107,6 +109,7 @@ namespace ApkVerifier.Structs.ApkSigBlock
     /// </summary>
     public class ApkSignatureV3 : IApkSignature
     {
+        public const uint BLOCK_TYPE = 0xF05368C0;
         public readonly uint VersionMagic;
         private readonly byte[] _signedData;
         private readonly byte[] _signatureData;

@@ -13,6 +13,7 @@ namespace ApkVerifier.Structs.FrostingBlock
         public byte[] Signature;
 
         public uint DisabledBit;
+        public uint KeyIndex;
 
         private uint ToVarInt(byte[] value)
         {
@@ -73,6 +74,9 @@ namespace ApkVerifier.Structs.FrostingBlock
                     br.BaseStream.Position -= 1;
                     
                     ToVarInt(br.ReadBytes(2));
+                    // The key index is the byte after the disabled flag, just before the digest.
+                    br.BaseStream.Position -= 1;
+                    KeyIndex = ToVarInt(br.ReadBytes(1));
                     SHA2 = br.ReadBytes(32);
                     // Skip past the signed data. Two varints follow, then the signature, which
                     // runs to the end of the block.
