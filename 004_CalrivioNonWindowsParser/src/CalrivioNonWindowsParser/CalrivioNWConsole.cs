@@ -5,7 +5,7 @@ using System.Reflection;
 using CALRIVIO.Parsers;
 // using CALRIVIO.Parsers.Android.Context; // joins with part 006
 using CALRIVIO.Parsers.Context;
-// using CALRIVIO.Parsers.Linux.Context; // joins with part 007
+using CALRIVIO.Parsers.Linux.Context;
 using CALRIVIO.Parsers.Logging;
 // using CALRIVIO.Parsers.Osx.Context; // joins with part 008
 using CALRIVIO.Parsers.Provider;
@@ -27,7 +27,7 @@ public class CalrivioNWConsole : CalrivioConsole {
         return new ParserContext[]{
                    // new ApkContext(rootLog), // joins with part 006
                    // new DexContext(rootLog), // joins with part 006
-                   // new ElfContext(rootLog), // joins with part 007
+                   new ElfContext(rootLog),
                    // new MachoContext(rootLog), // joins with part 008
                };
     }

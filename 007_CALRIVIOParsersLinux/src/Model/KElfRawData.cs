@@ -203,7 +203,7 @@ namespace CALRIVIO.Parsers.Linux.Model
       {
         return new KUIList
         {
-          Name = loc.FileEntropy,
+          Name = loc.EntropyMap,
           Style = [ListStyle.Spoiler, ListStyle.FitToPage],
           Content =
           [
