@@ -626,7 +626,7 @@ public class MachoFile : OsxFile
                 {
                     throw new IOException();
                 }
-                List<OldImportCommand> imports = ParseDySymImports(DySymTab.nindirectsyms).Where(x => x.Seg != null && x.LibraryOrdinal == null).Take(MAX_IMPORT_COUNT).ToList();
+                List<OldImportCommand> imports = ParseDySymImports(DySymTab.nindirectsyms).Where(x => x.Seg != null && x.LibraryOrdinal != null).Take(MAX_IMPORT_COUNT).ToList();
                 Dictionary<Symbol, string> oldstyleImportSymbols = imports.Where(x => x.Symbol != null).OrderBy(x => x.Symbol.NStrx).ToDictionary(x => x.Symbol!, x => x.Symbol!.Name);
                 foreach (var imp in imports)
                 {
@@ -717,9 +717,9 @@ public class MachoFile : OsxFile
         for (int i = 0; i < ent32.Length; ++i)
         {
             uint v = Bswap(ent32[i]);
-            int libOrdinal = (int)v & 0xF;
+            int libOrdinal = (v & 0xFF) > 0xF0 ? (sbyte)v : (int)v & 0xFF;
             uint weakImport = (v >> 8) & 0x1u;
-            uint nameOffset = (v >> 9) & 0x7ffffu;
+            uint nameOffset = (v >> 9) & 0x7fffffu;
 
             uint off_symbols = fixups.symbols_offset + nameOffset;
             uint off_symbol_abs = le.DataOff + off_symbols;
@@ -1303,7 +1303,7 @@ public class MachoFile : OsxFile
                     }
                     ulong sectStartInSegment = section.Addr - section.Segment!.VmAddr;
                     bool stop = false;
-                    if (rdr.BaseStream.Seek(section.Reserved1, SeekOrigin.Begin) != section.Reserved1)
+                    if (rdr.BaseStream.Seek(section.Reserved1 * 4L, SeekOrigin.Begin) != section.Reserved1 * 4L)
                     {
                         throw new IOException();
                     }

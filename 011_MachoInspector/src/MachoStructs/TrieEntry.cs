@@ -4,6 +4,9 @@ namespace MachoInspector.MachoStructs
 {
     public class TrieEntry
     {
+        public const ulong EXPORT_SYMBOL_FLAGS_REEXPORT = 0x08;
+        public const ulong EXPORT_SYMBOL_FLAGS_STUB_AND_RESOLVER = 0x10;
+
         private readonly MachoFile Macho;
 
         public readonly string Name;

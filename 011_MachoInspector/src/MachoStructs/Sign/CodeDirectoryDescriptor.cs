@@ -167,7 +167,7 @@ namespace MachoInspector.MachoStructs.Sign
             if (!VerifyCD())
                 return null;
             byte[]? cdh = null;
-            if (cdHashType != CSHashType.None)
+            if (cdHashType != CSHashType.NONE)
             {
                 using (HashAlgorithm? hsh = SelectHash(cdHashType))
                 using (Stream? cdBuf = CDBuffer()) {
