@@ -1,0 +1,170 @@
+using System.Buffers.Binary;
+using MachoInspector;
+using MachoInspector.FileTypes;
+using MachoInspector.MachoStructs;
+using MachoInspector.Plist;
+using Xunit;
+
+namespace Security.Tests;
+
+// Library level, through MachoParser as CalrivioMachoParser (008) calls it.
+public class MachoTests
+{
+    private const string LibSystem = "/usr/lib/libSystem.B.dylib";
+
+    private static byte[] Data(string name) => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", name));
+
+    private static OsxFile? Load(byte[] data)
+    {
+        using var mp = new MachoParser();
+        return mp.LoadFromStream(new MemoryStream(data), false);
+    }
+
+    // (lib, name) pairs, as 008 reports them
+    private static string[] Imports(MachoFile mf) =>
+        mf.Imports.Where(x => x.Symbol != null).Select(x => $"{x.Symbol!.Library?.Name}|{x.Symbol.SymbolName}").Distinct().OrderBy(x => x).ToArray();
+
+    // file offset of the first load command of this type
+    private static int FindCommand(byte[] f, uint cmd)
+    {
+        for (int i = 0, off = 32; i < BinaryPrimitives.ReadInt32LittleEndian(f.AsSpan(16)); i++, off += BinaryPrimitives.ReadInt32LittleEndian(f.AsSpan(off + 4)))
+            if (BinaryPrimitives.ReadUInt32LittleEndian(f.AsSpan(off)) == cmd)
+                return off;
+        throw new InvalidDataException($"no command {cmd:x}");
+    }
+
+    [Fact]
+    public void SignedThinExecutable()
+    {
+        using var osx = Load(Data("macho_x86_64_signed"));
+        var mf = Assert.IsType<MachoFile>(osx);
+        Assert.True(mf.LoadSuccess);
+        Assert.Empty(mf.LoadingErrors);
+        Assert.Equal((MachoFileType.MH_EXECUTE, MachoCpuType.CPU_TYPE_X86_64), (mf.Header.FileType, mf.Header.CpuType));
+        Assert.Equal(MachoFlags.NOUNDEFS | MachoFlags.DYLDLINK | MachoFlags.TWOLEVEL | MachoFlags.PIE, mf.Header.Flags);
+        Assert.Equal(0x800ul, mf.EntryPoint);
+        Assert.Equal(new[] { "__PAGEZERO", "__TEXT", "__DATA", "__LINKEDIT" }, mf.Segments.Select(x => x.Name));
+        Assert.Equal(new[] { LibSystem }, mf.Dylibs.Select(x => x.Name));
+        Assert.Equal(LoadCommandType.LC_CODE_SIGNATURE, mf.LoadCommands.Last().Command.Cmd);
+
+        var sig = mf.SigBlock!;
+        var chain = Assert.Single(sig.Signatures);
+        Assert.True(chain.Valid);
+        Assert.Equal(new[] { (false, true), (true, true) }, chain.Chain.Select(x => (x.SelfSigned, x.Valid)));
+        Assert.Equal(PlistFileType.XmlFile, sig.Entitlements!.FileType);
+        Assert.Contains("<key>com.example.security.sandbox</key>", sig.Entitlements.Xml!.ToString());
+    }
+
+    [Fact]
+    public void ChangedByteBreaksSignature()
+    {
+        byte[] f = Data("macho_x86_64_signed");
+        f[0x801] ^= 1; // __text
+        using var mf = (MachoFile)Load(f)!;
+        var chain = Assert.Single(mf.SigBlock!.Signatures);
+        Assert.False(chain.Valid);
+        Assert.All(chain.Chain, x => Assert.True(x.Valid)); // the certificates themselves still verify
+    }
+
+    [Fact]
+    public void AdHocSignature()
+    {
+        using var mf = (MachoFile)Load(Data("macho_arm64_chained"))!;
+        Assert.Equal(MachoCpuType.CPU_TYPE_ARM64, mf.Header.CpuType);
+        Assert.Empty(mf.SigBlock!.Signatures);
+        Assert.Null(mf.SigBlock.Entitlements);
+    }
+
+    [Fact]
+    public void DyldInfoImportsAndExports()
+    {
+        using var mf = (MachoFile)Load(Data("macho_x86_64_signed"))!;
+        Assert.Equal(new[] { $"{LibSystem}|_printf", $"{LibSystem}|_weak_hook", $"{LibSystem}|dyld_stub_binder" }, Imports(mf));
+        Assert.False(mf.ExportsCorrupted);
+        Assert.Equal(new[] { ("__mh_execute_header", 0ul), ("_main", 0x800ul), ("_add", 0x808ul) }, mf.Exports.Select(x => (x.Name, x.ImageOffset)));
+        Assert.Contains(mf.EntryPoints, x => x.Type == MachoEPType.INIT_FUNC && x.Offset == 0x811);
+    }
+
+    [Fact]
+    public void DySymTabImportsWithoutDyldInfo()
+    {
+        // Without dyld info the imports come from the indirect symbol table: __got (reserved1 0)
+        // and __la_symbol_ptr (reserved1 2).
+        byte[] f = Data("macho_x86_64_signed");
+        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(FindCommand(f, 0x80000022)), 0x7fffffff); // LC_DYLD_INFO_ONLY -> unknown
+        using var mf = (MachoFile)Load(f)!;
+        Assert.Equal(new[] { $"{LibSystem}|_printf", $"{LibSystem}|_weak_hook", $"{LibSystem}|dyld_stub_binder" }, Imports(mf));
+    }
+
+    [Fact]
+    public void ChainedFixupImports()
+    {
+        // dyld_chained_import: lib_ordinal 8 bits, weak 1 bit, name_offset 23 bits. Import 0 (_printf)
+        // is moved to the 17th library, import 1 (weak) to a name 2^19 bytes into a grown pool.
+        byte[] f = Data("macho_arm64_chained");
+        int lcEnd = 32 + BinaryPrimitives.ReadInt32LittleEndian(f.AsSpan(20));
+        for (int i = 2; i <= 17; i++, lcEnd += 32)
+        {
+            BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(lcEnd), 0xc); // LC_LOAD_DYLIB, cmdsize 32, name at 24
+            BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(lcEnd + 4), 32);
+            BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(lcEnd + 8), 24);
+            $"lib{i:d2}".Select(c => (byte)c).ToArray().CopyTo(f, lcEnd + 24);
+        }
+        BinaryPrimitives.WriteInt32LittleEndian(f.AsSpan(16), BinaryPrimitives.ReadInt32LittleEndian(f.AsSpan(16)) + 16);
+        BinaryPrimitives.WriteInt32LittleEndian(f.AsSpan(20), lcEnd - 32);
+
+        int lc = FindCommand(f, 0x80000034);
+        int fixups = BinaryPrimitives.ReadInt32LittleEndian(f.AsSpan(lc + 8));
+        int imports = fixups + BinaryPrimitives.ReadInt32LittleEndian(f.AsSpan(fixups + 8));
+        int symbols = fixups + BinaryPrimitives.ReadInt32LittleEndian(f.AsSpan(fixups + 12));
+        int farName = symbols + 0x80001;
+        f[imports] = 17;
+        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(imports + 4), 1u | 1u << 8 | (uint)(farName - symbols) << 9);
+        f = f.Concat(new byte[farName - f.Length]).Concat("_far\0"u8.ToArray()).ToArray();
+        BinaryPrimitives.WriteInt32LittleEndian(f.AsSpan(lc + 12), f.Length - fixups); // the pool ends the fixups data
+
+        using var mf = (MachoFile)Load(f)!;
+        Assert.Contains("lib17|_printf", Imports(mf));
+        Assert.Contains($"{LibSystem}|_far", Imports(mf));
+    }
+
+    [Fact]
+    public void FatFile()
+    {
+        byte[] fat = Data("macho_fat.o");
+        using var osx = Load(fat);
+        var ff = Assert.IsType<FatFile>(osx);
+        Assert.False(ff.Is64bit);
+        Assert.True(ff.LoadSuccess);
+        var machs = ff.Children.Select(x => Assert.IsType<MachoFile>(x.File)).ToArray();
+        Assert.Equal(new[] { MachoCpuType.CPU_TYPE_X86_64, MachoCpuType.CPU_TYPE_ARM64 }, machs.Select(x => x.Header.CpuType));
+        Assert.All(machs, x => Assert.Equal(MachoFileType.MH_OBJECT, x.Header.FileType));
+        Assert.All(machs, x => Assert.Equal(new[] { "__text", "__cstring" }, x.Segments.Single().Sections.Take(2).Select(s => s.SectName)));
+        Assert.Equal(new[] { 0x80L, 0x400L }, ff.Children.Select(x => x.Offset));
+
+        // A Java class file shares the magic 0xcafebabe; its version stands where nfat_arch does.
+        Assert.Null(Load(new byte[] { 0xca, 0xfe, 0xba, 0xbe, 0, 0, 0, 52, 0, 0 }));
+    }
+
+    [Fact]
+    public void Fat64Header()
+    {
+        // The same slices, described by FAT_MAGIC_64 and fat_arch_64 entries.
+        byte[] fat = Data("macho_fat.o");
+        byte[] fat64 = (byte[])fat.Clone();
+        BinaryPrimitives.WriteUInt32BigEndian(fat64, 0xcafebabf);
+        for (int i = 0; i < 2; i++)
+        {
+            var e = fat.AsSpan(8 + 20 * i);
+            var e64 = fat64.AsSpan(8 + 32 * i);
+            e.Slice(0, 8).CopyTo(e64);
+            BinaryPrimitives.WriteUInt64BigEndian(e64.Slice(8), BinaryPrimitives.ReadUInt32BigEndian(e.Slice(8)));
+            BinaryPrimitives.WriteUInt64BigEndian(e64.Slice(16), BinaryPrimitives.ReadUInt32BigEndian(e.Slice(12)));
+            BinaryPrimitives.WriteUInt64BigEndian(e64.Slice(24), (ulong)BinaryPrimitives.ReadUInt32BigEndian(e.Slice(16)) << 32);
+        }
+        using var ff = Assert.IsType<FatFile>(Load(fat64));
+        Assert.True(ff.Is64bit);
+        Assert.Equal(new[] { MachoCpuType.CPU_TYPE_X86_64, MachoCpuType.CPU_TYPE_ARM64 },
+            ff.Children.Select(x => Assert.IsType<MachoFile>(x.File).Header.CpuType));
+    }
+}
