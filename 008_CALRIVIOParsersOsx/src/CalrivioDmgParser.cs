@@ -16,4 +16,9 @@ public class CalrivioDmgParser : AbstractParser
    public CalrivioDmgParser(ICalrivioLogger log) : base(log)
    {
    }
+
+   public override KRawData LoadFromStream(Stream s, bool leaveOpen, CancellationToken token)
+   {
+      throw new NotSupportedException("DMG parsing is not implemented");
+   }
 }

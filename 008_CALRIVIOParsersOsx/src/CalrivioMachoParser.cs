@@ -205,7 +205,7 @@ public class CalrivioMachoParser : AbstractParser
       }
 
       // The window size equals the buffer length, so exactly one value covers the whole section.
-      return Entropy.EntropyForRange(buf, buf.Length, buf.Length).First().Item2;
+      return Entropy.EntropyForRange(buf, buf.Length, buf.Length, 0L).First().Item2;
    }
 
    private KMachoRawData MachoData(MachoFile mf) =>

@@ -3,6 +3,8 @@ using MachoInspector;
 using MachoInspector.FileTypes;
 using MachoInspector.MachoStructs;
 using MachoInspector.Plist;
+using CalrivioNonWindowsParser;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Security.Tests;
@@ -166,5 +168,57 @@ public class MachoTests
         Assert.True(ff.Is64bit);
         Assert.Equal(new[] { MachoCpuType.CPU_TYPE_X86_64, MachoCpuType.CPU_TYPE_ARM64 },
             ff.Children.Select(x => Assert.IsType<MachoFile>(x.File).Header.CpuType));
+    }
+
+    // The Mach-O job through the program: the "Macho Info" module of the JSON report.
+    private static JToken RunProgram(string name)
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var output = Path.Combine(dir, "r.json");
+            Assert.Equal(0, new CalrivioNWConsole().RunMain(["--spec", "1", "--input", Path.Combine(AppContext.BaseDirectory, "data", name), "--output", output, "--ignore-locale"]));
+            var module = JObject.Parse(File.ReadAllText(output))["modules"]!.Single();
+            Assert.Equal(("Macho Info", "ok"), ((string?)module["name"], (string?)module["status"]));
+            return module;
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void SignedThinExecutableReport()
+    {
+        var module = RunProgram("macho_x86_64_signed");
+        var data = module["data"]!;
+        Assert.Equal(("EXECUTE", "X86_64", 2048L, 24880L), ((string?)data["summary"]!["type"], (string?)data["summary"]!["arch"], (long)data["summary"]!["entrypoint"]!, (long)data["summary"]!["fileSize"]!));
+        var sig = data["signature"]!;
+        Assert.Contains("<key>com.example.security.sandbox</key>", (string?)sig["entitlements"]);
+        var signed = sig["signatures"]!.Single();
+        Assert.True((bool)signed["signed"]!);
+        Assert.Equal(new[] { "Test Signer: Example|False", "Test Root CA|True" }, signed["chain"]!.Select(x => $"{x["shortName"]}|{(bool?)x["selfSigned"] ?? false}"));
+        Assert.Equal(3, data["imports"]!.Count());
+        Assert.Contains(data["sections"]!, x => (string?)x["name"] == "__text" && (double)x["entropy"]! > 0);
+
+        // UI blocks in order, the summary's values and the entropy chart with its section markers
+        var blocks = module["layout"]!["content"]!;
+        Assert.Equal(new[] { "Summary", "SignatureBlock", "Segments", "Sections", "RefdLibs", "LoadCommands", "Imports", "Exports", "EntropyMap" },
+            blocks.Select(x => ((string?)x["name"]!["locId"])!.Replace("macho.", "")));
+        Assert.Contains(blocks[0]!["content"]![0]!["content"]!, x => (string?)x["key"]!["locId"] == "macho.EntryPoint" && (string?)x["value"] == "000800");
+        var chart = blocks[8]!["content"]!.Single();
+        Assert.Equal(data["entropyMap"]!.Count(), chart["points"]!.Count());
+        Assert.Contains(chart["pivots"]!, x => (string?)x["name"] == "start __text" && (double)x["value"]! == 2048);
+    }
+
+    [Fact]
+    public void FatFileReportHasOneEntryPerSlice()
+    {
+        var module = RunProgram("macho_fat.o");
+        var machs = module["data"]!["machs"]!;
+        Assert.Equal(new[] { "OBJECT|X86_64", "OBJECT|ARM64" }, machs.Select(x => $"{x["summary"]!["type"]}|{x["summary"]!["arch"]}"));
+        Assert.All(machs, x => Assert.Null(x["signature"]));
+        Assert.Equal(new[] { "X86_64", "ARM64" }, module["layout"]!["content"]!.Single()["content"]!.Select(x => (string?)x["name"]));
     }
 }

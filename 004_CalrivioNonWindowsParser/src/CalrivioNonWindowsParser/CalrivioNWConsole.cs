@@ -7,7 +7,7 @@ using CALRIVIO.Parsers;
 using CALRIVIO.Parsers.Context;
 using CALRIVIO.Parsers.Linux.Context;
 using CALRIVIO.Parsers.Logging;
-// using CALRIVIO.Parsers.Osx.Context; // joins with part 008
+using CALRIVIO.Parsers.Osx.Context;
 using CALRIVIO.Parsers.Provider;
 using CALRIVIO.UtilityEngine;
 
@@ -28,7 +28,7 @@ public class CalrivioNWConsole : CalrivioConsole {
                    // new ApkContext(rootLog), // joins with part 006
                    // new DexContext(rootLog), // joins with part 006
                    new ElfContext(rootLog),
-                   // new MachoContext(rootLog), // joins with part 008
+                   new MachoContext(rootLog),
                };
     }
 
