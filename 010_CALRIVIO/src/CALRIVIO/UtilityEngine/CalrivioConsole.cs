@@ -466,7 +466,7 @@ public abstract class CalrivioConsole : IDisposable
 		{
 			case OperatingMode.File:
 				CalrivioFileOutput? outputStream = outFile == null ? null : new(outFile);
-				return RunSingleInput(new(ctx.IgnoreLocale), () => OpenInput(inFile?.FullName), outputStream, ctx, null, default);
+				return RunSingleInput(new(ctx.IgnoreLocale), () => OpenInput(inFile?.FullName), outputStream, ctx, new CalrivioGenericLogger(), default);
 			case OperatingMode.DDPS:
 				return DDPSRun(ctx, new DDPSHandler());
 			case OperatingMode.UnixSocket:

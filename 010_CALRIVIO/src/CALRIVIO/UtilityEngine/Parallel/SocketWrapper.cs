@@ -63,9 +63,6 @@ public class SocketWrapper : ISocket, IDisposable
     protected virtual void Dispose(bool disposing)
     {
         Internal?.Dispose();
-        // Clearing the field lets Dispose run again harmlessly, but any other member called
-        // afterwards dereferences null.
-        Internal = null;
     }
 
     public void Dispose()
