@@ -1,10 +1,7 @@
-using System.Runtime.Serialization;
 using CALRIVIO.Parsers;
 using CALRIVIO.Parsers.Context;
 using CALRIVIO.Parsers.Logging;
-using CALRIVIO.UILayout;
 using CALRIVIO.UILayout.Model;
-using CALRIVIO.UILayout.Model.UI;
 using CALRIVIO.UtilityEngine;
 using CalrivioNonWindowsParser;
 using Newtonsoft.Json.Linq;
@@ -44,31 +41,33 @@ public class FrameworkTests
     }
 
     [Fact]
-    public void FileWithParser_WritesModuleResultAndLocalization()
+    public void ElfFile_WritesModuleResultAndLocalization()
     {
-        var (code, json, loc) = Run(new TestConsole(), "--spec", "1", "--input", Data("fw-ok.tst"), "--ignore-locale");
+        var (code, json, loc) = Run(new CalrivioNWConsole(), "--spec", "1", "--input", Data("libelf64.so"), "--ignore-locale");
         Assert.Equal(0, code);
         var module = json!["modules"]!.Single();
-        Assert.Equal("Test Info", (string?)module["name"]);
+        Assert.Equal("Elf Info", (string?)module["name"]);
         Assert.Equal("ok", (string?)module["status"]);
-        Assert.Equal("hello", (string?)module["data"]!["text"]);
+        Assert.Equal("libt.so", (string?)module["data"]!["summary"]!["soName"]);
+        foreach (var list in new[] { "segments", "sections", "symbols", "entryPoints" })
+            Assert.NotEmpty(module["data"]![list]!);
         Assert.NotEmpty(module["log"]!);
         var layout = module["layout"]!;
         Assert.Equal("list", (string?)layout["type"]);
-        Assert.Equal("fwtest.Header", (string?)layout["name"]!["locId"]);
-        Assert.Equal("fwtest.Header", (string?)layout["navKey"]);
-        Assert.Equal("keyValue", (string?)layout["content"]![0]!["type"]);
-        Assert.Equal("hello", (string?)layout["content"]![0]!["content"]![0]!["value"]);
-        Assert.Equal("Test Header", (string?)loc!["fwtest.Header"]);
-        Assert.Equal("Text", (string?)loc["fwtest.Text"]);
+        Assert.Equal("elf.InfoHeader", (string?)layout["name"]!["locId"]);
+        Assert.Equal("elf.InfoHeader", (string?)layout["navKey"]);
+        Assert.Equal("elf.Summary", (string?)layout["content"]![0]!["name"]!["locId"]);
+        Assert.Equal("Elf Info", (string?)loc!["elf.InfoHeader"]);
     }
 
+    // A module error does not change the exit code. ELF magic alone gives no ELF file (failed); an
+    // UnknownFormatException (thrown by the APK parser for a zip without manifest) gives notSupported.
     [Theory]
-    [InlineData("fw-unknown-format.tst", "notSupported")]
-    [InlineData("fw-broken.tst", "failed")]
+    [InlineData("elf-magic-only.bin", "failed")]
+    [InlineData("fw-unknown.txt", "notSupported")]
     public void ParserError_SetsModuleStatus(string input, string status)
     {
-        var (code, json, _) = Run(new TestConsole(), "--spec", "1", "--input", Data(input), "--ignore-locale");
+        var (code, json, _) = Run(new NotSupportedConsole(), "--spec", "1", "--input", Data(input), "--ignore-locale");
         Assert.Equal(0, code);
         var module = json!["modules"]!.Single();
         Assert.Equal(status, (string?)module["status"]);
@@ -82,10 +81,10 @@ public class FrameworkTests
         File.Delete(file);
         try
         {
-            Assert.Equal(0, new TestConsole().RunMain(["--spec", "1", "--dump-locale"]));
+            Assert.Equal(0, new CalrivioNWConsole().RunMain(["--spec", "1", "--dump-locale"]));
             var loc = JObject.Parse(File.ReadAllText(file));
-            Assert.Equal("Test Header", (string?)loc["fwtest.Header"]);
-            Assert.Equal("Text", (string?)loc["fwtest.Text"]);
+            Assert.Equal("Elf Info", (string?)loc["elf.InfoHeader"]);
+            Assert.Equal("SO Name", (string?)loc["elf.SOName"]);
         }
         finally
         {
@@ -114,51 +113,22 @@ public class FrameworkTests
         Assert.Equal(("unknown", "0.0.0.0"), app.ParseProduct(new CalrivioGenericLogger(), null, null));
     }
 
-    // A parser for files starting with "TST1"; the rest of the file is its data, and "unknown" and
-    // "broken" make it fail.
-    class TestConsole : CalrivioNWConsole
+    // The first commit's registered parsers plus one that takes any file not recognised otherwise
+    // (the ELF magic is checked first) and reports an unknown format.
+    class NotSupportedConsole : CalrivioNWConsole
     {
-        protected override IEnumerable<ParserContext> CreateParsers(CalrivioContext ctx, ICalrivioLogger rootLog) => base.CreateParsers(ctx, rootLog).Append(new TestContext(rootLog));
+        protected override IEnumerable<ParserContext> CreateParsers(CalrivioContext ctx, ICalrivioLogger rootLog) => base.CreateParsers(ctx, rootLog).Append(new AnyContext(rootLog));
     }
 
-    class TestContext(ICalrivioLogger log) : ParserContext(log)
+    class AnyContext(ICalrivioLogger log) : ParserContext(log)
     {
-        public override string Name => "Test Info";
-        public override AbstractParser CreateParser(ICalrivioLogger log) => new TestParser(log);
-        public override bool Recognize(ICalrivioLogger log, ScratchPad data) => data.GetHeader(4).SequenceEqual("TST1"u8);
+        public override string Name => "Any";
+        public override AbstractParser CreateParser(ICalrivioLogger log) => new UnknownParser(log);
+        public override bool Recognize(ICalrivioLogger log, ScratchPad data) => !data.GetHeader(4).SequenceEqual("\u007FELF"u8);
     }
 
-    class TestParser(ICalrivioLogger log) : AbstractParser(log)
+    class UnknownParser(ICalrivioLogger log) : AbstractParser(log)
     {
-        public override KRawData LoadFromStream(Stream s, bool leaveOpen, CancellationToken token)
-        {
-            s.Seek(4, SeekOrigin.Begin);
-            return new StreamReader(s, leaveOpen: leaveOpen).ReadToEnd() switch
-            {
-                "unknown" => throw new UnknownFormatException("not a test file"),
-                "broken" => throw new InvalidDataException("broken test file"),
-                var text => new TestData { Text = text },
-            };
-        }
-    }
-
-    [DataContract]
-    public class TestData : KRawData
-    {
-        [DataMember(Name = "text")]
-        public string? Text;
-
-        public override KUIVal? ToUI(LocalizationLoader ll)
-        {
-            var loc = ll.Load<TestLocalization>();
-            return new KUIList { Name = loc.Header, Content = [new KUIKeyValue { Content = [new KUIKeyValuePair(loc.Text, Text)] }] }.WithNavKey();
-        }
-    }
-
-    public class TestLocalization : LocalizationCollection
-    {
-        public override string Name => "fwtest";
-        public readonly KUIPrimitive Header = new("Test Header");
-        public readonly KUIPrimitive Text = new("Text");
+        public override KRawData LoadFromStream(Stream s, bool leaveOpen, CancellationToken token) => throw new UnknownFormatException("not a known format");
     }
 }

@@ -1,1 +1,0 @@
-TST1unknown
