@@ -3,7 +3,7 @@ using System.CommandLine.NamingConventionBinder;
 using System.Globalization;
 using System.Reflection;
 using CALRIVIO.Parsers;
-// using CALRIVIO.Parsers.Android.Context; // joins with part 006
+using CALRIVIO.Parsers.Android.Context;
 using CALRIVIO.Parsers.Context;
 using CALRIVIO.Parsers.Linux.Context;
 using CALRIVIO.Parsers.Logging;
@@ -25,8 +25,8 @@ public class CalrivioNWConsole : CalrivioConsole {
     protected override IEnumerable<ParserContext> CreateParsers(CalrivioContext    ctx,
                                                                 ICalrivioLogger    rootLog){
         return new ParserContext[]{
-                   // new ApkContext(rootLog), // joins with part 006
-                   // new DexContext(rootLog), // joins with part 006
+                   new ApkContext(rootLog),
+                   new DexContext(rootLog),
                    new ElfContext(rootLog),
                    // new MachoContext(rootLog), // joins with part 008
                };
