@@ -86,8 +86,8 @@ namespace CALRIVIO.Parsers
                 for (long cnt = 0; cnt < overlapSize && pos < size;)
                 {
                     int nextByte = data.ReadByte();
-                    // A stream that ends before size stops the fill early, and the outer loop
-                    // still ends because pos is capped by size.
+                    // A stream that ends before size stops the fill early; the reads in the
+                    // outer loop then cap size at the stream's end, so that loop ends.
                     if (nextByte < 0)
                         break;
                     wStart[(byte)nextByte]++;
@@ -101,7 +101,10 @@ namespace CALRIVIO.Parsers
                     {
                         int nextByte = data.ReadByte();
                         if (nextByte < 0)
+                        {
+                            size = pos;
                             break;
+                        }
                         wMid[(byte)nextByte]++;
                         cnt++;
                         pos++;
@@ -110,7 +113,10 @@ namespace CALRIVIO.Parsers
                     {
                         int nextByte = data.ReadByte();
                         if (nextByte < 0)
+                        {
+                            size = pos;
                             break;
+                        }
                         wEnd[(byte)nextByte]++;
                         cnt++;
                         pos++;

@@ -60,6 +60,20 @@ public class FrameworkTests
         Assert.Equal("Elf Info", (string?)loc!["elf.InfoHeader"]);
     }
 
+    // The entropy window is at least 128 bytes; a shorter file still gets its map and its report.
+    [Fact]
+    public void FileUnder128Bytes_GetsReportWithEntropyPoint()
+    {
+        var small = Path.GetTempFileName();
+        File.WriteAllBytes(small, File.ReadAllBytes(Data("libelf64.so"))[..100]);
+        var run = Task.Run(() => Run(new CalrivioNWConsole(), "--spec", "1", "--input", small, "--ignore-locale"));
+        Assert.True(run.Wait(TimeSpan.FromMinutes(1)), "no report within a minute");
+        File.Delete(small);
+        var module = run.Result.Json!["modules"]!.Single();
+        Assert.Equal("ok", (string?)module["status"]);
+        Assert.NotEmpty(module["data"]!["entropyMap"]!);
+    }
+
     // A module error does not change the exit code. ELF magic alone gives no ELF file (failed); an
     // UnknownFormatException (thrown by the APK parser for a zip without manifest) gives notSupported.
     [Theory]
