@@ -3,15 +3,18 @@ using System.Runtime.CompilerServices;
 
 namespace ParsersStub
 {
-    /// BinaryReader extensions. Not ManifestNet.BinaryReaderExt (012_ManifestNet/src/BinaryReaderExt.cs,
-    /// internal, only ReadUInts32); both coexist because extension calls resolve through `using ParsersStub`.
+    /// <summary>
+    /// BinaryReader extensions. Not ManifestNet.BinaryReaderExt (internal, only ReadUInts32); both
+    /// coexist because extension calls resolve through `using ParsersStub`.
+    /// </summary>
     public static class BinaryReaderExt
     {
+        /// <summary>
         /// Reads one T in host byte order from the first Marshal.SizeOf<T>() bytes; the span may be
-        /// longer (ElfFile.cs:56 reads Elf_Ident from the whole header). Throws if it is shorter.
-        /// Static form with byte[] (ElfFile.cs) and extension form on Span<byte> (MachoSignature.cs:247,284,
-        /// ApkParser.cs:79). A Span<byte> overload is required under LangVersion 12: a ReadOnlySpan-only
+        /// longer. Throws if it is shorter. Called statically with byte[] and as an extension on
+        /// Span<byte>. A Span<byte> overload is required under LangVersion 12: a ReadOnlySpan-only
         /// extension does not bind to Span<byte> receivers before C# 14 (CS1929).
+        /// </summary>
         public static T UnmarshallFast<T>(this Span<byte> data) where T : struct
         {
             int size = Marshal.SizeOf<T>();
@@ -22,8 +25,10 @@ namespace ParsersStub
             return MemoryMarshal.Read<T>(data);
         }
 
+        /// <summary>
         /// Reads exactly Marshal.SizeOf<T>() bytes (callers size and seek with Marshal.SizeOf) and unmarshals
         /// them in host order without swapping. Throws EndOfStreamException when the data is short.
+        /// </summary>
         public static T ReadStructFast<T>(this BinaryReader reader) where T : struct
         {
             int size = Marshal.SizeOf<T>();
@@ -33,8 +38,10 @@ namespace ParsersStub
             return raw.AsSpan().UnmarshallFast<T>();
         }
 
-        /// Fills the span with raw elements in host order and returns the number of whole elements read
-        /// (MachoFile.cs:713,759,790 throw IOException when it is less than items.Length).
+        /// <summary>
+        /// Fills the span with raw elements in host order and returns the number of whole elements read,
+        /// which is less than items.Length when the data is short.
+        /// </summary>
         public static int ReadArray<T>(this BinaryReader reader, Span<T> items) where T : struct
         {
             Span<byte> bytes = MemoryMarshal.AsBytes(items);

@@ -1,7 +1,9 @@
 namespace ParsersStub
 {
-    /// Lends a file's single Reader to one owner at a time. Implemented by DexFile
-    /// (DexFile.cs:1632-1662), used by InstructionReader (:288, :948). ParsedFile does not implement it.
+    /// <summary>
+    /// Lends a file's single Reader to one owner at a time. Implemented by DexFile and used by
+    /// InstructionReader. ParsedFile does not implement it.
+    /// </summary>
     public interface IUsingReader
     {
         BinaryReader LockReader(object owner);

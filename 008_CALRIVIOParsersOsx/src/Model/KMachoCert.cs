@@ -83,8 +83,8 @@ namespace CALRIVIO.Parsers.Osx.Model
 
         /// <summary>
         /// Self-signed wins over validity: a self-signed certificate is shown with the localized
-        /// label and a warning tag even when Valid is true. Otherwise the text is the bool's string
-        /// form, tagged Warning when true and Negative when false.
+        /// label and a Yellow tag even when Valid is true. Otherwise the text is the bool's string
+        /// form, tagged Yellow when true and Red when false.
         /// </summary>
         private KUIPrimitive CertStatus(LocalizationMacho loc)
         {
