@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using CalrivioNonWindowsParser;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -71,16 +72,25 @@ public class ApkTests
         Assert.True((bool?)sig["valid"]);
         Assert.Equal("CN=Calrivio Test", (string?)sig["subject"]);
         Assert.Equal("305441741", (string?)sig["serial"]);
+        Assert.Equal((3, "CN=Calrivio Test", new DateTime(2033, 12, 29)), ((int?)sig["version"], (string?)sig["issuer"], (DateTime?)sig["validTo"]));
         Assert.Equal(40, ((string?)sig["thumbprint"])!.Length);
 
         var man = data["manifest"]!;
         Assert.Equal("com.example.test", (string?)man["summary"]!["package"]);
-        Assert.Equal(42, (long?)man["summary"]!["versionCode"]);
+        var summary = man["summary"]!;
+        Assert.Equal((42L, "1.2.3", 21, 34), ((long?)summary["versionCode"], (string?)summary["versionName"], (int?)summary["minSdk"], (int?)summary["targetSdk"]));
+        Assert.Equal(["android.permission.INTERNET", "android.permission.CAMERA"], man["permissions"]!.Select(x => (string?)x));
         var comps = man["components"]!.ToDictionary(x => (string)x["name"]!);
         Assert.Equal(["application", "activity", "activity_alias", "service", "receiver", "provider"], comps.Values.Select(x => (string?)x["type"]));
-        Assert.Equal("Тестовое приложение", (string?)comps["com.example.test.App"]["labels"]!["ru"]);
-        Assert.True((bool?)comps["com.example.test.MainActivity"]["mainActivity"]);
+        // labels from resources.arsc in every language; a literal label as it is
+        Assert.Equal(("Test App", "Тестовое приложение"), ((string?)comps["com.example.test.App"]["labels"]![""], (string?)comps["com.example.test.App"]["labels"]!["ru"]));
+        var main = comps["com.example.test.MainActivity"];
+        Assert.Equal((true, "Main"), ((bool?)main["mainActivity"], (string?)main["labels"]![""]));
+        Assert.Single(comps.Values, x => x["mainActivity"] != null);
+        Assert.Equal("""[{"actions":["android.intent.action.MAIN"],"categories":["android.intent.category.LAUNCHER"],"priority":5}]""", main["intentFilters"]!.ToString(Formatting.None));
+        Assert.Equal("""[{"actions":["android.intent.action.BOOT_COMPLETED"],"categories":[],"priority":0}]""", comps["com.example.test.Recv"]["intentFilters"]!.ToString(Formatting.None));
         Assert.StartsWith("<manifest", (string?)man["xml"]);
+        Assert.Contains("<application android:label=\"@string/app_name\"", (string?)man["xml"]);
 
         var dex = data["bundledFiles"]!["dexs"]!.Single();
         Assert.Equal("classes.dex", (string?)dex["name"]);
@@ -109,10 +119,9 @@ public class ApkTests
         var (code, json) = Run(Data("sample.dex"));
         Assert.Equal(0, code);
         var data = Module(json, "Dex Info")["data"]!;
-        Assert.Equal("dx", (string?)data["detectedCompiler"]);
-        Assert.Equal(3, (int?)data["methods"]);
-        Assert.Equal(1, (int?)data["nativeMethods"]);
-        Assert.Equal(["LHello;", "LSub;"], data["components"]!.Select(x => (string?)x["name"]));
+        Assert.Equal(("dx", 2, 3, 1, 568), ((string?)data["detectedCompiler"], (int?)data["classes"], (int?)data["methods"], (int?)data["nativeMethods"], (int?)data["dexSize"]));
+        // LSub; extends LHello;, which extends Activity: both are activities
+        Assert.Equal(["activity:LHello;", "activity:LSub;"], data["components"]!.Select(x => $"{x["type"]}:{x["name"]}"));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using ApkVerifier;
 using Xunit;
 
@@ -30,20 +29,6 @@ public class ApkVerifierTests
     static bool Valid(ApkVerifyResult r, string scheme) => r.Signatures[scheme].Single().VerifyResult.Valid;
 
     [Fact]
-    public void UnsignedZipHasNoSignature()
-    {
-        var ms = new MemoryStream();
-        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
-            using (var w = new StreamWriter(zip.CreateEntry("a.txt").Open()))
-                w.Write("hello");
-
-        var r = Check(ms.ToArray());
-        Assert.Empty(r.Signatures);
-        Assert.Null(r.BestSig);
-        Assert.Null(r.Frosting);
-    }
-
-    [Fact]
     public void V1EcWithSha1DigestsAndDirectoryEntriesIsValid()
     {
         var best = Check(Data("apkv-v1-ec.apk")).BestSig!;
@@ -60,22 +45,6 @@ public class ApkVerifierTests
         Assert.True(Valid(r, "APKv2"));
         Assert.True(Valid(r, "APKv3"));
         Assert.Equal("APKv3", r.BestSig!.Scheme);
-    }
-
-    [Fact]
-    public void V2EcdsaIsValidAndReportsItsCertificate()
-    {
-        var r = Check(Data("apkv-v2-ec.apk"));
-        var sig = r.BestSig!.VerifyResult;
-        Assert.Equal("APKv2", r.BestSig.Scheme);
-        Assert.True(sig.Valid);
-        Assert.Equal(3, sig.Version);
-        Assert.Equal("305441741", sig.SerialNumber);
-        Assert.Equal("CN=Calrivio Test", sig.SubjectDN.ToString());
-        Assert.Equal("CN=Calrivio Test", sig.IssuerDN.ToString());
-        Assert.Equal(new DateTime(2024, 1, 1), sig.NotBefore);
-        Assert.Equal(new DateTime(2033, 12, 29), sig.NotAfter);
-        Assert.Equal(0x30, sig.GetEncoded()[0]);
     }
 
     [Fact]

@@ -19,33 +19,6 @@ public class DexTests
         return parser.LoadFromStream(new MemoryStream(bytes), false);
     }
 
-    // CalrivioDexParser.ComponentType: the superclass chain through classes of this dex.
-    static string Component(DexType type, HashSet<string> seen)
-    {
-        var kinds = new Dictionary<string, string> { { "Landroid/app/Activity;", "activity" }, { "Landroid/app/Service;", "service" } };
-        if (type is null)
-            return null;
-        if (kinds.TryGetValue(type.Name, out var kind))
-            return kind;
-        if (!seen.Add(type.Name))
-            return null;
-        return Component(type.Dex.GetClass(type.Name)?.Super, seen);
-    }
-
-    [Fact]
-    public void SampleGivesReportFigures()
-    {
-        using var dex = Load(Sample());
-        Assert.Empty(dex.LoadingErrors);
-        Assert.Equal("dx", dex.DetectCompiler());
-        Assert.Equal(2, dex.Classes.Count);
-        Assert.Equal(3, dex.Classes.SelectMany(x => x.Methods).Count());
-        Assert.Equal(1, dex.Classes.SelectMany(x => x.Methods).Count(x => x.Access.HasFlag(AccessFlagsMethod.Native)));
-        var comps = dex.Classes.Select(x => $"{Component(x.Type, new HashSet<string>())}:{x.Type.Name}");
-        Assert.Equal(new[] { "activity:LHello;", "activity:LSub;" }, comps);
-        Assert.Equal(568, dex.DexSize);
-    }
-
     [Fact]
     public void BrokenFilesAreRefused()
     {

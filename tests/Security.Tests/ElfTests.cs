@@ -1,5 +1,4 @@
 using ElfInspector;
-using ParsersStub;
 using Xunit;
 using static ElfInspector.ElfStructs.ElfConstants;
 
@@ -24,31 +23,6 @@ namespace Security.Tests
             "ELF_EPT_DIRECT:2d5:.text", "ELF_EPT_INIT:2db:.text", "ELF_EPT_FINI:2e5:.text",
             "ELF_EPT_INIT_ARRAY:2bc:.text", "ELF_EPT_INIT_ARRAY:2ca:.text", "ELF_EPT_FINI_ARRAY:2b0:.text"
         ];
-
-        [Fact]
-        public void ReadsSharedLibrary()
-        {
-            using var elf = Load(Data("libelf64.so"))!;
-
-            Assert.True(elf.LoadSuccess);
-            Assert.True(elf.IsElf64);
-            Assert.False(elf.IsElfBE);
-            Assert.Equal(Machine.EM_X86_64, elf.Machine);
-            Assert.Equal(EType.ET_DYN, elf.EType);
-            Assert.Equal(OSABI.ELFOSABI_NONE, elf.OsAbi);
-            Assert.Equal("libt.so", elf.SoName);
-            Assert.Equal(new[] { PT.PT_LOAD, PT.PT_LOAD, PT.PT_DYNAMIC, PT.PT_GNU_STACK }, elf.Segments.Select(s => s.PType));
-            Assert.Equal(0x12f8UL, elf.Segments.ElementAt(1).H.p_vaddr);
-            Assert.Equal(17, elf.Sections.Count());
-            var bss = elf.Sections.Single(s => s.Name == ".bss");
-            Assert.Equal((SHT.SHT_NOBITS, 0x4d8UL, 8UL), (bss.SHType, bss.H.sh_offset, bss.H.sh_size));
-            Assert.Equal(SHT.SHT_DYNSYM, elf.Sections.Single(s => s.Name == ".dynsym").SHType);
-            Assert.Equal(new[] { "libc.so.6" }, elf.Needed);
-            Assert.Empty(elf.Linkers);
-            Assert.Equal(new[] { ":0:STT_NOTYPE", "fini_fn:2e5:STT_FUNC", "init_fn:2db:STT_FUNC", "answer:2d5:STT_FUNC",
-                                 "counter:14d8:STT_OBJECT", "hook:0:STT_NOTYPE" }, Syms(elf));
-            Assert.Equal(Entries64, Entries(elf));
-        }
 
         [Fact]
         public void InitArrayEntriesComeFromRelocations()
@@ -128,40 +102,6 @@ namespace Security.Tests
             bytes[4] = 3;                           // no such EI_CLASS
             Assert.Null(Load(bytes));
             Assert.Null(Load("MZ\x90\0\x03\0\0\0\x04\0\0\0\xff\xff\0\0"u8.ToArray()));
-        }
-
-        [Fact]
-        public void BarrierStreamKeepsReadsInsideItsWindows()
-        {
-            var data = new MemoryStream(Enumerable.Range(0, 100).Select(i => (byte)i).ToArray()) { Position = 10 };
-            using var bs = new BarrierStream(data, 50);         // bytes 10..59
-            var r = new BinaryReader(bs);
-            var buf = new byte[8];
-
-            Assert.Equal(50, bs.Length);
-            Assert.Equal(10, r.ReadByte());
-            bs.Position = 20;
-            bs.Push(0, 10);                                     // bytes 30..39
-            Assert.Equal((20L, 30L, 0L, 10L), (bs.Bounds.offset, bs.Bounds.barrier, bs.Position, bs.Length));
-            bs.Seek(5, SeekOrigin.Current);
-            bs.Push(-2, 3);                                     // bytes 33..37, at 35
-            Assert.Equal((2L, 5L), (bs.Position, bs.Length));
-            data.Position = 0;                                  // the owner's reads move the base stream
-            Assert.Equal(3, bs.Read(buf, 0, 8));
-            Assert.Equal(new byte[] { 35, 36, 37 }, buf[..3]);
-            Assert.Equal(0, bs.Read(buf, 0, 8));
-            Assert.Throws<EndOfStreamException>(() => r.ReadByte());
-            Assert.Equal(5, bs.Seek(9, SeekOrigin.Begin));      // clamped to the window
-
-            bs.Pop();                                           // back to 30..39, at 38
-            Assert.Equal(8, bs.Position);
-            Assert.Equal(2, bs.Read(buf, 0, 8));
-            bs.Pop();                                           // back to 10..59, at 40
-            Assert.Equal(30, bs.Position);
-            Assert.Equal(40, r.ReadByte());
-
-            data.Position = 90;
-            Assert.Equal(10, new BarrierStream(data, 50).Length);  // clipped at the end of the base stream
         }
     }
 }

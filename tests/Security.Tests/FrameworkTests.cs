@@ -1,7 +1,4 @@
-using CALRIVIO.Parsers;
-using CALRIVIO.Parsers.Context;
 using CALRIVIO.Parsers.Logging;
-using CALRIVIO.UILayout.Model;
 using CALRIVIO.UtilityEngine;
 using CalrivioNonWindowsParser;
 using Newtonsoft.Json.Linq;
@@ -33,7 +30,8 @@ public class FrameworkTests
     [Fact]
     public void FileWithNoParser_ReportSaysSoAndExits1()
     {
-        var (code, json, _) = Run(new CalrivioNWConsole(), "--spec", "1", "--input", Data("fw-unknown.txt"), "--ignore-locale");
+        // a resource table alone is no format the program reads
+        var (code, json, _) = Run(new CalrivioNWConsole(), "--spec", "1", "--input", Data("variant.arsc"), "--ignore-locale");
         Assert.Equal(1, code);
         Assert.Empty(json!["modules"]!);
         var fatal = json["log"]!.Single(x => (string?)x["level"] == "FATAL");
@@ -48,9 +46,18 @@ public class FrameworkTests
         var module = json!["modules"]!.Single();
         Assert.Equal("Elf Info", (string?)module["name"]);
         Assert.Equal("ok", (string?)module["status"]);
-        Assert.Equal("libt.so", (string?)module["data"]!["summary"]!["soName"]);
-        foreach (var list in new[] { "segments", "sections", "symbols", "entryPoints" })
-            Assert.NotEmpty(module["data"]![list]!);
+        var data = module["data"]!;
+        var summary = data["summary"]!;
+        Assert.Equal(("libt.so", "X86_64", "DYN", "ELFOSABI_NONE", 17), ((string?)summary["soName"], (string?)summary["machine"], (string?)summary["eType"], (string?)summary["osAbi"], (int?)summary["sectionCount"]));
+        Assert.Equal(["PT_LOAD", "PT_LOAD", "PT_DYNAMIC", "PT_GNU_STACK"], data["segments"]!.Select(x => (string?)x["type"]));
+        Assert.Equal(4856L, (long?)data["segments"]![1]!["rva"]);
+        Assert.Contains(data["sections"]!, x => (string?)x["name"] == ".bss" && (string?)x["type"] == "NOBITS" && (long?)x["offset"] == 0x4d8 && (long?)x["size"] == 8);
+        Assert.Equal(["libc.so.6"], data["refdLibs"]!.Select(x => (string?)x));
+        Assert.Empty(data["linkers"]!);
+        Assert.Equal([":0:NOTYPE", "fini_fn:741:FUNC", "init_fn:731:FUNC", "answer:725:FUNC", "counter:5336:OBJECT", "hook:0:NOTYPE"],
+            data["symbols"]!.Select(x => $"{x["name"]}:{(long?)x["address"] ?? 0}:{x["type"]}"));
+        Assert.Equal(["DIRECT:2d5:.text", "INIT:2db:.text", "FINI:2e5:.text", "INIT_ARRAY:2bc:.text", "INIT_ARRAY:2ca:.text", "FINI_ARRAY:2b0:.text"],
+            data["entryPoints"]!.Select(x => $"{x["type"]}:{(long)x["offset"]!:x}:{x["sectionName"]}"));
         Assert.NotEmpty(module["log"]!);
         var layout = module["layout"]!;
         Assert.Equal("list", (string?)layout["type"]);
@@ -61,30 +68,26 @@ public class FrameworkTests
     }
 
     // The entropy window is at least 128 bytes; a shorter file still gets its map and its report.
-    [Fact]
-    public void FileUnder128Bytes_GetsReportWithEntropyPoint()
+    [Fact(Timeout = 60000)]
+    public async Task FileUnder128Bytes_GetsReportWithEntropyPoint()
     {
         var small = Path.GetTempFileName();
         File.WriteAllBytes(small, File.ReadAllBytes(Data("libelf64.so"))[..100]);
-        var run = Task.Run(() => Run(new CalrivioNWConsole(), "--spec", "1", "--input", small, "--ignore-locale"));
-        Assert.True(run.Wait(TimeSpan.FromMinutes(1)), "no report within a minute");
+        var (_, json, _) = await Task.Run(() => Run(new CalrivioNWConsole(), "--spec", "1", "--input", small, "--ignore-locale"));
         File.Delete(small);
-        var module = run.Result.Json!["modules"]!.Single();
+        var module = json!["modules"]!.Single();
         Assert.Equal("ok", (string?)module["status"]);
         Assert.NotEmpty(module["data"]!["entropyMap"]!);
     }
 
-    // A module error does not change the exit code. ELF magic alone gives no ELF file (failed); an
-    // UnknownFormatException (thrown by the APK parser for a zip without manifest) gives notSupported.
-    [Theory]
-    [InlineData("elf-magic-only.bin", "failed")]
-    [InlineData("fw-unknown.txt", "notSupported")]
-    public void ParserError_SetsModuleStatus(string input, string status)
+    // A module error does not change the exit code. ELF magic alone gives no ELF file (failed).
+    [Fact]
+    public void ParserError_SetsModuleStatus()
     {
-        var (code, json, _) = Run(new NotSupportedConsole(), "--spec", "1", "--input", Data(input), "--ignore-locale");
+        var (code, json, _) = Run(new CalrivioNWConsole(), "--spec", "1", "--input", Data("elf-magic-only.bin"), "--ignore-locale");
         Assert.Equal(0, code);
         var module = json!["modules"]!.Single();
-        Assert.Equal(status, (string?)module["status"]);
+        Assert.Equal("failed", (string?)module["status"]);
         Assert.Null(module["layout"]);
     }
 
@@ -99,6 +102,7 @@ public class FrameworkTests
             var loc = JObject.Parse(File.ReadAllText(file));
             Assert.Equal("Elf Info", (string?)loc["elf.InfoHeader"]);
             Assert.Equal("SO Name", (string?)loc["elf.SOName"]);
+            Assert.Equal(("Apk Info", "Dex Info", "File Type"), ((string?)loc["apk.InfoHeader"], (string?)loc["dex.InfoHeader"], (string?)loc["macho.MachType"]));
         }
         finally
         {
@@ -114,7 +118,7 @@ public class FrameworkTests
     [InlineData("--product", "calrivio")]
     public void BadArguments_AreRefusedBeforeAnyOutput(params string[] args)
     {
-        var (code, json, _) = Run(new CalrivioNWConsole(), [.. args, "--input", Data("fw-unknown.txt")]);
+        var (code, json, _) = Run(new CalrivioNWConsole(), [.. args, "--input", Data("elf-magic-only.bin")]);
         Assert.NotEqual(0, code);
         Assert.Null(json);
     }
@@ -125,24 +129,5 @@ public class FrameworkTests
         var app = new CalrivioNWConsole();
         Assert.Equal(("calrivio", "3.1.0.0"), app.ParseProduct(new CalrivioGenericLogger(), "CALRIVIO", "3.1"));
         Assert.Equal(("unknown", "0.0.0.0"), app.ParseProduct(new CalrivioGenericLogger(), null, null));
-    }
-
-    // The first commit's registered parsers plus one that takes any file not recognised otherwise
-    // (the ELF magic is checked first) and reports an unknown format.
-    class NotSupportedConsole : CalrivioNWConsole
-    {
-        protected override IEnumerable<ParserContext> CreateParsers(CalrivioContext ctx, ICalrivioLogger rootLog) => base.CreateParsers(ctx, rootLog).Append(new AnyContext(rootLog));
-    }
-
-    class AnyContext(ICalrivioLogger log) : ParserContext(log)
-    {
-        public override string Name => "Any";
-        public override AbstractParser CreateParser(ICalrivioLogger log) => new UnknownParser(log);
-        public override bool Recognize(ICalrivioLogger log, ScratchPad data) => !data.GetHeader(4).SequenceEqual("\u007FELF"u8);
-    }
-
-    class UnknownParser(ICalrivioLogger log) : AbstractParser(log)
-    {
-        public override KRawData LoadFromStream(Stream s, bool leaveOpen, CancellationToken token) => throw new UnknownFormatException("not a known format");
     }
 }

@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using MachoInspector;
 using MachoInspector.FileTypes;
 using MachoInspector.MachoStructs;
-using MachoInspector.Plist;
 using CalrivioNonWindowsParser;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -36,28 +35,6 @@ public class MachoTests
     }
 
     [Fact]
-    public void SignedThinExecutable()
-    {
-        using var osx = Load(Data("macho_x86_64_signed"));
-        var mf = Assert.IsType<MachoFile>(osx);
-        Assert.True(mf.LoadSuccess);
-        Assert.Empty(mf.LoadingErrors);
-        Assert.Equal((MachoFileType.MH_EXECUTE, MachoCpuType.CPU_TYPE_X86_64), (mf.Header.FileType, mf.Header.CpuType));
-        Assert.Equal(MachoFlags.NOUNDEFS | MachoFlags.DYLDLINK | MachoFlags.TWOLEVEL | MachoFlags.PIE, mf.Header.Flags);
-        Assert.Equal(0x800ul, mf.EntryPoint);
-        Assert.Equal(new[] { "__PAGEZERO", "__TEXT", "__DATA", "__LINKEDIT" }, mf.Segments.Select(x => x.Name));
-        Assert.Equal(new[] { LibSystem }, mf.Dylibs.Select(x => x.Name));
-        Assert.Equal(LoadCommandType.LC_CODE_SIGNATURE, mf.LoadCommands.Last().Command.Cmd);
-
-        var sig = mf.SigBlock!;
-        var chain = Assert.Single(sig.Signatures);
-        Assert.True(chain.Valid);
-        Assert.Equal(new[] { (false, true), (true, true) }, chain.Chain.Select(x => (x.SelfSigned, x.Valid)));
-        Assert.Equal(PlistFileType.XmlFile, sig.Entitlements!.FileType);
-        Assert.Contains("<key>com.example.security.sandbox</key>", sig.Entitlements.Xml!.ToString());
-    }
-
-    [Fact]
     public void ChangedByteBreaksSignature()
     {
         byte[] f = Data("macho_x86_64_signed");
@@ -75,16 +52,6 @@ public class MachoTests
         Assert.Equal(MachoCpuType.CPU_TYPE_ARM64, mf.Header.CpuType);
         Assert.Empty(mf.SigBlock!.Signatures);
         Assert.Null(mf.SigBlock.Entitlements);
-    }
-
-    [Fact]
-    public void DyldInfoImportsAndExports()
-    {
-        using var mf = (MachoFile)Load(Data("macho_x86_64_signed"))!;
-        Assert.Equal(new[] { $"{LibSystem}|_printf", $"{LibSystem}|_weak_hook", $"{LibSystem}|dyld_stub_binder" }, Imports(mf));
-        Assert.False(mf.ExportsCorrupted);
-        Assert.Equal(new[] { ("__mh_execute_header", 0ul), ("_main", 0x800ul), ("_add", 0x808ul) }, mf.Exports.Select(x => (x.Name, x.ImageOffset)));
-        Assert.Contains(mf.EntryPoints, x => x.Type == MachoEPType.INIT_FUNC && x.Offset == 0x811);
     }
 
     [Fact]
@@ -131,19 +98,8 @@ public class MachoTests
     }
 
     [Fact]
-    public void FatFile()
+    public void JavaClassFileIsNotFat()
     {
-        byte[] fat = Data("macho_fat.o");
-        using var osx = Load(fat);
-        var ff = Assert.IsType<FatFile>(osx);
-        Assert.False(ff.Is64bit);
-        Assert.True(ff.LoadSuccess);
-        var machs = ff.Children.Select(x => Assert.IsType<MachoFile>(x.File)).ToArray();
-        Assert.Equal(new[] { MachoCpuType.CPU_TYPE_X86_64, MachoCpuType.CPU_TYPE_ARM64 }, machs.Select(x => x.Header.CpuType));
-        Assert.All(machs, x => Assert.Equal(MachoFileType.MH_OBJECT, x.Header.FileType));
-        Assert.All(machs, x => Assert.Equal(new[] { "__text", "__cstring" }, x.Segments.Single().Sections.Take(2).Select(s => s.SectName)));
-        Assert.Equal(new[] { 0x80L, 0x400L }, ff.Children.Select(x => x.Offset));
-
         // A Java class file shares the magic 0xcafebabe; its version stands where nfat_arch does.
         Assert.Null(Load(new byte[] { 0xca, 0xfe, 0xba, 0xbe, 0, 0, 0, 52, 0, 0 }));
     }
@@ -194,12 +150,17 @@ public class MachoTests
         var module = RunProgram("macho_x86_64_signed");
         var data = module["data"]!;
         Assert.Equal(("EXECUTE", "X86_64", 2048L, 24880L), ((string?)data["summary"]!["type"], (string?)data["summary"]!["arch"], (long)data["summary"]!["entrypoint"]!, (long)data["summary"]!["fileSize"]!));
+        Assert.Equal(new[] { "NOUNDEFS", "DYLDLINK", "TWOLEVEL", "PIE" }, data["summary"]!["flags"]!.Select(x => (string?)x));
+        Assert.Equal(new[] { "__PAGEZERO", "__TEXT", "__DATA", "__LINKEDIT" }, data["segments"]!.Select(x => (string?)x["name"]));
+        Assert.Equal(new[] { LibSystem }, data["refdLibs"]!.Select(x => (string?)x));
+        Assert.Equal("LC_CODE_SIGNATURE", (string?)data["loadCommands"]!.Last()["cmd"]);
         var sig = data["signature"]!;
         Assert.Contains("<key>com.example.security.sandbox</key>", (string?)sig["entitlements"]);
         var signed = sig["signatures"]!.Single();
         Assert.True((bool)signed["signed"]!);
-        Assert.Equal(new[] { "Test Signer: Example|False", "Test Root CA|True" }, signed["chain"]!.Select(x => $"{x["shortName"]}|{(bool?)x["selfSigned"] ?? false}"));
-        Assert.Equal(3, data["imports"]!.Count());
+        Assert.Equal(new[] { "Test Signer: Example|False|True", "Test Root CA|True|True" }, signed["chain"]!.Select(x => $"{x["shortName"]}|{(bool?)x["selfSigned"] ?? false}|{(bool?)x["valid"]}"));
+        Assert.Equal(new[] { $"{LibSystem}|_printf", $"{LibSystem}|_weak_hook", $"{LibSystem}|dyld_stub_binder" }, data["imports"]!.Select(x => $"{x["lib"]}|{x["name"]}").Order());
+        Assert.Equal(new[] { "__mh_execute_header|0", "_main|2048", "_add|2056" }, data["exports"]!.Select(x => $"{x["name"]}|{x["Address"]}"));
         Assert.Contains(data["sections"]!, x => (string?)x["name"] == "__text" && (double)x["entropy"]! > 0);
 
         // UI blocks in order, the summary's values and the entropy chart with its section markers
@@ -219,6 +180,7 @@ public class MachoTests
         var machs = module["data"]!["machs"]!;
         Assert.Equal(new[] { "OBJECT|X86_64", "OBJECT|ARM64" }, machs.Select(x => $"{x["summary"]!["type"]}|{x["summary"]!["arch"]}"));
         Assert.All(machs, x => Assert.Null(x["signature"]));
+        Assert.All(machs, x => Assert.Equal(new[] { "__text", "__cstring" }, x["sections"]!.Take(2).Select(s => (string?)s["name"])));
         Assert.Equal(new[] { "X86_64", "ARM64" }, module["layout"]!["content"]!.Single()["content"]!.Select(x => (string?)x["name"]));
     }
 }
