@@ -13,17 +13,8 @@ public class ApkTests
     // Runs the program on a file as a user does; gives the exit code and the report JSON.
     static (int Code, JObject Json) Run(string input)
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        try
-        {
-            var output = Path.Combine(dir, "out.json");
-            var code = new CalrivioNWConsole().RunMain(["--spec", "1", "--input", input, "--output", output, "--ignore-locale"]);
-            return (code, JObject.Parse(File.ReadAllText(output)));
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
-        }
+        var (code, json, _) = FrameworkTests.Run(new CalrivioNWConsole(), "--spec", "1", "--input", input, "--ignore-locale");
+        return (code, json!);
     }
 
     // Runs the program on a copy of a test file whose zip entries are changed first (a new zip when

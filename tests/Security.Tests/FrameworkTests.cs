@@ -12,7 +12,7 @@ public class FrameworkTests
 
     // Runs the program with --output in a fresh folder; gives the exit code, the result JSON and the
     // English localization file written beside it (null when missing).
-    static (int Code, JObject? Json, JObject? Loc) Run(CalrivioNWConsole app, params string[] args)
+    internal static (int Code, JObject? Json, JObject? Loc) Run(CalrivioNWConsole app, params string[] args)
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         try

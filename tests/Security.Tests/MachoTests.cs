@@ -129,19 +129,11 @@ public class MachoTests
     // The Mach-O job through the program: the "Macho Info" module of the JSON report.
     private static JToken RunProgram(string name)
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        try
-        {
-            var output = Path.Combine(dir, "r.json");
-            Assert.Equal(0, new CalrivioNWConsole().RunMain(["--spec", "1", "--input", Path.Combine(AppContext.BaseDirectory, "data", name), "--output", output, "--ignore-locale"]));
-            var module = JObject.Parse(File.ReadAllText(output))["modules"]!.Single();
-            Assert.Equal(("Macho Info", "ok"), ((string?)module["name"], (string?)module["status"]));
-            return module;
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
-        }
+        var (code, json, _) = FrameworkTests.Run(new CalrivioNWConsole(), "--spec", "1", "--input", Path.Combine(AppContext.BaseDirectory, "data", name), "--ignore-locale");
+        Assert.Equal(0, code);
+        var module = json!["modules"]!.Single();
+        Assert.Equal(("Macho Info", "ok"), ((string?)module["name"], (string?)module["status"]));
+        return module;
     }
 
     [Fact]

@@ -46,19 +46,12 @@ public class RunModesTests
     [Fact]
     public void ShippedLocalization_GivesModuleLayout()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        try
-        {
-            Assert.Equal(0, new CalrivioNWConsole().RunMain(["--spec", "1", "--input", Data("libelf64.so"), "--output", Path.Combine(dir, "out.json")]));
-            var module = JObject.Parse(File.ReadAllText(Path.Combine(dir, "out.json")))["modules"]!.Single();
-            Assert.Equal("ok", (string?)module["status"]);
-            Assert.Equal("Elf Info", (string?)module["layout"]!["name"]!["val"]);
-            Assert.Equal("Elf Info", (string?)JObject.Parse(File.ReadAllText(Path.Combine(dir, "out.en.json")))["elf.InfoHeader"]);
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
-        }
+        var (code, json, loc) = FrameworkTests.Run(new CalrivioNWConsole(), "--spec", "1", "--input", Data("libelf64.so"));
+        Assert.Equal(0, code);
+        var module = json!["modules"]!.Single();
+        Assert.Equal("ok", (string?)module["status"]);
+        Assert.Equal("Elf Info", (string?)module["layout"]!["name"]!["val"]);
+        Assert.Equal("Elf Info", (string?)loc!["elf.InfoHeader"]);
     }
 
     [Fact]
