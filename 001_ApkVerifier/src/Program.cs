@@ -336,8 +336,9 @@ namespace ApkVerifier {
                     new CmsProcessableByteArray(content),
                     certBytes);
                 var signers = signed.GetSignerInfos().GetSigners();
-                // Every signer in the block must verify with this one certificate.
-                if (signers.Where(x => x.Verify(cert)).Count() != signers.Count)
+                // The block must hold a signer, and every signer in it must verify with this one
+                // certificate.
+                if (signers.Count == 0 || signers.Where(x => x.Verify(cert)).Count() != signers.Count)
                     // SF files can have up to 10 certificates - cannot correctly determine what cert is right one
                     return false;
 

@@ -998,12 +998,12 @@ namespace DexInspector
                         return DexError.ERR_BAD_CLASS_DATA_DIRECT_METHOD_CODE_SIZE;
                     }
 
-                    uint insnsSize = getUint32(codeOff);
+                    uint registersSize = getUint16(codeOff);
 
 
-                    // The value at +4 must not exceed the value at +0; a code item failing this is
+                    // ins_size at +2 must not exceed registers_size at +0; a code item failing this is
                     // reported as bad code.
-                    if (getUint32(codeOff + 4) > insnsSize)
+                    if (getUint16(codeOff + 2) > registersSize)
                     {
                         result.errorSubCode = (int)i;
                         return DexError.ERR_BAD_CLASS_DATA_DIRECT_METHOD_CODE;

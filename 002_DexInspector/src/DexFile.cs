@@ -816,6 +816,7 @@ namespace DexInspector
                 {
                     Error(DexError.ERR_PROTO_IDS_TOO_BIG, false);
                 }
+                ProtoPool = new DexProto[ProtoIdsCount];
                 return;
             }
             if (ProtoIdsCount > 65535)
@@ -964,6 +965,7 @@ namespace DexInspector
                 {
                     Error(DexError.ERR_FIELD_IDS_TOO_BIG, false);
                 }
+                FieldPool = new DexFieldId[FieldIdsCount];
                 return;
             }
             if (FieldIdsOffs < HeaderSize)
@@ -1002,6 +1004,7 @@ namespace DexInspector
                 {
                     Error(DexError.ERR_METHOD_IDS_TOO_BIG, false);
                 }
+                MethodPool = new DexMethodId[MethodIdsCount];
                 return;
             }
             if (MethodIdsOffs < HeaderSize)
@@ -1293,24 +1296,26 @@ namespace DexInspector
 
             var hierarchy = new Stack<DecodedArrayValue>();
 
-            int lastLevel = 0;
             DecodedArrayValue startOfLevel = null;
 
             foreach (var i in ParseEncodedArray(offs))
             {
                 var vtl = i.Item3;
 
-                if (lastLevel < i.Item1)
+                // An array or annotation of level L sits in the container of level L - 1, a plain value
+                // in that of level L; leave the containers this item is not in.
+                var depth = vtl.Type is EncodedValueType.VALUE_ARRAY or EncodedValueType.VALUE_ANNOTATION ? i.Item1 : i.Item1 + 1;
+                while (hierarchy.Count > depth)
                 {
                     hierarchy.Pop();
                 }
 
-                var parent = hierarchy.Count > 0 ? hierarchy.Peek() : null;
+                var parent = hierarchy.Count > 0 && hierarchy.Count == depth ? hierarchy.Peek() : null;
 
                 if (vtl.Type == EncodedValueType.VALUE_ARRAY)
                 {
                     var array = new DecodedArrayValue(vtl.Type, vtl.Value);
-                    if ((i.Item1 > lastLevel && recursive) || i.Item1 == 0)
+                    if (recursive || i.Item1 == 0)
                     {
                         hierarchy.Push(array);
                     }
@@ -1327,7 +1332,7 @@ namespace DexInspector
                 } else if (vtl.Type == EncodedValueType.VALUE_ANNOTATION)
                 {
                     var ann = new DecodedAnnotation(vtl.Type, vtl.Value, vtl.AnnotationTypeIdx);
-                    if ((i.Item1 > lastLevel && recursive) || i.Item1 == 0)
+                    if (recursive || i.Item1 == 0)
                     {
                         hierarchy.Push(ann);
                     }
@@ -1349,11 +1354,9 @@ namespace DexInspector
                         parent.Data.Add(new DecodedValue(vtl.Type, vtl.Value));
                     }
                 }
-
-                lastLevel = i.Item1;
             }
 
-            return hierarchy.Pop();
+            return hierarchy.Last();
         }
 
         public IEnumerable<(int, int, EncodedValue)> ParseEncodedArray(long offset)
@@ -1488,6 +1491,12 @@ namespace DexInspector
                     value = (ulong)(vargtype == 0 ? 0 : 1);
                     break;
             }
+
+            // shortened float and double values are zero-extended to the right
+            if (vtype == EncodedValueType.VALUE_FLOAT)
+                value <<= (3 - vargtype) * 8;
+            else if (vtype == EncodedValueType.VALUE_DOUBLE)
+                value <<= (7 - vargtype) * 8;
 
             // sign extension of shortened signed values
             if (!isFullWidth && highestBit != 0)

@@ -25,10 +25,10 @@ namespace CALRIVIO.Parsers.Linux
 
     private IEnumerable<Elf64Shdr> SectionsBySegment(ElfFile elf, Elf64Phdr seg)
     {
-      // A section counts only if it starts and ends inside the segment's file bytes; the end bound
-      // is strict, so a section ending exactly at the segment's last byte is left out, and
-      // SHT_NOBITS sections with nonzero size can fall outside.
-      return elf.Sections.Where(x => x.H.sh_offset >= seg.H.p_offset && x.H.sh_offset < (seg.H.p_offset + seg.H.p_filesz) && (x.H.sh_offset + x.H.sh_size) >= seg.H.p_offset && (x.H.sh_offset + x.H.sh_size) < (seg.H.p_offset + seg.H.p_filesz));
+      // A section counts only if it starts and ends inside the segment's file bytes, a section
+      // ending exactly at the segment's last byte included; SHT_NOBITS sections with nonzero size
+      // can fall outside.
+      return elf.Sections.Where(x => x.H.sh_offset >= seg.H.p_offset && x.H.sh_offset < (seg.H.p_offset + seg.H.p_filesz) && (x.H.sh_offset + x.H.sh_size) >= seg.H.p_offset && (x.H.sh_offset + x.H.sh_size) <= (seg.H.p_offset + seg.H.p_filesz));
     }
 
     private Elf64Shdr SectionByOffset(ElfFile elf, ulong offs)

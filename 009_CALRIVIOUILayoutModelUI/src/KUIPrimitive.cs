@@ -318,14 +318,13 @@ namespace CALRIVIO.UILayout.Model.UI
 
 
         /// <summary>
-        /// Each key is looked up by its DataMember name. A missing key leaves null, and missing
-        /// controls become an empty KUIControl.
+        /// Each key is looked up by its DataMember name; the value keeps its type. A missing key
+        /// leaves null, and missing controls become an empty KUIControl.
         /// </summary>
         private static KUIPrimitive ParseDirect(Newtonsoft.Json.JsonSerializer serializer, JObject? jo)
         {
-            var ret = new KUIPrimitive
+            var ret = new KUIPrimitive((KUIVal.Parse(serializer, jo![JsonName(nameof(Value))]) as KUIPrimitive)?.Value)
             {
-                Value = (KUIVal.Parse(serializer, jo![JsonName(nameof(Value))]) as KUIPrimitive)?.Value,
                 LocId = jo[JsonName(nameof(LocId))]?.ToObject<KUILocalization>(serializer),
                 Format = jo[JsonName(nameof(Format))]?.ToObject<PrimitiveFormat?>(serializer),
                 Hint = jo[JsonName(nameof(Hint))] is { } hint ? KUIVal.Parse(serializer, hint) as KUIPrimitive : null,

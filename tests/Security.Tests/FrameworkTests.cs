@@ -51,6 +51,8 @@ public class FrameworkTests
         Assert.Equal(("libt.so", "X86_64", "DYN", "ELFOSABI_NONE", 17), ((string?)summary["soName"], (string?)summary["machine"], (string?)summary["eType"], (string?)summary["osAbi"], (int?)summary["sectionCount"]));
         Assert.Equal(["PT_LOAD", "PT_LOAD", "PT_DYNAMIC", "PT_GNU_STACK"], data["segments"]!.Select(x => (string?)x["type"]));
         Assert.Equal(4856L, (long?)data["segments"]![1]!["rva"]);
+        // .got.plt and .dynamic end exactly where their segments' file bytes end
+        Assert.Equal([9, 6, 1, 0], data["segments"]!.Select(x => (int?)x["sectionsCount"]));
         Assert.Contains(data["sections"]!, x => (string?)x["name"] == ".bss" && (string?)x["type"] == "NOBITS" && (long?)x["offset"] == 0x4d8 && (long?)x["size"] == 8);
         Assert.Equal(["libc.so.6"], data["refdLibs"]!.Select(x => (string?)x));
         Assert.Empty(data["linkers"]!);

@@ -61,16 +61,18 @@ public class RunModesTests
         try
         {
             var (elf, missing, output) = (Data("libelf64.so"), Path.Combine(dir, "missing.so"), Path.Combine(dir, "out.json"));
-            var (code, lines) = RunConsole($"{elf}\n{missing}:{output}\n$EXIT\n", "--spec", "1", "--ddps", "--ignore-locale");
+            var (code, lines) = RunConsole($"{elf}\n{missing}:{output}\nC:\\missing.so\n$EXIT\n", "--spec", "1", "--ddps", "--ignore-locale");
             Assert.Equal(0, code);
             Assert.Contains("scanner has been initialized", lines);
-            Assert.Equal(2, lines.Count(x => x == "*"));
+            Assert.Equal(3, lines.Count(x => x == "*"));
             // The first task prints its log and its result, the second writes its result to the file.
             Assert.Contains($"{elf};Elf loaded", lines);
             var result = lines.Single(x => x.StartsWith(elf + ";{"));
             Assert.Equal("ok", (string?)JObject.Parse(result[(elf.Length + 1)..])["modules"]!.Single()["status"]);
             Assert.Contains(lines, x => x.StartsWith($"{missing};Generic error launching modules;System.IO.FileNotFoundException"));
             Assert.DoesNotContain(lines, x => x.StartsWith(missing + ";{"));
+            // a drive letter's colon stays in the input path
+            Assert.Contains(lines, x => x.StartsWith(@"C:\missing.so;Generic error launching modules"));
             Assert.Empty(JObject.Parse(File.ReadAllText(output))["modules"]!);
         }
         finally

@@ -240,16 +240,11 @@ namespace CALRIVIO.Parsers.Android.Model
                 .GroupBy(x => x.Key).Where(x => x.Key == "" || x.Key.Length == 2)
                 .ToDictionary(x => x.Key, x => x.Count());
 
-            // OrderByDescending is stable, so codes with equal counts keep dictionary order here.
-            // The DefaultLangOrder tie-break below only applies through the position in this
-            // array.
-            string[] countOrder = languageCounts.OrderByDescending(y => y.Value).Select(x => x.Key).ToArray();
-
             // Header languages are ordered by how many components carry a label in that language,
             // and ties fall back to DefaultLangOrder, with unlisted codes last. Only the first
             // three are kept, so with counts en=5, "" =5, de=2 the header is en, "", de.
             List<string> header = languageCounts.Keys
-                .Select(x => (x, Array.IndexOf(countOrder, x), Array.IndexOf(DefaultLangOrder, x)))
+                .Select(x => (x, -languageCounts[x], Array.IndexOf(DefaultLangOrder, x)))
                 .OrderBy(x => x.Item2).ThenBy(x => x.Item3 >= 0 ? x.Item3 : languageCounts.Count + 1)
                 .Select(x => x.x)
                 .Take(3)

@@ -186,6 +186,7 @@ namespace CALRIVIO.Parsers.Linux.Model
           [
             new KUITable
             {
+              Style = [TableStyle.Striped, TableStyle.HasColumnHeaders],
               ItemsToShow = 25
             }
             .AddColumns(new KElfEntry.RowHeader(loc).ToHeader())

@@ -427,7 +427,8 @@ namespace DexInspector.DexStructs.Code {
 			// two bytes already read and is rejected here.
 			if (insnLength < readPos)
 				throw new InvalidDataException();
-			if (Position + insnLength - readPos > CodeLength)
+			// The stream stands readPos bytes into the instruction, whether or not a word is peeked.
+			if (Reader.BaseStream.Position - Start + insnLength - readPos > CodeLength)
 				throw new InvalidDataException();
 			if (skip) {
 				// Peeked must be cleared before Seek. Seek with Current goes through Position, and
@@ -467,8 +468,8 @@ namespace DexInspector.DexStructs.Code {
 			//	int[size] targets
 			// sparse-switch-payload Format
 			//	ushort size
-			//  int[size] targets
 			//  int[size] keys
+			//  int[size] targets
 			var type = Swap.Bswap(BitConverter.ToUInt16(bytes));
 			switch (type) {
 			// bytes starts at the ident word, so size is at offset 2, first_key at 4 and the
@@ -490,13 +491,13 @@ namespace DexInspector.DexStructs.Code {
 				// bytes after the first. With size 2 they span bytes 4..11 and 12..19 of the
 				// payload.
 				var newBytes = bytes.Slice(4);
-				var intTargets = new int[size];
-				for (int i = 0; i < size; ++i)
-					intTargets[i] = (int)Swap.Bswap(BitConverter.ToUInt32(newBytes.Slice(i * 4)));
-				newBytes = newBytes.Slice(size * 4);
 				var keys = new int[size];
 				for (int i = 0; i < size; ++i)
 					keys[i] = (int)Swap.Bswap(BitConverter.ToUInt32(newBytes.Slice(i * 4)));
+				newBytes = newBytes.Slice(size * 4);
+				var intTargets = new int[size];
+				for (int i = 0; i < size; ++i)
+					intTargets[i] = (int)Swap.Bswap(BitConverter.ToUInt32(newBytes.Slice(i * 4)));
 				return new(intTargets, keys);
 			}
 			default:
@@ -838,7 +839,6 @@ namespace DexInspector.DexStructs.Code {
 				insn.RegCnt = argA;
 				insn.Arg = Swap.Bswap(BitConverter.ToUInt16(bytes.Slice(2)));
 				insn.RegStart = Swap.Bswap(BitConverter.ToUInt16(bytes.Slice(4)));
-				insn.RegCnt = 1;
 			} break;
 			case Bytecode.ThrowVerificationError: {
 				// op AA, kind@BBBB

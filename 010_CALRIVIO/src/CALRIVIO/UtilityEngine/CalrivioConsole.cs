@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using CALRIVIO.Parsers.Context;
@@ -264,7 +265,8 @@ public abstract class CalrivioConsole : IDisposable
 			try
 			{
 				string? outputFileName = null;
-				string[] split = key.Split(':'); // key:outputfile
+				// key:outputfile; the colon of a drive letter (C:\) splits nothing
+				string[] split = Regex.Split(key, @"(?<!(?:^|:)[A-Za-z]):|:(?!\\)");
 				DDPSLogger ddpsLog = new(split[0], ddps); // output to only that task
 				var inputFile = split[0]; //lambda capturing
 				if (split.Length >= 2)

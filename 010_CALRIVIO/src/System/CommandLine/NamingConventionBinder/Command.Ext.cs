@@ -29,12 +29,13 @@ namespace System.CommandLine.NamingConventionBinder
             // already assignable to the declared type; otherwise the parsed value is used.
             if (symbol is IValueSource source && source.TryGetValue(symbol, context.BindingContext, out var value) && value?.GetType().IsAssignableTo(t) == true)
             {
-                return Convert.ChangeType(value, t);
+                return Convert.ChangeType(value, Nullable.GetUnderlyingType(t) ?? t);
             }
 
             // Convert.ChangeType throws when the value is not IConvertible and not already of type
-            // t, so every descriptor type must satisfy that.
-            return Convert.ChangeType(GetValueFor(context.ParseResult, symbol), t);
+            // t, so every descriptor type must satisfy that; a nullable type converts to its
+            // underlying type, which boxes the same.
+            return Convert.ChangeType(GetValueFor(context.ParseResult, symbol), Nullable.GetUnderlyingType(t) ?? t);
         }
 
         /// <summary>
