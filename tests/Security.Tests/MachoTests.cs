@@ -66,6 +66,19 @@ public class MachoTests
     }
 
     [Fact]
+    public void WeakBindImports()
+    {
+        // A weak bind table (as C++ code has for operator delete) names no library: weak lookup.
+        byte[] f = Data("macho_x86_64_signed");
+        byte[] weak = [0x40, .. "__ZdlPv\0"u8, 0x51, 0x72, 0x00, 0x90, 0x00];
+        int lc = FindCommand(f, 0x80000022);
+        BinaryPrimitives.WriteInt32LittleEndian(f.AsSpan(lc + 24), f.Length); // weak_bind_off, weak_bind_size
+        BinaryPrimitives.WriteInt32LittleEndian(f.AsSpan(lc + 28), weak.Length);
+        using var mf = (MachoFile)Load([.. f, .. weak])!;
+        Assert.Equal(new[] { $"{LibSystem}|_printf", $"{LibSystem}|_weak_hook", $"{LibSystem}|dyld_stub_binder", "|__ZdlPv" }, Imports(mf));
+    }
+
+    [Fact]
     public void ChainedFixupImports()
     {
         // dyld_chained_import: lib_ordinal 8 bits, weak 1 bit, name_offset 23 bits. Import 0 (_printf)

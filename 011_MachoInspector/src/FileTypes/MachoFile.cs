@@ -1219,6 +1219,7 @@ public class MachoFile : OsxFile
             ii = new ImportCommand();
             ii.Seg = null;
             ii.Lazy = false;
+            ii.LibraryOrdinal = -3; // weak binds name no library: looked up in all images
             while (!done && bar.Position < bar.Length)
             {
                 byte immediate = rdr.ReadByte();
