@@ -63,6 +63,16 @@ public class MachoTests
         BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(FindCommand(f, 0x80000022)), 0x7fffffff); // LC_DYLD_INFO_ONLY -> unknown
         using var mf = (MachoFile)Load(f)!;
         Assert.Equal(new[] { $"{LibSystem}|_printf", $"{LibSystem}|_weak_hook", $"{LibSystem}|dyld_stub_binder" }, Imports(mf));
+
+        // __cstring made two 6-byte symbol stubs (S_SYMBOL_STUBS, reserved2 6) on indirect entries 1-2,
+        // symbols that __got[1] and __la_symbol_ptr[0] name too: five imports
+        int cs = f.AsSpan().IndexOf("__cstring"u8);
+        BinaryPrimitives.WriteUInt64LittleEndian(f.AsSpan(cs + 40), 12);
+        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(cs + 64), 8);
+        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(cs + 68), 1);
+        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(cs + 72), 6);
+        using var stubs = (MachoFile)Load(f)!;
+        Assert.Equal(5, stubs.Imports.Count);
     }
 
     [Fact]

@@ -149,6 +149,8 @@ public class MachoFile : OsxFile
                     sect.RelOff = Bswap(sect.RelOff);
                     sect.NReloc = Bswap(sect.NReloc);
                     sect.Flags = Bswap(sect.Flags);
+                    sect.Reserved1 = Bswap(sect.Reserved1);
+                    sect.Reserved2 = Bswap(sect.Reserved2);
                     seg.AddSection(sect);
                 }
                 else
@@ -165,6 +167,8 @@ public class MachoFile : OsxFile
                     sect.RelOff = Bswap(sect.RelOff);
                     sect.NReloc = Bswap(sect.NReloc);
                     sect.Flags = Bswap(sect.Flags);
+                    sect.Reserved1 = Bswap(sect.Reserved1);
+                    sect.Reserved2 = Bswap(sect.Reserved2);
                     seg.AddSection(sect);
                 }
             }
@@ -627,7 +631,7 @@ public class MachoFile : OsxFile
                     throw new IOException();
                 }
                 List<OldImportCommand> imports = ParseDySymImports(DySymTab.nindirectsyms).Where(x => x.Seg != null && x.LibraryOrdinal != null).Take(MAX_IMPORT_COUNT).ToList();
-                Dictionary<Symbol, string> oldstyleImportSymbols = imports.Where(x => x.Symbol != null).OrderBy(x => x.Symbol.NStrx).ToDictionary(x => x.Symbol!, x => x.Symbol!.Name);
+                Dictionary<Symbol, string> oldstyleImportSymbols = imports.Where(x => x.Symbol != null).DistinctBy(x => x.Symbol).OrderBy(x => x.Symbol.NStrx).ToDictionary(x => x.Symbol!, x => x.Symbol!.Name);
                 foreach (var imp in imports)
                 {
                     string? SymbolName = (imp.Symbol != null && oldstyleImportSymbols.TryGetValue(imp.Symbol, out var sname)) ? sname : null;
@@ -1296,7 +1300,7 @@ public class MachoFile : OsxFile
 
                 if ((section.Flags & Macros.S_ATTR_SELF_MODIFYING_CODE) == 0 || symStubIA32)
                 {
-                    uint elementSize = symStubIA32 ? section.Reserved2 : pointerSize;
+                    uint elementSize = section.SecType == SectionType.S_SYMBOL_STUBS ? section.Reserved2 : pointerSize;
                     int elementCount = (int)(section.Size / elementSize);
                     if (section.Reserved1 > cnt || section.Reserved1 > cnt - elementCount)
                     {
@@ -1310,7 +1314,7 @@ public class MachoFile : OsxFile
                     }
                     for (int i = 0; i < elementCount && !stop; ++i)
                     {
-                        uint idx = rdr.ReadUInt32();
+                        uint idx = Bswap(rdr.ReadUInt32());
 
                         if (idx == 0x40000000)
                         {
