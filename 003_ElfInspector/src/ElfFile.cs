@@ -362,11 +362,11 @@ namespace ElfInspector
 
                 switch((RelocType) r.RelocType)
                 {
-                    case RelocType.R_386_PC32:
+                    case RelocType.R_386_32:
                         resultAbsAddr += r.Addend;
                         break;
 
-                    case RelocType.R_386_32:
+                    case RelocType.R_386_PC32:
                     {
                         resultAbsAddr -= addr;
 
