@@ -28,6 +28,7 @@ namespace MachoInspector.MachoStructs
         public SegmentInfo(MachoFile p, Segment curSegment, long pos)
         {
             Macho = p;
+            EndPos = pos;
             Is64 = false;
             Name = OsxFile.GetString(curSegment.GetSegName());
             VmAddr = curSegment.VmAddr;
@@ -43,6 +44,7 @@ namespace MachoInspector.MachoStructs
         public SegmentInfo(MachoFile p, Segment64 curSegment, long pos)
         {
             Macho = p;
+            EndPos = pos;
             Is64 = true;
             Name = OsxFile.GetString(curSegment.GetSegName());
             VmAddr = curSegment.VmAddr;

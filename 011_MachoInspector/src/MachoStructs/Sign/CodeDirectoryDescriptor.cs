@@ -107,7 +107,7 @@ namespace MachoInspector.MachoStructs.Sign
             if (cd.version < 0x20001 || cd.version > 0x2F000 || cd.hashSize == 0)
                 return false;
 
-            int pageSize = 1 << cd.pageSize;
+            int pageSize = cd.pageSize == 0 ? 0 : 1 << cd.pageSize;
             long specialHashesLength = (long)cd.nSpecialSlots * (long)cd.hashSize;
             if (specialHashesLength > (long)cd.hashOffset)
                 return false;
@@ -116,7 +116,7 @@ namespace MachoInspector.MachoStructs.Sign
             if (specialHashesStart + allHashesLength > cdData.Length)
                 return false;
 
-            if ((long)cd.nCodeSlots * pageSize < (long)cd.codeLimit || ((long)cd.codeLimit) > Sig.Parent.FileSize)
+            if ((long)cd.nCodeSlots * (pageSize == 0 ? (long)cd.codeLimit : pageSize) < (long)cd.codeLimit || ((long)cd.codeLimit) > Sig.Parent.FileSize)
                 return false;
 
             Span<byte> specialAndCodeHashes = cdData.AsSpan((int)specialHashesStart, (int)allHashesLength);
