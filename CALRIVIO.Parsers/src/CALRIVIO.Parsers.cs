@@ -48,9 +48,6 @@ namespace CALRIVIO.Parsers
                     foreach (var es in EntropyForRange(buf, windowSize, approxWindowSize, overlapSize).Select(x => (x.Item1 + windowMid, x.Item2)))
                         yield return es;
                 }
-                else
-                {
-                }
             }
 
             /// <summary>
