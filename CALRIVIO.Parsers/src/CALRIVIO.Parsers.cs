@@ -321,7 +321,7 @@ namespace CALRIVIO.Parsers
                 X = x;
                 // This folds negative zero, from a window of one repeated byte, and any value
                 // below float.Epsilon into plain zero.
-                E = e < float.Epsilon ? (float)0 : e;
+                E = e < float.Epsilon ? 0 : e;
             }
         }
     }
