@@ -51,7 +51,7 @@ namespace CALRIVIO.UILayout.Model.UI
 		/// Builds a JSON object from the value's public instance fields and properties by their
 		/// data-contract names, without going back through this converter for the object itself.
 		/// </summary>
-		private JObject DefalutSerializeObject ( KUIVal v, JsonSerializer serializer )
+		private JObject DefaultSerializeObject ( KUIVal v, JsonSerializer serializer )
 		{
 			var shouldMethods = GetMethods ( v.GetType ( ) )
                                .Where ( x => x.Name.StartsWith ( "ShouldSerialize" ) 
@@ -99,7 +99,7 @@ namespace CALRIVIO.UILayout.Model.UI
 				// A non-simple primitive is written as an object of its members; a simple one
 				// becomes a bare JSON scalar, and a null simple value becomes null.
 				if ( !p.IsSimple )
-					token = DefalutSerializeObject ( p, serializer );
+					token = DefaultSerializeObject ( p, serializer );
 				else if ( p.Value == null )
 					token = JValue.CreateNull ();
 				else
@@ -126,7 +126,7 @@ namespace CALRIVIO.UILayout.Model.UI
 					l = value as KUILayoutItem;
 
 					if ( l != null )
-						token = DefalutSerializeObject ( l, serializer );
+						token = DefaultSerializeObject ( l, serializer );
 					else
 						throw new NotImplementedException ();
 				}
