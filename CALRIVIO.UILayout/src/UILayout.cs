@@ -30,7 +30,7 @@ namespace CALRIVIO.UILayout.Model.UI
 		}
 
 
-		private IEnumerable<System.Reflection.MemberInfo> GetFields ( Type t )
+		private IEnumerable<System.Reflection.MemberInfo> GetFieldsAndProperties ( Type t )
 		{
 			return t.GetFields ( System.Reflection.BindingFlags.Instance 
 			                   | System.Reflection.BindingFlags.Public )
@@ -61,7 +61,7 @@ namespace CALRIVIO.UILayout.Model.UI
 
 			// Only members with a DataMember name and no JsonIgnore are written, so a DataMember
 			// without an explicit Name is left out of the JSON.
-			var jprops = GetFields ( v.GetType ( ) )
+			var jprops = GetFieldsAndProperties ( v.GetType ( ) )
 			                .ToArray ( )
 			                .Select ( x => ( Attr: x.GetCustomAttributes ( typeof ( DataMemberAttribute ), false ).FirstOrDefault ( ) 
 			                                    as DataMemberAttribute
