@@ -323,7 +323,7 @@ namespace CALRIVIO.UILayout.Model.UI
         /// </summary>
         private static KUIPrimitive ParseDirect(Newtonsoft.Json.JsonSerializer serializer, JObject? jo)
         {
-            var ret = new KUIPrimitive((KUIVal.Parse(serializer, jo![JsonName(nameof(Value))]) as KUIPrimitive)?.Value)
+            return new KUIPrimitive((KUIVal.Parse(serializer, jo![JsonName(nameof(Value))]) as KUIPrimitive)?.Value)
             {
                 LocId = jo[JsonName(nameof(LocId))]?.ToObject<KUILocalization>(serializer),
                 Format = jo[JsonName(nameof(Format))]?.ToObject<PrimitiveFormat?>(serializer),
@@ -331,7 +331,6 @@ namespace CALRIVIO.UILayout.Model.UI
                 Props = jo[JsonName(nameof(Props))]?.ToObject<Dictionary<string, string>>(serializer),
                 _Controls = KUIControl.Parse(serializer, jo[JsonName(nameof(Controls))] as JObject) ?? new KUIControl(),
             };
-            return ret;
         }
     }
 }
