@@ -14,7 +14,7 @@ namespace CALRIVIO.UILayout.Model.UI
         [DataMember(Name = "suspInfo", IsRequired = false, EmitDefaultValue = false)]
         public string? SuspInfo;
         [DataMember(Name = "locId", IsRequired = false, EmitDefaultValue = false)]
-        public KUILocalization? SuspLocale;
+        public KUILocalization? SuspLocId;
         [DataMember(Name = "level", IsRequired = false, EmitDefaultValue = false)]
         public uint? Level;
 
@@ -24,7 +24,7 @@ namespace CALRIVIO.UILayout.Model.UI
         {
             SuspInfo = info;
             Level = level;
-            SuspLocale = loc;
+            SuspLocId = loc;
         }
 
         public override string ToString() => $"{Level} {SuspInfo}";
