@@ -48,9 +48,6 @@ namespace CALRIVIO.Parsers
                     foreach (var es in EntropyForRange(buf, windowSize, approxWindowSize, overlapSize).Select(x => (x.Item1 + windowMid, x.Item2)))
                         yield return es;
                 }
-                else
-                {
-                }
             }
 
             /// <summary>
@@ -324,7 +321,7 @@ namespace CALRIVIO.Parsers
                 X = x;
                 // This folds negative zero, from a window of one repeated byte, and any value
                 // below float.Epsilon into plain zero.
-                E = e < float.Epsilon ? (float)0 : e;
+                E = e < float.Epsilon ? 0 : e;
             }
         }
     }
