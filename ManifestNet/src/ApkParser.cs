@@ -62,7 +62,7 @@ namespace ManifestNet
 			if (strBuf[0] != 80 || strBuf[1] != 75)
 			{
 				var hdr = BinaryReaderExt.UnmarshallFast<ManifestConstants.ResChunk_header>(strBuf);
-				if (hdr.type == 2 || hdr.headerSize >= 12)
+				if (hdr.type == (ushort)ManifestConstants.ResType.RES_TABLE_TYPE || hdr.headerSize >= 12)
 					return null;
 				isXml = (hdr.headerSize >= 8 && hdr.size <= reader.BaseStream.Length && hdr.size >= 8);
 				if (!isXml) return null;
@@ -77,7 +77,7 @@ namespace ManifestNet
 			if (strBuf[0] != 80 || strBuf[1] != 75)
 			{
 				var hdr = strBuf.UnmarshallFast<ManifestConstants.ResChunk_header>();
-				if (hdr.type == 2 || hdr.headerSize >= 12)
+				if (hdr.type == (ushort)ManifestConstants.ResType.RES_TABLE_TYPE || hdr.headerSize >= 12)
 					return null;
 				isXml = (hdr.headerSize >= 8 && hdr.size <= reader.BaseStream.Length && hdr.size >= 8);
 				if (!isXml) return null;

@@ -245,9 +245,9 @@ namespace ManifestNet
 				case ManifestConstants.ValType.TYPE_DYNAMIC_ATTRIBUTE:
 					return new RefValue(val.data, pkg, true);
 				default:
-					if (val.dataType >= 28 && val.dataType <= 31)
+					if (val.dataType >= (byte)ManifestConstants.ValType.TYPE_FIRST_COLOR_INT && val.dataType <= (byte)ManifestConstants.ValType.TYPE_LAST_COLOR_INT)
 						return new ColorValue((ManifestConstants.ValType)val.dataType, val.data);
-					if (val.dataType >= 16 && val.dataType <= 31)
+					if (val.dataType >= (byte)ManifestConstants.ValType.TYPE_FIRST_INT && val.dataType <= (byte)ManifestConstants.ValType.TYPE_LAST_INT)
 						return new IntValue((int)val.data);
 					return new ResValue();
 			}
