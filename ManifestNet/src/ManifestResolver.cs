@@ -18,7 +18,7 @@ public class ManifestResolver
 	/// are absent, so those values resolve to an empty name. A new entry only needs a key not
 	/// already present. Its position in the list does not affect lookups.
 	/// </summary>
-	private static Dictionary<uint, string> KnownTypes = new()
+	private static Dictionary<uint, string> KnownAttributes = new()
 	{
 		{ 0x01010000, "theme" },
 		{ 0x01010001, "label" },
@@ -1087,26 +1087,26 @@ public class ManifestResolver
 	};
 
 	/// <summary>
-	/// This initializer must stay below the KnownTypes declaration. Static field initializers run
+	/// This initializer must stay below the KnownAttributes declaration. Static field initializers run
 	/// in text order, so if this line moved above, it would read a null dictionary and type
 	/// initialization would fail with an exception. The set is built once from the dictionary's
-	/// values, so entries added to KnownTypes later are not reflected here. If two identifiers ever
+	/// values, so entries added to KnownAttributes later are not reflected here. If two identifiers ever
 	/// mapped to the same name, the set would silently hold that name once.
 	/// </summary>
-	private static HashSet<string> KnownTypeNames = new HashSet<string>(KnownTypes.Values);
+	private static HashSet<string> KnownAttributeNames = new HashSet<string>(KnownAttributes.Values);
 
 	/// <summary>
-	/// True only when the name exactly matches one of the values in KnownTypes. For example,
+	/// True only when the name exactly matches one of the values in KnownAttributes. For example,
 	/// "versionCode" is known, while a namespaced form like "android:versionCode" is not, because
 	/// no prefix is stripped.
 	/// </summary>
-	public static bool IsKnownType(string name)
+	public static bool IsKnownAttribute(string name)
 	{
 		// Uses the set's default string comparer, which is ordinal and case-sensitive, so "Name"
 		// is not known while "name" is. An empty string is never among the values, so it is
 		// reported as unknown. HashSet<string> accepts null here and returns false rather than
 		// throwing.
-		return KnownTypeNames.Contains(name);
+		return KnownAttributeNames.Contains(name);
 	}
 
 	/// <summary>
@@ -1115,19 +1115,19 @@ public class ManifestResolver
 	/// the gaps in the range, gives "" rather than null or an exception. A caller that needs to
 	/// tell "unknown" apart from a real name should test for the empty string.
 	/// </summary>
-	public static string ResolveType(uint type)
+	public static string ResolveAttributeName(uint id)
 	{
 		// The key is checked before indexing because the dictionary indexer throws
 		// KeyNotFoundException for a missing key. This branch turns that case into the empty-name
 		// result.
-		if (KnownTypes.ContainsKey(type))
+		if (KnownAttributes.ContainsKey(id))
 		{
-			// The type is known, return it.
-			return KnownTypes[type];
+			// The attribute is known, return its name.
+			return KnownAttributes[id];
 		}
 		else
 		{
-			// The type is unknown, return an empty string.
+			// The attribute is unknown, return an empty string.
 			return "";
 		}
 	}

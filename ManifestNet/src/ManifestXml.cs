@@ -14,7 +14,7 @@ namespace ManifestNet
     public class ManifestXml : BinaryXml
     {
         private Dictionary<string, string> Namespaces = [];
-        private List<uint> ResourceTypes = [];
+        private List<uint> ResourceIds = [];
 
         public ManifestXml(Stream file, ResPackage? pkg, bool leaveOpen) : base(file, pkg, leaveOpen)
         {
@@ -161,12 +161,12 @@ namespace ManifestNet
                 return "";
 
             // Indices covered by the resource map are resolved through their resource id first, so
-            // a known type name overrides the pool string at the same index.
-            if (idx < ResourceTypes.Count)
+            // a known attribute name overrides the pool string at the same index.
+            if (idx < ResourceIds.Count)
             {
-                var maybeType = ManifestResolver.ResolveType(ResourceTypes[(int)idx]);
-                if (maybeType != "")
-                    return maybeType;
+                var maybeName = ManifestResolver.ResolveAttributeName(ResourceIds[(int)idx]);
+                if (maybeName != "")
+                    return maybeName;
             }
 
             if (StringPool[(int)idx] != "")
@@ -266,7 +266,7 @@ namespace ManifestNet
                             case ResType.RES_XML_RESOURCE_MAP_TYPE:
                                 // A later resource map replaces any earlier one rather than
                                 // extending it.
-                                ResourceTypes = new List<uint>();
+                                ResourceIds = new List<uint>();
                                 // Each resource id is 4 bytes; for example a 24-byte chunk with an
                                 // 8-byte header holds 4 ids.
                                 var resCount = (subchunk.size - subchunk.headerSize) >> 2; // divide by 4
@@ -276,7 +276,7 @@ namespace ManifestNet
                                 buf.Seek(resStart, SeekOrigin.Begin);
                                 for (uint resid = 0; resid < resCount; resid++)
                                 {
-                                    ResourceTypes.Add(reader.ReadUInt32());
+                                    ResourceIds.Add(reader.ReadUInt32());
                                 }
                                 break;
 
@@ -338,7 +338,7 @@ namespace ManifestNet
                                     var attribute = ResXMLTree_attribute.Read(reader);
                                     var attrns = ResolveStrNoResId(attribute.ns.idx, false);
                                     var attrname = ResolveString(attribute.name.idx, true);
-                                    if (attrns == "" && ManifestResolver.IsKnownType(attrname))
+                                    if (attrns == "" && ManifestResolver.IsKnownAttribute(attrname))
                                         attrns = namespaceDefault;
                                     // The package attribute of the manifest element always loses
                                     // its namespace, even if one was resolved or defaulted above.
