@@ -19,10 +19,10 @@ namespace ManifestNet
 		public string Nsp;
 		public string Name;
 
-		public ManifestNode(string namesp, string n, ManifestXml xml, ManifestNode parent)
+		public ManifestNode(string namesp, string name, ManifestXml xml, ManifestNode parent)
 		{
 			this.Nsp = namesp;
-			this.Name = n;
+			this.Name = name;
 			this.BaseXml = xml;
 			this.Parent = parent;
 		}
