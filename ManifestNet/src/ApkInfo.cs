@@ -320,12 +320,12 @@ namespace ManifestNet
 				var name = nameAttr.Value.ToString();
 				string value = null;
 				string res = null;
-				var vAttr = mnode.GetAttr("android", "resource");
-				if (vAttr != null)
-					res = vAttr.Value.ToString();
-				var vAttr2 = mnode.GetAttr("android", "value");
-				if (vAttr2 != null)
-					value = vAttr2.Value.ToString();
+				var resourceAttr = mnode.GetAttr("android", "resource");
+				if (resourceAttr != null)
+					res = resourceAttr.Value.ToString();
+				var valueAttr = mnode.GetAttr("android", "value");
+				if (valueAttr != null)
+					value = valueAttr.Value.ToString();
 				Meta[name] = new MetaData(res, value);
 			}
 			return Meta;
