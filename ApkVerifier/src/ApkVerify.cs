@@ -170,7 +170,7 @@ namespace ApkVerifier {
             try {
                 using (var file = new ZipArchive(apkContent, ZipArchiveMode.Read, true)) {
                     var mf = file.Entries.FirstOrDefault(x 
-                        => v(x.FullName) && x.FullName.Replace("\\", "/") == "META-INF/MANIFEST.MF");
+                        => IsInMetaInf(x.FullName) && x.FullName.Replace("\\", "/") == "META-INF/MANIFEST.MF");
                     // With no MANIFEST.MF the result is empty, since the certificate map has not
                     // been filled yet.
                     if (mf == null)
@@ -182,7 +182,7 @@ namespace ApkVerifier {
                     var hashers = new Dictionary<string, MetaManifest>();
                     
                     foreach (var entry in file.Entries) {
-                        if (!v(entry.FullName))
+                        if (!IsInMetaInf(entry.FullName))
                             continue;
                         if ((entry.FullName.EndsWith(".RSA") || entry.FullName.EndsWith(".DSA") ||
                             entry.FullName.EndsWith(".EC"))) {
@@ -256,7 +256,7 @@ namespace ApkVerifier {
                         try {
                             foreach (var entry in file.Entries) {
                                 // Files under META-INF are not covered by the manifest digests.
-                                if (v(entry.FullName))
+                                if (IsInMetaInf(entry.FullName))
                                     continue;
                                 // Directory entries have no content and no manifest section.
                                 if (entry.FullName.EndsWith("/"))
@@ -611,7 +611,7 @@ namespace ApkVerifier {
         /// True only for a path strictly inside META-INF, with either slash style. For example,
         /// "META-INF/x" is true and "META-INF" alone is false.
         /// </summary>
-        internal static bool v(string name) {
+        internal static bool IsInMetaInf(string name) {
             return name.Length > "META-INF".Length &&
                    name.StartsWith("META-INF") &&
                    (name["META-INF".Length] == '/' || name["META-INF".Length] == '\\');
