@@ -79,27 +79,27 @@ namespace ApkVerifier {
                 if (sigBlock is not null) {
                     var allSigs = new Dictionary<IApkSignature, List<SchemeCheckResult>>();
                     
-                    foreach (var manager in sigBlock.AllSigs) {
+                    foreach (var sig in sigBlock.AllSigs) {
                         try {
-                            var signedData = manager.SerializeSignedData();
-                            var signatures = manager.SerializeSignatures();
-                            var pubkey = manager.GetPublicKey();
+                            var signedData = sig.SerializeSignedData();
+                            var signatures = sig.SerializeSignatures();
+                            var pubkey = sig.GetPublicKey();
 
                             // One signer can yield several results, one per signature algorithm.
                             // Each result is kept under its signer so it can be matched against
                             // the digests later.
-                            var res2 = schemeVerifier.Verify(signedData, signatures, pubkey);
+                            var sigResults = schemeVerifier.Verify(signedData, signatures, pubkey);
 
-                            foreach (var sigCheckResult in res2) {
-                                if (!allSigs.TryGetValue(manager, out var list)) {
-                                    allSigs[manager] = list = new();
+                            foreach (var sigCheckResult in sigResults) {
+                                if (!allSigs.TryGetValue(sig, out var list)) {
+                                    allSigs[sig] = list = new();
                                 }
                             
                                 list.Add(sigCheckResult);
                             }
 
                         } catch (Exception ex) {
-                            Error("Failed parsing sig v2 entry as " + manager.GetName(), ex);
+                            Error("Failed parsing sig v2 entry as " + sig.GetName(), ex);
                         }
                     }
 
@@ -179,7 +179,7 @@ namespace ApkVerifier {
 
                     // Manifests are parsed once per digest name and cached, because each .SF can
                     // require a different algorithm.
-                    var hashers = new Dictionary<string, MetaManifest>();
+                    var manifests = new Dictionary<string, MetaManifest>();
                     
                     foreach (var entry in file.Entries) {
                         if (!IsInMetaInf(entry.FullName))
@@ -222,10 +222,10 @@ namespace ApkVerifier {
                                                                           "manifest hash type");
                                     }
 
-                                    if (!hashers.ContainsKey(hashType))
-                                        hashers[hashType] = ReadManifest(mf, hashType);
+                                    if (!manifests.ContainsKey(hashType))
+                                        manifests[hashType] = ReadManifest(mf, hashType);
                                     
-                                    var man = hashers[hashType];
+                                    var man = manifests[hashType];
 
                                     using (var sfContent = sf.Open()) {
                                         valid = VerifySig(sfMf, man, sfContent, certBytes, cert);
@@ -244,7 +244,7 @@ namespace ApkVerifier {
                     if (verifyV1) {
                         // Entries are merged across every parsed manifest by name. Refs is summed
                         // so that a file counts as signed if any verified .SF referenced it.
-                        var fileManifest = hashers.Values
+                        var fileManifest = manifests.Values
                             .SelectMany(x => x.Files)
                             .GroupBy(x => x.Name)
                             .ToDictionary(x => x.Key, x 
@@ -270,15 +270,15 @@ namespace ApkVerifier {
                                     throw new SecurityException("File '" + entry.FullName + "' is not signed by anyone");
 
                                 // Only the first digest listed for a file is checked.
-                                var e = fileHashes.Hashes.First();
+                                var digest = fileHashes.Hashes.First();
 
                                 byte[] hash;
-                                using (var hasher = GetHash(e.Key))
+                                using (var hasher = GetHash(digest.Key))
                                 using (var content = entry.Open()) {
                                     hash = hasher.ComputeHash(content);
                                 }
 
-                                if (!hash.SequenceEqual(e.Value))
+                                if (!hash.SequenceEqual(digest.Value))
                                     throw new SecurityException("File '" + entry.FullName + "' hash differs");
                             }
                         
@@ -405,18 +405,18 @@ namespace ApkVerifier {
                     StringBuilder? val = null;
 
                     var pos = 0;
-                    Span<byte> outHash = Span<byte>.Empty;
+                    Span<byte> lineEnding = Span<byte>.Empty;
                     while (pos < len) {
-                        var a = pos;
-                        while (a < len && buf[a] != 10)
-                            a++;
-                        a++;
+                        var lineEnd = pos;
+                        while (lineEnd < len && buf[lineEnd] != 10)
+                            lineEnd++;
+                        lineEnd++;
 
-                        var b = a;
-                        while (b > pos && (buf[b - 1] == 13 || buf[b - 1] == 10))
-                            b--;
+                        var textEnd = lineEnd;
+                        while (textEnd > pos && (buf[textEnd - 1] == 13 || buf[textEnd - 1] == 10))
+                            textEnd--;
 
-                        var str = Encoding.UTF8.GetString(buf, pos, b - pos);
+                        var str = Encoding.UTF8.GetString(buf, pos, textEnd - pos);
                         // Values can contain ':', so the value is rebuilt from the remaining
                         // parts. Substring(1) drops the single space after the key's colon.
                         var parts = str.Split(':');
@@ -434,18 +434,18 @@ namespace ApkVerifier {
                                 }
                                 
                                 val.Append(str);
-                                if (b > pos)
-                                    bufSlave?.Write(new(buf, pos + skip, b - pos - skip));
+                                if (textEnd > pos)
+                                    bufSlave?.Write(new(buf, pos + skip, textEnd - pos - skip));
                             } else {
                                 content[attr!] = val.ToString();
-                                bufSlave?.Write(outHash);
+                                bufSlave?.Write(lineEnding);
 
                                 attr = null;
                                 val = null;
                                 // A blank line ends the section. Its line ending is added to the
                                 // joined bytes as well.
                                 if (str == "") {
-                                    bufSlave?.Write(new(buf, b, a - b));
+                                    bufSlave?.Write(new(buf, textEnd, lineEnd - textEnd));
                                     break;
                                 }
                             }
@@ -461,16 +461,16 @@ namespace ApkVerifier {
                                 w += ":" + string.Join(':', parts.Skip(2));
                             
                             val = new(w);
-                            bufSlave?.Write(new(buf, pos, b - pos));
+                            bufSlave?.Write(new(buf, pos, textEnd - pos));
                         }
                         
-                        outHash = new(buf, b, a - b);
-                        pos = a;
+                        lineEnding = new(buf, textEnd, lineEnd - textEnd);
+                        pos = lineEnd;
                     }
 
                     if (attr != null && val != null) {
                         content[attr] = val.ToString();
-                        bufSlave?.Write(outHash);
+                        bufSlave?.Write(lineEnding);
                     }
 
                     // A section with a Name is a file entry. Any other section is merged into the
