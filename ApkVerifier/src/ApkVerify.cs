@@ -110,7 +110,7 @@ namespace ApkVerifier {
                     var hashersNeeded = allSigs
                         .SelectMany(x => x.Value)
                         .Where(x => x.Valid)
-                        .Select(x => x.Algorithm.KeyAlgorithm)
+                        .Select(x => x.Algorithm.ContentDigestAlgorithm)
                         .Distinct()
                         .ToArray();
 

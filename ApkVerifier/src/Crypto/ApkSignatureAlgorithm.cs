@@ -2,20 +2,20 @@ namespace ApkVerifier.Crypto
 {
     /// <summary>
     /// A signature algorithm id of the v2/v3 signing block: the BouncyCastle signer that checks the
-    /// signed data, and the content digest (KeyAlgorithm) that the signed data carries for it.
+    /// signed data, and the content digest (ContentDigestAlgorithm) that the signed data carries for it.
     /// Unknown ids, and -1 for the JAR scheme, have no signer and an UNKNOWN digest.
     /// </summary>
     public class ApkSignatureAlgorithm
     {
         public readonly int Id;
         public readonly string? SignerName;
-        public readonly CalcDigestAlgorithm KeyAlgorithm;
+        public readonly CalcDigestAlgorithm ContentDigestAlgorithm;
 
-        private ApkSignatureAlgorithm(int id, string? signerName, CalcDigestAlgorithm keyAlgorithm)
+        private ApkSignatureAlgorithm(int id, string? signerName, CalcDigestAlgorithm contentDigestAlgorithm)
         {
             Id = id;
             SignerName = signerName;
-            KeyAlgorithm = keyAlgorithm;
+            ContentDigestAlgorithm = contentDigestAlgorithm;
         }
 
         public static ApkSignatureAlgorithm FromId(int id)

@@ -74,7 +74,7 @@ namespace ApkVerifier.Crypto
         /// </summary>
         public SchemeCheckResult MatchOn(SchemeCheckResult result, SlicedApkHasher hasher)
         {
-            var computed = hasher.GetDigest(result.Algorithm.KeyAlgorithm);
+            var computed = hasher.GetDigest(result.Algorithm.ContentDigestAlgorithm);
             var matches = result.Valid && computed != null && result.ExpectedDigest != null &&
                           computed.SequenceEqual(result.ExpectedDigest);
             return new SchemeCheckResult(result.Certificate, result.Algorithm.Id, result.ExpectedDigest, matches);
