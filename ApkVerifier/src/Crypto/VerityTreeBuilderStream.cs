@@ -89,7 +89,7 @@ namespace ApkVerifier.Crypto
             TransformPrevRemainder(ReadOnlySpan<byte>.Empty, true);
 
             // pad records to page size. This ensures that each row is hashed with same size
-            var paddingSize = (int)(DivideRoundup(DataLength, 4096) * 32 % 4096);
+            var paddingSize = (int)(DivideRoundup(DataLength, VerityChunkSize) * VerityDigestSize % VerityChunkSize);
             if (paddingSize > 0)
             {
                 var padding = new byte[VerityChunkSize - paddingSize];
@@ -105,7 +105,7 @@ namespace ApkVerifier.Crypto
                 DigestDataByChunks(levelData);
 
                 // pad records to page size. This ensures that each row is hashed with same size
-                paddingSize = (int)(DivideRoundup(levelData.Length, 4096) * 32 % 4096);
+                paddingSize = (int)(DivideRoundup(levelData.Length, VerityChunkSize) * VerityDigestSize % VerityChunkSize);
                 if (paddingSize > 0)
                 {
                     var padding = new byte[VerityChunkSize - paddingSize];
