@@ -76,8 +76,6 @@ namespace ApkVerifier.Structs.ApkSigBlock
         /// </summary>
         public byte[] GetRawBlock()
         {
-            var newIdsv3Buffer = new byte[_rawBlock.Length - 4];
-            Buffer.BlockCopy(_rawBlock, 4, newIdsv3Buffer, 0, _rawBlock.Length - 4);
             return _rawBlock;
         }
         
