@@ -282,9 +282,9 @@ namespace ApkVerifier.Structs.ApkSigBlock
         {
             // Reads the first four bytes as a little-endian uint32 and ignores any extra bytes.
             // Fewer than four bytes throws EndOfStreamException.
-            using (var brPorSignedData = new BinaryReader(new MemoryStream(value)))
+            using (var br = new BinaryReader(new MemoryStream(value)))
             {
-                MinSdk = brPorSignedData.ReadUInt32();
+                MinSdk = br.ReadUInt32();
             }
         }
     }
