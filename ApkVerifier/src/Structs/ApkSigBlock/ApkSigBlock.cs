@@ -76,8 +76,6 @@ namespace ApkVerifier.Structs.ApkSigBlock
         /// </summary>
         public byte[] GetRawBlock()
         {
-            var newIdsv3Buffer = new byte[_rawBlock.Length - 4];
-            Buffer.BlockCopy(_rawBlock, 4, newIdsv3Buffer, 0, _rawBlock.Length - 4);
             return _rawBlock;
         }
         
@@ -284,9 +282,9 @@ namespace ApkVerifier.Structs.ApkSigBlock
         {
             // Reads the first four bytes as a little-endian uint32 and ignores any extra bytes.
             // Fewer than four bytes throws EndOfStreamException.
-            using (var brPorSignedData = new BinaryReader(new MemoryStream(value)))
+            using (var br = new BinaryReader(new MemoryStream(value)))
             {
-                MinSdk = brPorSignedData.ReadUInt32();
+                MinSdk = br.ReadUInt32();
             }
         }
     }
