@@ -249,7 +249,7 @@ namespace ElfInspector
         {
             m_elfDynEnts = new List<Elf64_Dyn>();
 
-            var segm = m_elfSegms.Where(x => x.H.p_type == 2).FirstOrDefault();
+            var segm = m_elfSegms.Where(x => x.PType == PT.PT_DYNAMIC).FirstOrDefault();
             if (segm == null || segm.IsCorrupted)
                 return;
 
@@ -285,7 +285,7 @@ namespace ElfInspector
                     dyn.d_tag = (long)BSwap(BitConverter.ToUInt64(bytes, 0));
                     dyn.d_un_val_ptr = BSwap(BitConverter.ToUInt64(bytes, 8));
                 }
-                if (dyn.d_tag == 0)
+                if (dyn.d_tag == (long) DT.DT_NULL)
                     break;
 
                 m_elfDynEnts.Add(dyn);
@@ -352,7 +352,7 @@ namespace ElfInspector
             foreach(var r in relocs)
             {
                 /// not 0 - means it doesn't refers to passed address, relocated_section + offs
-                if ((byte)(r.Address - addr) != 0 || r.Symbol != null && r.Symbol.Type != 0)
+                if ((byte)(r.Address - addr) != 0 || r.Symbol != null && r.Symbol.Type != ELF32_ST_TYPE.STT_NOTYPE)
                 {
                     performed++;
                     continue;
@@ -399,7 +399,7 @@ namespace ElfInspector
             foreach (var r in relocs)
             {
                 /// not 0 - means it doesn't refers to passed address, relocated_section + offs
-                if ((byte)(r.Address - addr) != 0 || r.Symbol != null && r.Symbol.Type != 0)
+                if ((byte)(r.Address - addr) != 0 || r.Symbol != null && r.Symbol.Type != ELF32_ST_TYPE.STT_NOTYPE)
                 {
                     performed++;
                     continue;
@@ -574,7 +574,7 @@ namespace ElfInspector
                 int shId = ( m_elfHdr.e_shstrndx != 0 && m_elfHdr.e_shstrndx < m_elfSects.Count
                               ? m_elfHdr.e_shstrndx : -1 );
 
-                var strSec = m_elfSects.Where((x, i) => (i != shId && x.H.sh_type == 3)).FirstOrDefault();
+                var strSec = m_elfSects.Where((x, i) => (i != shId && x.SHType == SHT.SHT_STRTAB)).FirstOrDefault();
                 if (strSec == null)
                     return;
 
@@ -654,7 +654,7 @@ namespace ElfInspector
             if (symTblOffs < 0)
             {
                 numSyms = 0;
-                var sec = m_elfSects.Where(x => x.H.sh_type == 2).FirstOrDefault();        // SHT_SYMTAB
+                var sec = m_elfSects.Where(x => x.SHType == SHT.SHT_SYMTAB).FirstOrDefault();
                 if (sec == null || (long) sec.H.sh_offset >= FileSize)
                     return;
 
@@ -735,8 +735,8 @@ namespace ElfInspector
             if (m_elfDynEnts.Count == 0)
                 return;
 
-            var ee = m_elfDynEnts.Where(x => x.d_tag == 1);
-            foreach (var e in ee)
+            var neededEnts = m_elfDynEnts.Where(x => x.d_tag == (long) DT.DT_NEEDED);
+            foreach (var e in neededEnts)
                 Needed.Add(GetStringFromTable(e.d_un_val_ptr));
         }
 
@@ -744,8 +744,8 @@ namespace ElfInspector
         {
             Linkers = new List<string>();
 
-            var lSegs = m_elfSegms.Where(x => x.H.p_type == 3);
-            foreach (var seg in lSegs)
+            var interpSegs = m_elfSegms.Where(x => x.PType == PT.PT_INTERP);
+            foreach (var seg in interpSegs)
             {
                 if (seg.IsCorrupted || seg.H.p_filesz > 32767 || seg.H.p_filesz == 0)
                 {
@@ -890,10 +890,10 @@ namespace ElfInspector
             int eSz;
             switch ((int) pltType)
             {
-                case 7:
+                case (int) DT.DT_RELA:
                     eSz = IsElf64 ? 24 : 12;
                     break;
-                case 17:
+                case (int) DT.DT_REL:
                     eSz = IsElf64 ? 16 : 8;
                     break;
                 default:
