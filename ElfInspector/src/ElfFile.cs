@@ -163,7 +163,7 @@ namespace ElfInspector
             for (uint i = 0; i < sNum; i++)
             {
                 var tmpSect = new Elf64Shdr();
-                var bytes = Reader.ReadBytes((int)hdrSize);
+                var bytes = Reader.ReadBytes(hdrSize);
                 if (!IsElf64)   // 32-bit
                 {
                     var head = BinaryReaderExt.UnmarshallFast<Elf32_Shdr>(bytes);
@@ -215,7 +215,7 @@ namespace ElfInspector
 
             int rSize;
             if ((stblOffs + stblSize) > FileSize)
-                rSize = (int) (FileSize - (long)stblOffs);
+                rSize = (int) (FileSize - stblOffs);
             else
                 rSize = (int) stblSize;
 
@@ -590,7 +590,7 @@ namespace ElfInspector
 
             int rSize;
             if ((tblOffs + tblSize) > FileSize)
-                rSize = (int) (FileSize - (long)tblOffs);
+                rSize = (int) (FileSize - tblOffs);
             else
                 rSize = (int) tblSize;
 
@@ -808,10 +808,10 @@ namespace ElfInspector
             if (ptr < 0 || (ptr + tableSize) > FileSize)
                 return;
 
-            if (Reader.BaseStream.Seek((long)ptr, SeekOrigin.Begin) != (long)ptr)
+            if (Reader.BaseStream.Seek(ptr, SeekOrigin.Begin) != ptr)
                 return;
 
-            for (long o = (long)ptr; o < (long)(ptr + tableSize); o += entrySize)
+            for (long o = ptr; o < ptr + tableSize; o += entrySize)
             {
                 var bytes = Reader.ReadBytes(entrySize);
 
@@ -826,8 +826,8 @@ namespace ElfInspector
                     if (entrySize > 8)
                         addend = BSwap(BitConverter.ToUInt32(bytes, 8));
 
-                    sym = (uint) (rto >> 8);
-                    type = (uint) (rto & 0xFF);
+                    sym = rto >> 8;
+                    type = rto & 0xFF;
                 }
                 else
                 {
