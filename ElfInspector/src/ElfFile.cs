@@ -341,7 +341,7 @@ namespace ElfInspector
             return false;
         }
 
-        private (UInt64, int) ApplyRelocs_384(List<Reloc> relocs, UInt64 addr, UInt64 value)
+        private (UInt64, int) ApplyRelocs_386(List<Reloc> relocs, UInt64 addr, UInt64 value)
         {
             return (value, relocs.Count);
         }
@@ -439,7 +439,7 @@ namespace ElfInspector
             {
                 case ElfConstants.Machine.EM_386:
                 case ElfConstants.Machine.EM_486:
-                    return ApplyRelocs_384(relocsa, addr, value);
+                    return ApplyRelocs_386(relocsa, addr, value);
                 case ElfConstants.Machine.EM_X86_64:
                     return ApplyRelocs_X86_64(relocsa, addr, value);
                 case ElfConstants.Machine.EM_AARCH64:
@@ -519,8 +519,8 @@ namespace ElfInspector
                         var (tAddr, rps) = ApplySimpleRelocs(relRelocs, curAddr, cAddr);
                         cAddr = tAddr;
 
-                        var initAddr = (IsElf64 ? cAddr == UInt64.MaxValue : (uint)cAddr == UInt32.MaxValue);
-                        if (rps != 0 || (cAddr != 0 && !initAddr))
+                        var isMinusOne = (IsElf64 ? cAddr == UInt64.MaxValue : (uint)cAddr == UInt32.MaxValue);
+                        if (rps != 0 || (cAddr != 0 && !isMinusOne))
                         {
                             var entry = new ElfEntryPoint()
                             {
@@ -680,8 +680,8 @@ namespace ElfInspector
             if (numSyms == 0 || numSyms >= Int32.MaxValue)
                 return;
 
-            var tallyEntry = numSyms * symEntrySize;
-            if (tallyEntry >= Int32.MaxValue || (symTblOffs + tallyEntry) > FileSize)
+            var symTblSize = numSyms * symEntrySize;
+            if (symTblSize >= Int32.MaxValue || (symTblOffs + symTblSize) > FileSize)
                 return;
 
             if (symTblOffs != Reader.BaseStream.Seek(symTblOffs, SeekOrigin.Begin))
