@@ -868,9 +868,7 @@ namespace ElfInspector
 
             var offs = AddrToOffs(relRel);
 
-            var ssz = (int) relSz;
-            var eSz = (int) relEnt;
-            ReadReloc(eSz, ssz, offs);
+            ReadReloc((int) relEnt, (int) relSz, offs);
         }
 
         private void ReadPltRel()
@@ -901,8 +899,7 @@ namespace ElfInspector
             }
 
             var offs = AddrToOffs(pltRel);
-            var sz = (int) pltRelSz;
-            ReadReloc(eSz, sz, offs);
+            ReadReloc(eSz, (int) pltRelSz, offs);
         }
 
         private void ReadRelocs()
