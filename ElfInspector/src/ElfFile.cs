@@ -664,18 +664,18 @@ namespace ElfInspector
             if (symTblOffs < 0)
                 return;
 
-            uint numSordedSyms = 0;
+            uint numSectSyms = 0;
             foreach(var s in m_elfSects)
             {
                 if ((ulong)symTblOffs >= s.H.sh_offset && (ulong)symTblOffs < (s.H.sh_offset + s.H.sh_size))
                 {
-                    numSordedSyms = (uint) ((ulong)((long)s.H.sh_size - (symTblOffs - (long)s.H.sh_offset)) / symEntrySize);
+                    numSectSyms = (uint) ((ulong)((long)s.H.sh_size - (symTblOffs - (long)s.H.sh_offset)) / symEntrySize);
                     break;
                 }
             }
 
-            if (numSyms < numSordedSyms)
-                numSyms = numSordedSyms;
+            if (numSyms < numSectSyms)
+                numSyms = numSectSyms;
 
             if (numSyms == 0 || numSyms >= Int32.MaxValue)
                 return;
