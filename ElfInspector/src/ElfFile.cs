@@ -163,7 +163,7 @@ namespace ElfInspector
             for (uint i = 0; i < sNum; i++)
             {
                 var tmpSect = new Elf64Shdr();
-                var bytes = Reader.ReadBytes((int)hdrSize);
+                var bytes = Reader.ReadBytes(hdrSize);
                 if (!IsElf64)   // 32-bit
                 {
                     var head = BinaryReaderExt.UnmarshallFast<Elf32_Shdr>(bytes);
@@ -215,7 +215,7 @@ namespace ElfInspector
 
             int rSize;
             if ((stblOffs + stblSize) > FileSize)
-                rSize = (int) (FileSize - (long)stblOffs);
+                rSize = (int) (FileSize - stblOffs);
             else
                 rSize = (int) stblSize;
 
@@ -249,7 +249,7 @@ namespace ElfInspector
         {
             m_elfDynEnts = new List<Elf64_Dyn>();
 
-            var segm = m_elfSegms.Where(x => x.H.p_type == 2).FirstOrDefault();
+            var segm = m_elfSegms.Where(x => x.PType == PT.PT_DYNAMIC).FirstOrDefault();
             if (segm == null || segm.IsCorrupted)
                 return;
 
@@ -285,7 +285,7 @@ namespace ElfInspector
                     dyn.d_tag = (long)BSwap(BitConverter.ToUInt64(bytes, 0));
                     dyn.d_un_val_ptr = BSwap(BitConverter.ToUInt64(bytes, 8));
                 }
-                if (dyn.d_tag == 0)
+                if (dyn.d_tag == (long) DT.DT_NULL)
                     break;
 
                 m_elfDynEnts.Add(dyn);
@@ -341,7 +341,7 @@ namespace ElfInspector
             return false;
         }
 
-        private (UInt64, int) ApplyRelocs_384(List<Reloc> relocs, UInt64 addr, UInt64 value)
+        private (UInt64, int) ApplyRelocs_386(List<Reloc> relocs, UInt64 addr, UInt64 value)
         {
             return (value, relocs.Count);
         }
@@ -352,7 +352,7 @@ namespace ElfInspector
             foreach(var r in relocs)
             {
                 /// not 0 - means it doesn't refers to passed address, relocated_section + offs
-                if ((byte)(r.Address - addr) != 0 || r.Symbol != null && r.Symbol.Type != 0)
+                if ((byte)(r.Address - addr) != 0 || r.Symbol != null && r.Symbol.Type != ELF32_ST_TYPE.STT_NOTYPE)
                 {
                     performed++;
                     continue;
@@ -399,7 +399,7 @@ namespace ElfInspector
             foreach (var r in relocs)
             {
                 /// not 0 - means it doesn't refers to passed address, relocated_section + offs
-                if ((byte)(r.Address - addr) != 0 || r.Symbol != null && r.Symbol.Type != 0)
+                if ((byte)(r.Address - addr) != 0 || r.Symbol != null && r.Symbol.Type != ELF32_ST_TYPE.STT_NOTYPE)
                 {
                     performed++;
                     continue;
@@ -439,7 +439,7 @@ namespace ElfInspector
             {
                 case ElfConstants.Machine.EM_386:
                 case ElfConstants.Machine.EM_486:
-                    return ApplyRelocs_384(relocsa, addr, value);
+                    return ApplyRelocs_386(relocsa, addr, value);
                 case ElfConstants.Machine.EM_X86_64:
                     return ApplyRelocs_X86_64(relocsa, addr, value);
                 case ElfConstants.Machine.EM_AARCH64:
@@ -519,8 +519,8 @@ namespace ElfInspector
                         var (tAddr, rps) = ApplySimpleRelocs(relRelocs, curAddr, cAddr);
                         cAddr = tAddr;
 
-                        var initAddr = (IsElf64 ? cAddr == UInt64.MaxValue : (uint)cAddr == UInt32.MaxValue);
-                        if (rps != 0 || (cAddr != 0 && !initAddr))
+                        var isMinusOne = (IsElf64 ? cAddr == UInt64.MaxValue : (uint)cAddr == UInt32.MaxValue);
+                        if (rps != 0 || (cAddr != 0 && !isMinusOne))
                         {
                             var entry = new ElfEntryPoint()
                             {
@@ -574,7 +574,7 @@ namespace ElfInspector
                 int shId = ( m_elfHdr.e_shstrndx != 0 && m_elfHdr.e_shstrndx < m_elfSects.Count
                               ? m_elfHdr.e_shstrndx : -1 );
 
-                var strSec = m_elfSects.Where((x, i) => (i != shId && x.H.sh_type == 3)).FirstOrDefault();
+                var strSec = m_elfSects.Where((x, i) => (i != shId && x.SHType == SHT.SHT_STRTAB)).FirstOrDefault();
                 if (strSec == null)
                     return;
 
@@ -590,7 +590,7 @@ namespace ElfInspector
 
             int rSize;
             if ((tblOffs + tblSize) > FileSize)
-                rSize = (int) (FileSize - (long)tblOffs);
+                rSize = (int) (FileSize - tblOffs);
             else
                 rSize = (int) tblSize;
 
@@ -654,7 +654,7 @@ namespace ElfInspector
             if (symTblOffs < 0)
             {
                 numSyms = 0;
-                var sec = m_elfSects.Where(x => x.H.sh_type == 2).FirstOrDefault();        // SHT_SYMTAB
+                var sec = m_elfSects.Where(x => x.SHType == SHT.SHT_SYMTAB).FirstOrDefault();
                 if (sec == null || (long) sec.H.sh_offset >= FileSize)
                     return;
 
@@ -664,24 +664,24 @@ namespace ElfInspector
             if (symTblOffs < 0)
                 return;
 
-            uint numSordedSyms = 0;
+            uint numSectSyms = 0;
             foreach(var s in m_elfSects)
             {
                 if ((ulong)symTblOffs >= s.H.sh_offset && (ulong)symTblOffs < (s.H.sh_offset + s.H.sh_size))
                 {
-                    numSordedSyms = (uint) ((ulong)((long)s.H.sh_size - (symTblOffs - (long)s.H.sh_offset)) / symEntrySize);
+                    numSectSyms = (uint) ((ulong)((long)s.H.sh_size - (symTblOffs - (long)s.H.sh_offset)) / symEntrySize);
                     break;
                 }
             }
 
-            if (numSyms < numSordedSyms)
-                numSyms = numSordedSyms;
+            if (numSyms < numSectSyms)
+                numSyms = numSectSyms;
 
             if (numSyms == 0 || numSyms >= Int32.MaxValue)
                 return;
 
-            var tallyEntry = numSyms * symEntrySize;
-            if (tallyEntry >= Int32.MaxValue || (symTblOffs + tallyEntry) > FileSize)
+            var symTblSize = numSyms * symEntrySize;
+            if (symTblSize >= Int32.MaxValue || (symTblOffs + symTblSize) > FileSize)
                 return;
 
             if (symTblOffs != Reader.BaseStream.Seek(symTblOffs, SeekOrigin.Begin))
@@ -735,8 +735,8 @@ namespace ElfInspector
             if (m_elfDynEnts.Count == 0)
                 return;
 
-            var ee = m_elfDynEnts.Where(x => x.d_tag == 1);
-            foreach (var e in ee)
+            var neededEnts = m_elfDynEnts.Where(x => x.d_tag == (long) DT.DT_NEEDED);
+            foreach (var e in neededEnts)
                 Needed.Add(GetStringFromTable(e.d_un_val_ptr));
         }
 
@@ -744,8 +744,8 @@ namespace ElfInspector
         {
             Linkers = new List<string>();
 
-            var lSegs = m_elfSegms.Where(x => x.H.p_type == 3);
-            foreach (var seg in lSegs)
+            var interpSegs = m_elfSegms.Where(x => x.PType == PT.PT_INTERP);
+            foreach (var seg in interpSegs)
             {
                 if (seg.IsCorrupted || seg.H.p_filesz > 32767 || seg.H.p_filesz == 0)
                 {
@@ -808,10 +808,10 @@ namespace ElfInspector
             if (ptr < 0 || (ptr + tableSize) > FileSize)
                 return;
 
-            if (Reader.BaseStream.Seek((long)ptr, SeekOrigin.Begin) != (long)ptr)
+            if (Reader.BaseStream.Seek(ptr, SeekOrigin.Begin) != ptr)
                 return;
 
-            for (long o = (long)ptr; o < (long)(ptr + tableSize); o += entrySize)
+            for (long o = ptr; o < ptr + tableSize; o += entrySize)
             {
                 var bytes = Reader.ReadBytes(entrySize);
 
@@ -826,8 +826,8 @@ namespace ElfInspector
                     if (entrySize > 8)
                         addend = BSwap(BitConverter.ToUInt32(bytes, 8));
 
-                    sym = (uint) (rto >> 8);
-                    type = (uint) (rto & 0xFF);
+                    sym = rto >> 8;
+                    type = rto & 0xFF;
                 }
                 else
                 {
@@ -868,9 +868,7 @@ namespace ElfInspector
 
             var offs = AddrToOffs(relRel);
 
-            var ssz = (int) relSz;
-            var eSz = (int) relEnt;
-            ReadReloc(eSz, ssz, offs);
+            ReadReloc((int) relEnt, (int) relSz, offs);
         }
 
         private void ReadPltRel()
@@ -890,10 +888,10 @@ namespace ElfInspector
             int eSz;
             switch ((int) pltType)
             {
-                case 7:
+                case (int) DT.DT_RELA:
                     eSz = IsElf64 ? 24 : 12;
                     break;
-                case 17:
+                case (int) DT.DT_REL:
                     eSz = IsElf64 ? 16 : 8;
                     break;
                 default:
@@ -901,8 +899,7 @@ namespace ElfInspector
             }
 
             var offs = AddrToOffs(pltRel);
-            var sz = (int) pltRelSz;
-            ReadReloc(eSz, sz, offs);
+            ReadReloc(eSz, (int) pltRelSz, offs);
         }
 
         private void ReadRelocs()
