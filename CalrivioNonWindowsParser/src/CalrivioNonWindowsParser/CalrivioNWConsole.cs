@@ -62,18 +62,18 @@ public class CalrivioNWConsole : CalrivioConsole {
                 var log       = new CalrivioGenericLogger();
                 var ddpsMode  = arg.Get(arg.Opts.ddps);
                 var outputF   = arg.Get(arg.Opts.output);
-                var jsonIndnt = arg.Get(arg.Opts.jsonIndent);
+                var indent    = arg.Get(arg.Opts.jsonIndent);
                 var inputF    = arg.Get(arg.Opts.input);
                 var ignoreLocale = arg.Get(arg.Opts.ignoreLoc);
-                var prodSafeN = arg.Get(arg.Opts.productN);
-                var prodVerN  = arg.Get(arg.Opts.productV);
+                var productName    = arg.Get(arg.Opts.productN);
+                var productVersion = arg.Get(arg.Opts.productV);
                 // The hidden underscore spelling is consulted only when --unix-socket is absent.
                 var srvSocket = arg.Get(arg.Opts.usock) ?? arg.Get(arg.Opts.usock_legacy);
                 var specNum   = arg.Get(arg.Opts.specV) ?? "<empty>";
                 // Without --scanner the context receives an empty path rather than null.
-                var scnPath   = arg.Get(arg.Opts.scanner) ?? "";
+                var scannerPath = arg.Get(arg.Opts.scanner) ?? "";
 
-                (prodSafeN, prodVerN) = ParseProduct(log, prodSafeN, prodVerN);
+                (productName, productVersion) = ParseProduct(log, productName, productVersion);
                 
                 int specVer;
 
@@ -94,7 +94,7 @@ public class CalrivioNWConsole : CalrivioConsole {
                                      :                          OperatingMode.File
                                      ;
 
-                var ctx = new CalrivioContext(prodSafeN, prodVerN, specVer, scnPath, jsonIndnt, ignoreLocale, srvSocket, opMode);
+                var ctx = new CalrivioContext(productName, productVersion, specVer, scannerPath, indent, ignoreLocale, srvSocket, opMode);
 
                 // Parsers are registered before the dump check, so the locale dump covers every
                 // parser's defaults.
