@@ -100,18 +100,13 @@ public class CalrivioNWConsole : CalrivioConsole {
                 // parser's defaults.
                 RegisterParsers(ctx, log);
                 
-                var dmp = arg.Get(arg.Opts.dumpLoc);
-                
-                if(dmp) {
+                if(arg.Get(arg.Opts.dumpLoc)) {
                     DumpDefaultLocale(log);
                     return 0;
                 }
                 
-                var result = RunMain(ctx, inputF, outputF);
-                
-                
                 // A false result maps to exit code 1, distinct from the 2 used for exceptions.
-                return !result ? 1 : 0;
+                return !RunMain(ctx, inputF, outputF) ? 1 : 0;
             }, opts), args);
         }catch(Exception ex){
             Console.Error.WriteLine(ex);
