@@ -88,7 +88,7 @@ public class CalrivioNWConsole : CalrivioConsole {
                     throw new NotImplementedException($"Spec version '{specVer}' not supported");
 
                 // --ddps takes precedence over a socket path, so passing both still runs in
-                // direct-facing mode.
+                // DDPS mode.
                 OperatingMode opMode = ddpsMode               ?   OperatingMode.DDPS
                                      : srvSocket != null      ? OperatingMode.UnixSocket
                                      :                          OperatingMode.File
