@@ -55,14 +55,12 @@ namespace System.CommandLine.NamingConventionBinder
                 .Where(x => x.PropertyType.GetInterfaces().Any(
                   y => y.IsGenericType && y.GetGenericTypeDefinition() == typeof(IValueDescriptor<>)
                 ))
-                .Select(x => ((Type)x.PropertyType.GenericTypeArguments[0], (object)x.GetValue(symbol)))
+                .Select(x => (x.PropertyType.GenericTypeArguments[0], (object)x.GetValue(symbol)))
                 .ToDictionary(x => (IValueDescriptor)x.Item2, x => GetValueForHandlerParameter((IValueDescriptor)x.Item2, x.Item1, context));
 
-                int returnCode;
                 try
                 {
-                    returnCode = handle(new GetArg<T>(m, symbol));
-                    context.ExitCode = returnCode;
+                    context.ExitCode = handle(new GetArg<T>(m, symbol));
                 }
                 catch
                 {
