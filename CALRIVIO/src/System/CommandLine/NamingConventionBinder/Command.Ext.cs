@@ -51,7 +51,7 @@ namespace System.CommandLine.NamingConventionBinder
             {
                 // Keys are the descriptor instances themselves, so two properties returning the
                 // same instance make ToDictionary throw on the duplicate key.
-                var m = symbol.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                var values = symbol.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(x => x.PropertyType.GetInterfaces().Any(
                   y => y.IsGenericType && y.GetGenericTypeDefinition() == typeof(IValueDescriptor<>)
                 ))
@@ -60,7 +60,7 @@ namespace System.CommandLine.NamingConventionBinder
 
                 try
                 {
-                    context.ExitCode = handle(new GetArg<T>(m, symbol));
+                    context.ExitCode = handle(new GetArg<T>(values, symbol));
                 }
                 catch
                 {
@@ -81,19 +81,19 @@ namespace System.CommandLine.NamingConventionBinder
             if (symbol == null)
                 throw new ArgumentNullException(nameof(symbol));
 
-            var vs = symbol.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
+            var descriptors = symbol.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(x => x.PropertyType.GetInterfaces().Any(
                     y => y.IsGenericType && y.GetGenericTypeDefinition() == typeof(IValueDescriptor<>)
                 ))
                 .Select(x => (IValueDescriptor)x.GetValue(symbol));
 
-            foreach (var i in vs)
+            foreach (var descriptor in descriptors)
             {
-                if (i is Option option)
+                if (descriptor is Option option)
                 {
                     command.AddOption(option);
                 }
-                else if (i is Argument argument)
+                else if (descriptor is Argument argument)
                 {
                     command.AddArgument(argument);
                 }
