@@ -100,7 +100,6 @@ namespace CALRIVIO.UtilityEngine.Parallel
 
         private async Task<string> ReadString(CancellationToken exit)
         {
-            var MaxMessage = Buffer.Length;
             var part = new byte[1024];
 
             // cancel operations when killed
@@ -127,7 +126,7 @@ namespace CALRIVIO.UtilityEngine.Parallel
                 var receiveRes = await Client.ReceiveAsync(part, SocketFlags.None, exit).ConfigureAwait(continueOnCapturedContext: false);
                 if(receiveRes < 0) throw new InvalidDataException("Error received");
                 if(receiveRes == 0) throw new OperationCanceledException("Client disconnected");
-                if(LastPos + receiveRes > MaxMessage) throw new InvalidDataException("Message too long");
+                if(LastPos + receiveRes > MaxMessageSize) throw new InvalidDataException("Message too long");
                 Array.Copy(part, 0, Buffer, LastPos, receiveRes);
                 LastPos += receiveRes;
             }
