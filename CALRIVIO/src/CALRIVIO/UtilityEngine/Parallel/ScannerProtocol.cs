@@ -165,12 +165,12 @@ namespace CALRIVIO.UtilityEngine.Parallel
                     {
                         // handle command
                         Logger.Info(nameof(ParserClient), $"Client '{Id}': received command '{objMsg.Command?.ToString() ?? "<invalid>"}'");
-                        ScannerResponse r;
+                        ScannerResponse response;
                         switch(objMsg.Command ?? throw new InvalidDataException("unknown command"))
                         {
                             case ScannerCommand.Ping:
                             {
-                                r = new ScannerResponse(objMsg.SequenceId) {
+                                response = new ScannerResponse(objMsg.SequenceId) {
                                     Status = ResponseStatus.Ready,
                                     Message = "hello there"
                                 };
@@ -180,7 +180,7 @@ namespace CALRIVIO.UtilityEngine.Parallel
                             case ScannerCommand.Exit:
                             {
                                 exitCommand = true;
-                                r = new ScannerResponse(objMsg.SequenceId) {
+                                response = new ScannerResponse(objMsg.SequenceId) {
                                     Status = ResponseStatus.Done,
                                     Message = "exiting",
                                 };
@@ -190,7 +190,7 @@ namespace CALRIVIO.UtilityEngine.Parallel
                             {
                                 exitCommand = true;
                                 OnTermination?.Invoke(this);
-                                r = new ScannerResponse(objMsg.SequenceId) {
+                                response = new ScannerResponse(objMsg.SequenceId) {
                                     Status = ResponseStatus.Done,
                                     Message = "terminating",
                                 };
@@ -203,8 +203,8 @@ namespace CALRIVIO.UtilityEngine.Parallel
                                     throw new InvalidDataException("no arguments");
                                 var inputFile = objMsg.Arguments["file_path"]?.ToString()
                                     ?? throw new InvalidDataException("input expected");
-                                var outputArguemnt = objMsg.Arguments["out_path"]?.ToString();
-                                var outputStream = LazyOutput?.Invoke(outputArguemnt);
+                                var outputPath = objMsg.Arguments["out_path"]?.ToString();
+                                var outputStream = LazyOutput?.Invoke(outputPath);
 
                                 var success = false;
 
@@ -213,7 +213,7 @@ namespace CALRIVIO.UtilityEngine.Parallel
                                     success = Con.RunSingleInput(localizer, () => LazyInput!.Invoke(inputFile), outputStream, Ctx, Logger, timeOut.Token);
                                 }
 
-                                r = new ScannerResponse(objMsg.SequenceId) {
+                                response = new ScannerResponse(objMsg.SequenceId) {
                                     Status = success ? ResponseStatus.Done : ResponseStatus.Failed,
                                     Message = success ? "parsing finished" : "parsing failed",
                                 };
@@ -224,17 +224,17 @@ namespace CALRIVIO.UtilityEngine.Parallel
                                 throw new InvalidDataException("unknown command");
                         }
 
-                        await SendJson(r, exit).ConfigureAwait(continueOnCapturedContext:false);
+                        await SendJson(response, exit).ConfigureAwait(continueOnCapturedContext:false);
                     }
                     catch(Exception e)
                     {
-                        var fakeRes = new ScannerResponse(objMsg.SequenceId) {
+                        var errorResponse = new ScannerResponse(objMsg.SequenceId) {
                             Status = ResponseStatus.Failed,
                             Message = e.ToString()
                         };
 
                         // send error to remote
-                        await SendJson(fakeRes, exit).ConfigureAwait(continueOnCapturedContext:false);
+                        await SendJson(errorResponse, exit).ConfigureAwait(continueOnCapturedContext:false);
                     }
                 }
             }
