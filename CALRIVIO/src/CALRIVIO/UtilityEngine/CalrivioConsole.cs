@@ -173,9 +173,9 @@ public abstract class CalrivioConsole : IDisposable
 			parserSelector.Log.Warning(Tag, "Scanner path not specified");
 		var procchainName = $"{ctx.ProductName} v{ctx.ProductVersion} spec {ctx.SpecVersion}";
 		parserSelector.Log.Info(Tag, $"Parser verson {ParserVersion} for {procchainName}");
-		foreach (var k in parserSelector.Recognize(fs)) //Go through the parsing chain
+		foreach (var module in parserSelector.Recognize(fs)) //Go through the parsing chain
 		{
-			KModuleResult modResult = k.Run(fs, localizer, parserSelector.Log.Console, token);
+			KModuleResult modResult = module.Run(fs, localizer, parserSelector.Log.Console, token);
 			parserSelector.Log.Root.Modules.Add(modResult);
 		}
 		if (parserSelector.Log.Root.Modules.Count == 0)
@@ -319,7 +319,7 @@ public abstract class CalrivioConsole : IDisposable
 			void Accept(IAsyncResult ar)
 			{
 				ISocket? acceptedClient = null;
-				Exception? nerr = null;
+				Exception? acceptError = null;
 				// listener is locked to prevent ObjectDisposedException in edge cases
 				lock (listener)
 				{
@@ -338,7 +338,7 @@ public abstract class CalrivioConsole : IDisposable
 						}
 						catch (Exception error)
 						{
-							nerr = error;
+							acceptError = error;
 						}
 						listener.BeginAccept(Accept, null);
 					}
@@ -349,8 +349,8 @@ public abstract class CalrivioConsole : IDisposable
 					}
 				}
 				// Ok to handle our error
-				if (nerr != null)
-					unixLog.Error(nameof(CalrivioConsole), "Failed in accept", nerr);
+				if (acceptError != null)
+					unixLog.Error(nameof(CalrivioConsole), "Failed in accept", acceptError);
 				// Handle client
 				if (acceptedClient != null)
 				{
