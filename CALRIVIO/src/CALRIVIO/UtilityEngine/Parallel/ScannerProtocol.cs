@@ -100,7 +100,6 @@ namespace CALRIVIO.UtilityEngine.Parallel
 
         private async Task<string> ReadString(CancellationToken exit)
         {
-            var MaxMessage = Buffer.Length;
             var part = new byte[1024];
 
             // cancel operations when killed
@@ -127,7 +126,7 @@ namespace CALRIVIO.UtilityEngine.Parallel
                 var receiveRes = await Client.ReceiveAsync(part, SocketFlags.None, exit).ConfigureAwait(continueOnCapturedContext: false);
                 if(receiveRes < 0) throw new InvalidDataException("Error received");
                 if(receiveRes == 0) throw new OperationCanceledException("Client disconnected");
-                if(LastPos + receiveRes > MaxMessage) throw new InvalidDataException("Message too long");
+                if(LastPos + receiveRes > MaxMessageSize) throw new InvalidDataException("Message too long");
                 Array.Copy(part, 0, Buffer, LastPos, receiveRes);
                 LastPos += receiveRes;
             }
@@ -166,12 +165,12 @@ namespace CALRIVIO.UtilityEngine.Parallel
                     {
                         // handle command
                         Logger.Info(nameof(ParserClient), $"Client '{Id}': received command '{objMsg.Command?.ToString() ?? "<invalid>"}'");
-                        ScannerResponse r;
+                        ScannerResponse response;
                         switch(objMsg.Command ?? throw new InvalidDataException("unknown command"))
                         {
                             case ScannerCommand.Ping:
                             {
-                                r = new ScannerResponse(objMsg.SequenceId) {
+                                response = new ScannerResponse(objMsg.SequenceId) {
                                     Status = ResponseStatus.Ready,
                                     Message = "hello there"
                                 };
@@ -181,7 +180,7 @@ namespace CALRIVIO.UtilityEngine.Parallel
                             case ScannerCommand.Exit:
                             {
                                 exitCommand = true;
-                                r = new ScannerResponse(objMsg.SequenceId) {
+                                response = new ScannerResponse(objMsg.SequenceId) {
                                     Status = ResponseStatus.Done,
                                     Message = "exiting",
                                 };
@@ -191,7 +190,7 @@ namespace CALRIVIO.UtilityEngine.Parallel
                             {
                                 exitCommand = true;
                                 OnTermination?.Invoke(this);
-                                r = new ScannerResponse(objMsg.SequenceId) {
+                                response = new ScannerResponse(objMsg.SequenceId) {
                                     Status = ResponseStatus.Done,
                                     Message = "terminating",
                                 };
@@ -204,8 +203,8 @@ namespace CALRIVIO.UtilityEngine.Parallel
                                     throw new InvalidDataException("no arguments");
                                 var inputFile = objMsg.Arguments["file_path"]?.ToString()
                                     ?? throw new InvalidDataException("input expected");
-                                var outputArguemnt = objMsg.Arguments["out_path"]?.ToString();
-                                var outputStream = LazyOutput?.Invoke(outputArguemnt);
+                                var outputPath = objMsg.Arguments["out_path"]?.ToString();
+                                var outputStream = LazyOutput?.Invoke(outputPath);
 
                                 var success = false;
 
@@ -214,7 +213,7 @@ namespace CALRIVIO.UtilityEngine.Parallel
                                     success = Con.RunSingleInput(localizer, () => LazyInput!.Invoke(inputFile), outputStream, Ctx, Logger, timeOut.Token);
                                 }
 
-                                r = new ScannerResponse(objMsg.SequenceId) {
+                                response = new ScannerResponse(objMsg.SequenceId) {
                                     Status = success ? ResponseStatus.Done : ResponseStatus.Failed,
                                     Message = success ? "parsing finished" : "parsing failed",
                                 };
@@ -225,17 +224,17 @@ namespace CALRIVIO.UtilityEngine.Parallel
                                 throw new InvalidDataException("unknown command");
                         }
 
-                        await SendJson(r, exit).ConfigureAwait(continueOnCapturedContext:false);
+                        await SendJson(response, exit).ConfigureAwait(continueOnCapturedContext:false);
                     }
                     catch(Exception e)
                     {
-                        var fakeRes = new ScannerResponse(objMsg.SequenceId) {
+                        var errorResponse = new ScannerResponse(objMsg.SequenceId) {
                             Status = ResponseStatus.Failed,
                             Message = e.ToString()
                         };
 
                         // send error to remote
-                        await SendJson(fakeRes, exit).ConfigureAwait(continueOnCapturedContext:false);
+                        await SendJson(errorResponse, exit).ConfigureAwait(continueOnCapturedContext:false);
                     }
                 }
             }

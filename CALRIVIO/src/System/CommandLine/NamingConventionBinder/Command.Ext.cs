@@ -51,18 +51,16 @@ namespace System.CommandLine.NamingConventionBinder
             {
                 // Keys are the descriptor instances themselves, so two properties returning the
                 // same instance make ToDictionary throw on the duplicate key.
-                var m = symbol.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                var values = symbol.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(x => x.PropertyType.GetInterfaces().Any(
                   y => y.IsGenericType && y.GetGenericTypeDefinition() == typeof(IValueDescriptor<>)
                 ))
-                .Select(x => ((Type)x.PropertyType.GenericTypeArguments[0], (object)x.GetValue(symbol)))
+                .Select(x => (x.PropertyType.GenericTypeArguments[0], (object)x.GetValue(symbol)))
                 .ToDictionary(x => (IValueDescriptor)x.Item2, x => GetValueForHandlerParameter((IValueDescriptor)x.Item2, x.Item1, context));
 
-                int returnCode;
                 try
                 {
-                    returnCode = handle(new GetArg<T>(m, symbol));
-                    context.ExitCode = returnCode;
+                    context.ExitCode = handle(new GetArg<T>(values, symbol));
                 }
                 catch
                 {
@@ -83,19 +81,19 @@ namespace System.CommandLine.NamingConventionBinder
             if (symbol == null)
                 throw new ArgumentNullException(nameof(symbol));
 
-            var vs = symbol.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
+            var descriptors = symbol.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(x => x.PropertyType.GetInterfaces().Any(
                     y => y.IsGenericType && y.GetGenericTypeDefinition() == typeof(IValueDescriptor<>)
                 ))
                 .Select(x => (IValueDescriptor)x.GetValue(symbol));
 
-            foreach (var i in vs)
+            foreach (var descriptor in descriptors)
             {
-                if (i is Option option)
+                if (descriptor is Option option)
                 {
                     command.AddOption(option);
                 }
-                else if (i is Argument argument)
+                else if (descriptor is Argument argument)
                 {
                     command.AddArgument(argument);
                 }
