@@ -9,7 +9,7 @@ namespace DexInspector {
   /// <summary>
   /// Buffers 1024 bytes of the file at a time so byte-wise string scans avoid a seek per byte.
   /// </summary>
-  internal class ScratchPad1 {
+  internal class BufferedByteReader {
     private byte[] Scratch = new byte[1024];
     private BinaryReader Reader;
     private long FileSize;
@@ -17,7 +17,7 @@ namespace DexInspector {
     int ScratchPos = 0;
     int ScratchSize = 0;
 
-    public ScratchPad1(BinaryReader br, long size) {
+    public BufferedByteReader(BinaryReader br, long size) {
       Reader = br;
       FileSize = size;
     }
