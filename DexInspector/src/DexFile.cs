@@ -575,7 +575,7 @@ namespace DexInspector
             StringPool = new StringPool(this, (int)StringIdsCount);
 
             // Guessing of jack-style and javac-style anonymous methods
-            byte set1 = 0, get1 = 0, wra1 = 0, acc021 = 0, acc011 = 0, acc111 = 0;
+            byte dexSet0 = 0, dexGet0 = 0, dexWrap0 = 0, javacAcm002 = 0, javacAcm000 = 0, javacAcm100 = 0;
 
             long prevStrEnd = 0; // sorting issue
 
@@ -639,27 +639,27 @@ namespace DexInspector
                         }
                         else if (str == "-set0")
                         {
-                            set1 = 1;
+                            dexSet0 = 1;
                         }
                         else if (str == "-get0")
                         {
-                            get1 = 1;
+                            dexGet0 = 1;
                         }
                         else if (str == "-wrap0")
                         {
-                            wra1 = 1;
+                            dexWrap0 = 1;
                         }
                         else if (str == "access$002")
                         {
-                            acc021 = 1;
+                            javacAcm002 = 1;
                         }
                         else if (str == "access$000")
                         {
-                            acc011 = 1;
+                            javacAcm000 = 1;
                         }
                         else if (str == "access$100")
                         {
-                            acc111 = 1;
+                            javacAcm100 = 1;
                         }
                     }
                 }
@@ -678,11 +678,11 @@ namespace DexInspector
                 }
             }
 
-            if (set1 + get1 + wra1 >= 2)
+            if (dexSet0 + dexGet0 + dexWrap0 >= 2)
             {
                 Facts.Add(DexFacts.JACK_ANON_METHODS);
             }
-            if (acc011 + acc021 + acc111 >= 2)
+            if (javacAcm000 + javacAcm002 + javacAcm100 >= 2)
             {
                 Facts.Add(DexFacts.JAVAC_ANON_METHODS);
             }
