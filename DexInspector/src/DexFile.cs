@@ -984,14 +984,14 @@ namespace DexInspector
             this.FieldPool = new DexFieldId[this.FieldIdsCount];
             for (uint i = 0; i < this.FieldIdsCount; i++)
             {
+                uint classIdx = Bswap(Reader.ReadUInt16());
                 uint typeIdx = Bswap(Reader.ReadUInt16());
-                uint parentIdx = Bswap(Reader.ReadUInt16());
                 uint name = Bswap(Reader.ReadUInt32());
-                if (typeIdx >= this.TypeIdsCount || parentIdx >= this.TypeIdsCount || name >= this.StringIdsCount || !this.CheckRefType(this.GetType(typeIdx)?.Name))
+                if (classIdx >= this.TypeIdsCount || typeIdx >= this.TypeIdsCount || name >= this.StringIdsCount || !this.CheckRefType(this.GetType(classIdx)?.Name))
                 {
                     Error(DexError.ERR_BAD_FIELD_ID, false);
                 }
-                FieldPool[i] = new DexFieldId(this, typeIdx, parentIdx, name);
+                FieldPool[i] = new DexFieldId(this, classIdx, typeIdx, name);
             }
         }
 
