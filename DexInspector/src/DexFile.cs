@@ -1409,7 +1409,7 @@ namespace DexInspector
             return ParseEncodedValue(content, level, type, nameIdx);
         }
 
-        private IEnumerable<(int, int, EncodedValue)> ParseEncodedValue(byte[] content, int level, uint t, uint n)
+        private IEnumerable<(int, int, EncodedValue)> ParseEncodedValue(byte[] content, int level, uint annotationTypeIdx, uint annotationNameIdx)
         {
             var b = Reader.ReadByte();
             var vtype = (EncodedValueType) unchecked((byte) (b & 0x1f));
@@ -1532,7 +1532,7 @@ namespace DexInspector
                     }
                     break;
                 default:
-                    yield return (level, 0, new EncodedValue() { Type = vtype, Value = value, AnnotationNameIdx = n, AnnotationTypeIdx = t });
+                    yield return (level, 0, new EncodedValue() { Type = vtype, Value = value, AnnotationNameIdx = annotationNameIdx, AnnotationTypeIdx = annotationTypeIdx });
                     break;
             }
         }
