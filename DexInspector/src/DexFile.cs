@@ -1120,7 +1120,7 @@ namespace DexInspector
 
                 EncodedField[] sf = null;
                 EncodedField[] inf = null;
-                EncodedMethod[] cm = null;
+                EncodedMethod[] dm = null;
                 EncodedMethod[] vm = null;
 
                 if (classDataOff != 0)
@@ -1140,11 +1140,11 @@ namespace DexInspector
                         {
                             uint sfSize = ReadULeb128();
                             uint infSize = ReadULeb128();
-                            uint cmSize = ReadULeb128();
+                            uint dmSize = ReadULeb128();
                             uint vmSize = ReadULeb128();
                             sf = LoadEncFields(sfSize);
                             inf = LoadEncFields(infSize);
-                            cm = LoadEncMethods(cmSize);
+                            dm = LoadEncMethods(dmSize);
                             vm = LoadEncMethods(vmSize);
 
                             if (sf.Any(x => x.FieldId >= FieldIdsCount))
@@ -1157,12 +1157,12 @@ namespace DexInspector
                                 Error(DexError.ERR_BAD_CLASS_DATA_INSTANCE_FIELD, false);
                             }
 
-                            if (cm.Any(x => x.MethodId >= MethodIdsCount))
+                            if (dm.Any(x => x.MethodId >= MethodIdsCount))
                             {
                                 Error(DexError.ERR_BAD_CLASS_DATA_DIRECT_METHOD_ID, false);
                             }
 
-                            if (cm.Any(x => x.CodeOffs != 0 && (x.CodeOffs < DataOffs || x.CodeOffs + 16 > DataEnd)))
+                            if (dm.Any(x => x.CodeOffs != 0 && (x.CodeOffs < DataOffs || x.CodeOffs + 16 > DataEnd)))
                             {
                                 Error(DexError.ERR_BAD_CLASS_DATA_DIRECT_METHOD_CODE_OFF, false);
                             }
@@ -1192,16 +1192,16 @@ namespace DexInspector
                 {
                     inf = Array.Empty<EncodedField>();
                 }
-                if (cm == null)
+                if (dm == null)
                 {
-                    cm = Array.Empty<EncodedMethod>();
+                    dm = Array.Empty<EncodedMethod>();
                 }
                 if (vm == null)
                 {
                     vm = Array.Empty<EncodedMethod>();
                 }
 
-                ClassPool[i] = new DexClass(this, cls_tuples[i].Item1, cls_tuples[i].Item2, cls_tuples[i].Item3, cls_tuples[i].Item5, cls_tuples[i].Item6, iface, cls_tuples[i].Item8, sf, inf, cm, vm);
+                ClassPool[i] = new DexClass(this, cls_tuples[i].Item1, cls_tuples[i].Item2, cls_tuples[i].Item3, cls_tuples[i].Item5, cls_tuples[i].Item6, iface, cls_tuples[i].Item8, sf, inf, dm, vm);
             }
         }
 
