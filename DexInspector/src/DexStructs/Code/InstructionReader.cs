@@ -474,7 +474,7 @@ namespace DexInspector.DexStructs.Code {
 			switch (type) {
 			// bytes starts at the ident word, so size is at offset 2, first_key at 4 and the
 			// targets at 8.
-			case 0x0100: { // packed-switch-payload
+			case (ushort)Bytecode.PackedSwitchPayload: {
 				var size = Swap.Bswap(BitConverter.ToUInt16(bytes.Slice(2)));
 				// first_key is the case value for targets[0], and each later target's key is one
 				// higher.
@@ -485,7 +485,7 @@ namespace DexInspector.DexStructs.Code {
 					intTargets[i] = (int)Swap.Bswap(BitConverter.ToUInt32(targets.Slice(i * 4)));
 				return new(firstKey, intTargets);
 			}
-			case 0x0200: { // sparse-switch-payload
+			case (ushort)Bytecode.SparseSwitchPayload: {
 				var size = Swap.Bswap(BitConverter.ToUInt16(bytes.Slice(2)));
 				// Both arrays start after the 4-byte ident and size, and the second starts size*4
 				// bytes after the first. With size 2 they span bytes 4..11 and 12..19 of the
@@ -509,7 +509,7 @@ namespace DexInspector.DexStructs.Code {
 			//  ushort size
 			//	uint element_count
 			//  ubyte[element_count * size] data
-			if (Swap.Bswap(BitConverter.ToUInt16(bytes)) != 0x0300)
+			if (Swap.Bswap(BitConverter.ToUInt16(bytes)) != (ushort)Bytecode.FillArrayDataPayload)
 				throw new InvalidDataException("Not fill-array-data-payload");
 			var elSize = Swap.Bswap(BitConverter.ToUInt16(bytes.Slice(2)));
 			var elCount = Swap.Bswap(BitConverter.ToUInt32(bytes.Slice(4)));
