@@ -608,13 +608,13 @@ namespace DexInspector
                 int size = (int)(end - start);
                 try
                 {
-                    Strings.SetString((int)i, (int)start, size);
+                    Strings.SetString(i, (int)start, size);
                     // Only short strings are decoded here, since every marker compared below is
                     // well under 64 bytes; this also keeps the scan from filling the cache with
                     // long strings.
                     if (size < 64)
                     {
-                        string str = Strings.GetString((int)i);
+                        string str = Strings.GetString(i);
                         if (str == "emitter: jack-4.12")
                         {
                             result.dexFacts.Add(DexFacts.JACK_4_12);
@@ -951,7 +951,7 @@ namespace DexInspector
                 // Disallow field refs beyond end of section.
                 if (dataFieldIdx >= fieldIdsCount)
                 {
-                    result.errorSubCode = (int)i;
+                    result.errorSubCode = i;
                     return false;
                 }
             }

@@ -439,7 +439,7 @@ namespace DexInspector
             }
             else
             {
-                if (LinkOffs >= DexSize || (uint) (LinkOffs + LinkSize) > DexSize)
+                if (LinkOffs >= DexSize || (LinkOffs + LinkSize) > DexSize)
                 {
                     Error(DexError.ERR_LINK_TOO_BIG, true);
                 }
@@ -616,7 +616,7 @@ namespace DexInspector
                     StringPool.SetString(stringOffset.idx, (int)strBeg, strSize);
                     if (strSize < 64)
                     {
-                        var str = StringPool.GetString((int)stringOffset.idx);
+                        var str = StringPool.GetString(stringOffset.idx);
                         if (str == "emitter: jack-4.12")
                         {
                             Facts.Add(DexFacts.JACK_4_12);
@@ -1413,7 +1413,7 @@ namespace DexInspector
         {
             var b = Reader.ReadByte();
             var vtype = (EncodedValueType) unchecked((byte) (b & 0x1f));
-            var vargtype = (byte) unchecked((byte) ((b >> 5) & 0x7));
+            var vargtype = unchecked((byte) ((b >> 5) & 0x7));
             ulong value = 0;
             
             var highestBit = 0;
