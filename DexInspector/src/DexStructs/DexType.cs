@@ -2,8 +2,7 @@ using System.Text;
 
 namespace DexInspector.DexStructs {
   /// <summary>
-  /// TypeStringId is used as a string index directly by Name, even though the constructor argument
-  /// is named typeIdx.
+  /// TypeStringId is the string index of the type descriptor, which Name looks up on each access.
   /// </summary>
   public class DexType {
     public readonly DexFile Dex;
@@ -11,9 +10,9 @@ namespace DexInspector.DexStructs {
 
     public string Name => Dex.GetString(TypeStringId);
 
-    public DexType(DexFile dex, uint typeIdx) {
+    public DexType(DexFile dex, uint typeStringId) {
       Dex = dex;
-      TypeStringId = typeIdx;
+      TypeStringId = typeStringId;
     }
 
     public override string ToString() {
