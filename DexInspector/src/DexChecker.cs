@@ -162,12 +162,11 @@ namespace DexInspector
                 cacheSize = 0;
             }
             /// <summary>
-            /// The tuple holds (start, byte length), though the parameter is named end; GetString
-            /// reads Item2 as the length.
+            /// The tuple holds (start, byte length); GetString reads Item2 as the length.
             /// </summary>
-            public void SetString(int id, int start, int end)
+            public void SetString(int id, int start, int length)
             {
-                dexStrings[id] = (start, end);
+                dexStrings[id] = (start, length);
                 dexStringCache[id] = null;
             }
             public string GetString(int id)

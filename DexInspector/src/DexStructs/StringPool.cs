@@ -27,8 +27,8 @@ namespace DexInspector.DexStructs {
     /// <summary>
     /// Clears the cached text so a changed range is decoded again.
     /// </summary>
-    public void SetString(int id, int start, int end) {
-      DexStrings[id] = (start, end);
+    public void SetString(int id, int start, int length) {
+      DexStrings[id] = (start, length);
       dexStringCache[id] = null;
     }
 
