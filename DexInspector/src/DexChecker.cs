@@ -249,11 +249,11 @@ namespace DexInspector
                 checkMethods, checkClasses };
         }
 
-        private bool skipCrcCheck;
+        private bool skipChecksumCheck;
 
-        public DexChecker(bool skipCrc) : this()
+        public DexChecker(bool skipChecksum) : this()
         {
-            skipCrcCheck = skipCrc;
+            skipChecksumCheck = skipChecksum;
         }
 
         public void Reset()
@@ -1187,17 +1187,17 @@ namespace DexInspector
                 return DexError.ERR_CUTTED;
 
 
-            if (!skipCrcCheck)
+            if (!skipChecksumCheck)
             {
-                var expectedCrc32 = getUint32(8);
+                var expectedAdler32 = getUint32(8);
                 // The checksum covers everything after the magic and the checksum field itself, so
                 // it starts at byte 12 and runs for fileSize - 12 bytes; the header must be read
                 // before any table is trusted.
-                uint actualCrc32 = GetAdler32(dexData, 8 + 4, (int)fileSize - 8 - 4);
-                if (expectedCrc32 != actualCrc32)
+                uint actualAdler32 = GetAdler32(dexData, 8 + 4, (int)fileSize - 8 - 4);
+                if (expectedAdler32 != actualAdler32)
                 {
-                    result.errorCode = (int)expectedCrc32;
-                    result.errorSubCode = (int)actualCrc32;
+                    result.errorCode = (int)expectedAdler32;
+                    result.errorSubCode = (int)actualAdler32;
                     return DexError.ERR_BAD_CHECKSUM;
                 }
             }
