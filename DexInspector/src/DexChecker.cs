@@ -666,9 +666,9 @@ namespace DexInspector
             // starts, meaning string data is not laid out in id order.
             for (int i = 1; i < Strings.dexStrings.Length; i++)
             {
-                int off = Strings.dexStrings[i].Item1 + Strings.dexStrings[i].Item2;
-                int dopOff = Strings.dexStrings[i - 1].Item1;
-                if (off < dopOff)
+                int end = Strings.dexStrings[i].Item1 + Strings.dexStrings[i].Item2;
+                int prevStart = Strings.dexStrings[i - 1].Item1;
+                if (end < prevStart)
                 {
                     result.dexFacts.Add(DexFacts.UNSORTED_STRING_TABLE);
                     break;
