@@ -212,20 +212,20 @@ namespace DexInspector
         #region DexClass class
         public class DexClass
         {
-            DexChecker dexInfo;
+            DexChecker dex;
             private uint typeId;
             private uint superId;
 
             public uint TypeId => typeId;
             public uint SuperId => superId;
-            public DexChecker Dex => dexInfo;
+            public DexChecker Dex => dex;
             public DexClass(DexChecker di, uint nid, uint sid)
             {
-                dexInfo = di;
+                dex = di;
                 typeId = nid;
                 superId = sid;
             }
-            public string Name => dexInfo.GetTypeString(typeId);
+            public string Name => dex.GetTypeString(typeId);
         }
         #endregion
 
