@@ -948,8 +948,7 @@ namespace DexInspector
             ushort[] result = new ushort[size];
             for (uint i = 0; i < size; i++)
             {
-                ushort typeId = Bswap(Reader.ReadUInt16());
-                result[i] = typeId;
+                result[i] = Bswap(Reader.ReadUInt16());
             }
 
             return result;
