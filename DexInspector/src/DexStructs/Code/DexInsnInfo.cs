@@ -10,9 +10,9 @@ namespace DexInspector.DexStructs.Code {
     public int Length;
     public string Name;
 
-    public DexInsnInfo(int l, string n) {
-      Length = l;
-      Name = n;
+    public DexInsnInfo(int length, string name) {
+      Length = length;
+      Name = name;
     }
   }
 }
