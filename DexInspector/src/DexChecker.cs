@@ -162,12 +162,11 @@ namespace DexInspector
                 cacheSize = 0;
             }
             /// <summary>
-            /// The tuple holds (start, byte length), though the parameter is named end; GetString
-            /// reads Item2 as the length.
+            /// The tuple holds (start, byte length); GetString reads Item2 as the length.
             /// </summary>
-            public void SetString(int id, int start, int end)
+            public void SetString(int id, int start, int length)
             {
-                dexStrings[id] = (start, end);
+                dexStrings[id] = (start, length);
                 dexStringCache[id] = null;
             }
             public string GetString(int id)
@@ -213,20 +212,20 @@ namespace DexInspector
         #region DexClass class
         public class DexClass
         {
-            DexChecker dexInfo;
+            DexChecker dex;
             private uint typeId;
             private uint superId;
 
             public uint TypeId => typeId;
             public uint SuperId => superId;
-            public DexChecker Dex => dexInfo;
+            public DexChecker Dex => dex;
             public DexClass(DexChecker di, uint nid, uint sid)
             {
-                dexInfo = di;
+                dex = di;
                 typeId = nid;
                 superId = sid;
             }
-            public string Name => dexInfo.GetTypeString(typeId);
+            public string Name => dex.GetTypeString(typeId);
         }
         #endregion
 
@@ -250,11 +249,11 @@ namespace DexInspector
                 checkMethods, checkClasses };
         }
 
-        private bool skipCrcCheck;
+        private bool skipChecksumCheck;
 
-        public DexChecker(bool skipCrc) : this()
+        public DexChecker(bool skipChecksum) : this()
         {
-            skipCrcCheck = skipCrc;
+            skipChecksumCheck = skipChecksum;
         }
 
         public void Reset()
@@ -608,13 +607,13 @@ namespace DexInspector
                 int size = (int)(end - start);
                 try
                 {
-                    Strings.SetString((int)i, (int)start, size);
+                    Strings.SetString(i, (int)start, size);
                     // Only short strings are decoded here, since every marker compared below is
                     // well under 64 bytes; this also keeps the scan from filling the cache with
                     // long strings.
                     if (size < 64)
                     {
-                        string str = Strings.GetString((int)i);
+                        string str = Strings.GetString(i);
                         if (str == "emitter: jack-4.12")
                         {
                             result.dexFacts.Add(DexFacts.JACK_4_12);
@@ -667,9 +666,9 @@ namespace DexInspector
             // starts, meaning string data is not laid out in id order.
             for (int i = 1; i < Strings.dexStrings.Length; i++)
             {
-                int off = Strings.dexStrings[i].Item1 + Strings.dexStrings[i].Item2;
-                int dopOff = Strings.dexStrings[i - 1].Item1;
-                if (off < dopOff)
+                int end = Strings.dexStrings[i].Item1 + Strings.dexStrings[i].Item2;
+                int prevStart = Strings.dexStrings[i - 1].Item1;
+                if (end < prevStart)
                 {
                     result.dexFacts.Add(DexFacts.UNSORTED_STRING_TABLE);
                     break;
@@ -951,7 +950,7 @@ namespace DexInspector
                 // Disallow field refs beyond end of section.
                 if (dataFieldIdx >= fieldIdsCount)
                 {
-                    result.errorSubCode = (int)i;
+                    result.errorSubCode = i;
                     return false;
                 }
             }
@@ -1188,17 +1187,17 @@ namespace DexInspector
                 return DexError.ERR_CUTTED;
 
 
-            if (!skipCrcCheck)
+            if (!skipChecksumCheck)
             {
-                var expectedCrc32 = getUint32(8);
+                var expectedAdler32 = getUint32(8);
                 // The checksum covers everything after the magic and the checksum field itself, so
                 // it starts at byte 12 and runs for fileSize - 12 bytes; the header must be read
                 // before any table is trusted.
-                uint actualCrc32 = GetAdler32(dexData, 8 + 4, (int)fileSize - 8 - 4);
-                if (expectedCrc32 != actualCrc32)
+                uint actualAdler32 = GetAdler32(dexData, 8 + 4, (int)fileSize - 8 - 4);
+                if (expectedAdler32 != actualAdler32)
                 {
-                    result.errorCode = (int)expectedCrc32;
-                    result.errorSubCode = (int)actualCrc32;
+                    result.errorCode = (int)expectedAdler32;
+                    result.errorSubCode = (int)actualAdler32;
                     return DexError.ERR_BAD_CHECKSUM;
                 }
             }

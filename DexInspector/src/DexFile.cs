@@ -439,7 +439,7 @@ namespace DexInspector
             }
             else
             {
-                if (LinkOffs >= DexSize || (uint) (LinkOffs + LinkSize) > DexSize)
+                if (LinkOffs >= DexSize || (LinkOffs + LinkSize) > DexSize)
                 {
                     Error(DexError.ERR_LINK_TOO_BIG, true);
                 }
@@ -575,7 +575,7 @@ namespace DexInspector
             StringPool = new StringPool(this, (int)StringIdsCount);
 
             // Guessing of jack-style and javac-style anonymous methods
-            byte set1 = 0, get1 = 0, wra1 = 0, acc021 = 0, acc011 = 0, acc111 = 0;
+            byte dexSet0 = 0, dexGet0 = 0, dexWrap0 = 0, javacAcm002 = 0, javacAcm000 = 0, javacAcm100 = 0;
 
             long prevStrEnd = 0; // sorting issue
 
@@ -616,7 +616,7 @@ namespace DexInspector
                     StringPool.SetString(stringOffset.idx, (int)strBeg, strSize);
                     if (strSize < 64)
                     {
-                        var str = StringPool.GetString((int)stringOffset.idx);
+                        var str = StringPool.GetString(stringOffset.idx);
                         if (str == "emitter: jack-4.12")
                         {
                             Facts.Add(DexFacts.JACK_4_12);
@@ -639,27 +639,27 @@ namespace DexInspector
                         }
                         else if (str == "-set0")
                         {
-                            set1 = 1;
+                            dexSet0 = 1;
                         }
                         else if (str == "-get0")
                         {
-                            get1 = 1;
+                            dexGet0 = 1;
                         }
                         else if (str == "-wrap0")
                         {
-                            wra1 = 1;
+                            dexWrap0 = 1;
                         }
                         else if (str == "access$002")
                         {
-                            acc021 = 1;
+                            javacAcm002 = 1;
                         }
                         else if (str == "access$000")
                         {
-                            acc011 = 1;
+                            javacAcm000 = 1;
                         }
                         else if (str == "access$100")
                         {
-                            acc111 = 1;
+                            javacAcm100 = 1;
                         }
                     }
                 }
@@ -678,11 +678,11 @@ namespace DexInspector
                 }
             }
 
-            if (set1 + get1 + wra1 >= 2)
+            if (dexSet0 + dexGet0 + dexWrap0 >= 2)
             {
                 Facts.Add(DexFacts.JACK_ANON_METHODS);
             }
-            if (acc011 + acc021 + acc111 >= 2)
+            if (javacAcm000 + javacAcm002 + javacAcm100 >= 2)
             {
                 Facts.Add(DexFacts.JAVAC_ANON_METHODS);
             }
@@ -948,8 +948,7 @@ namespace DexInspector
             ushort[] result = new ushort[size];
             for (uint i = 0; i < size; i++)
             {
-                ushort typeId = Bswap(Reader.ReadUInt16());
-                result[i] = typeId;
+                result[i] = Bswap(Reader.ReadUInt16());
             }
 
             return result;
@@ -984,14 +983,14 @@ namespace DexInspector
             this.FieldPool = new DexFieldId[this.FieldIdsCount];
             for (uint i = 0; i < this.FieldIdsCount; i++)
             {
+                uint classIdx = Bswap(Reader.ReadUInt16());
                 uint typeIdx = Bswap(Reader.ReadUInt16());
-                uint parentIdx = Bswap(Reader.ReadUInt16());
                 uint name = Bswap(Reader.ReadUInt32());
-                if (typeIdx >= this.TypeIdsCount || parentIdx >= this.TypeIdsCount || name >= this.StringIdsCount || !this.CheckRefType(this.GetType(typeIdx)?.Name))
+                if (classIdx >= this.TypeIdsCount || typeIdx >= this.TypeIdsCount || name >= this.StringIdsCount || !this.CheckRefType(this.GetType(classIdx)?.Name))
                 {
                     Error(DexError.ERR_BAD_FIELD_ID, false);
                 }
-                FieldPool[i] = new DexFieldId(this, typeIdx, parentIdx, name);
+                FieldPool[i] = new DexFieldId(this, classIdx, typeIdx, name);
             }
         }
 
@@ -1120,7 +1119,7 @@ namespace DexInspector
 
                 EncodedField[] sf = null;
                 EncodedField[] inf = null;
-                EncodedMethod[] cm = null;
+                EncodedMethod[] dm = null;
                 EncodedMethod[] vm = null;
 
                 if (classDataOff != 0)
@@ -1140,11 +1139,11 @@ namespace DexInspector
                         {
                             uint sfSize = ReadULeb128();
                             uint infSize = ReadULeb128();
-                            uint cmSize = ReadULeb128();
+                            uint dmSize = ReadULeb128();
                             uint vmSize = ReadULeb128();
                             sf = LoadEncFields(sfSize);
                             inf = LoadEncFields(infSize);
-                            cm = LoadEncMethods(cmSize);
+                            dm = LoadEncMethods(dmSize);
                             vm = LoadEncMethods(vmSize);
 
                             if (sf.Any(x => x.FieldId >= FieldIdsCount))
@@ -1157,12 +1156,12 @@ namespace DexInspector
                                 Error(DexError.ERR_BAD_CLASS_DATA_INSTANCE_FIELD, false);
                             }
 
-                            if (cm.Any(x => x.MethodId >= MethodIdsCount))
+                            if (dm.Any(x => x.MethodId >= MethodIdsCount))
                             {
                                 Error(DexError.ERR_BAD_CLASS_DATA_DIRECT_METHOD_ID, false);
                             }
 
-                            if (cm.Any(x => x.CodeOffs != 0 && (x.CodeOffs < DataOffs || x.CodeOffs + 16 > DataEnd)))
+                            if (dm.Any(x => x.CodeOffs != 0 && (x.CodeOffs < DataOffs || x.CodeOffs + 16 > DataEnd)))
                             {
                                 Error(DexError.ERR_BAD_CLASS_DATA_DIRECT_METHOD_CODE_OFF, false);
                             }
@@ -1192,16 +1191,16 @@ namespace DexInspector
                 {
                     inf = Array.Empty<EncodedField>();
                 }
-                if (cm == null)
+                if (dm == null)
                 {
-                    cm = Array.Empty<EncodedMethod>();
+                    dm = Array.Empty<EncodedMethod>();
                 }
                 if (vm == null)
                 {
                     vm = Array.Empty<EncodedMethod>();
                 }
 
-                ClassPool[i] = new DexClass(this, cls_tuples[i].Item1, cls_tuples[i].Item2, cls_tuples[i].Item3, cls_tuples[i].Item5, cls_tuples[i].Item6, iface, cls_tuples[i].Item8, sf, inf, cm, vm);
+                ClassPool[i] = new DexClass(this, cls_tuples[i].Item1, cls_tuples[i].Item2, cls_tuples[i].Item3, cls_tuples[i].Item5, cls_tuples[i].Item6, iface, cls_tuples[i].Item8, sf, inf, dm, vm);
             }
         }
 
@@ -1409,11 +1408,11 @@ namespace DexInspector
             return ParseEncodedValue(content, level, type, nameIdx);
         }
 
-        private IEnumerable<(int, int, EncodedValue)> ParseEncodedValue(byte[] content, int level, uint t, uint n)
+        private IEnumerable<(int, int, EncodedValue)> ParseEncodedValue(byte[] content, int level, uint annotationTypeIdx, uint annotationNameIdx)
         {
             var b = Reader.ReadByte();
             var vtype = (EncodedValueType) unchecked((byte) (b & 0x1f));
-            var vargtype = (byte) unchecked((byte) ((b >> 5) & 0x7));
+            var vargtype = unchecked((byte) ((b >> 5) & 0x7));
             ulong value = 0;
             
             var highestBit = 0;
@@ -1532,7 +1531,7 @@ namespace DexInspector
                     }
                     break;
                 default:
-                    yield return (level, 0, new EncodedValue() { Type = vtype, Value = value, AnnotationNameIdx = n, AnnotationTypeIdx = t });
+                    yield return (level, 0, new EncodedValue() { Type = vtype, Value = value, AnnotationNameIdx = annotationNameIdx, AnnotationTypeIdx = annotationTypeIdx });
                     break;
             }
         }
