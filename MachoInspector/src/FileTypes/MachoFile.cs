@@ -15,7 +15,7 @@ namespace MachoInspector.FileTypes;
 public class MachoFile : OsxFile
 {
     private const uint CPU_ARCH_ABI64      = 0x01000000;
-    private const uint CPU_SUBTYPE_LIB64   = 0x80000000;
+    private const uint INDIRECT_SYMBOL_LOCAL = 0x80000000;
     private const int  MAX_EXPORT_COUNT    = 0x4000;
     private const int  MAX_IMPORT_COUNT    = 0x10000;
     private const int  MAX_EXPORT_STR_LENGTH = 2000;
@@ -1321,7 +1321,7 @@ public class MachoFile : OsxFile
                             continue;
                         }
                         ulong imp_offset = sectStartInSegment + (ulong)i * elementSize;
-                        if (idx == CPU_SUBTYPE_LIB64)
+                        if (idx == INDIRECT_SYMBOL_LOCAL)
                         {
                             // Stripped symbols 
                             yield return new OldImportCommand()
