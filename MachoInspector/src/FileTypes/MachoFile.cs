@@ -1079,9 +1079,9 @@ public class MachoFile : OsxFile
             ImportCommand ii = new ImportCommand() { Seg = null, Lazy = false };
             while (!done && bar.Position < bar.Length)
             {
-                byte immediate = rdr.ReadByte();
-                BindOpcode opcode = (BindOpcode)(immediate & Macros.BIND_OPCODE_MASK);
-                byte imm = (byte)(immediate & Macros.BIND_IMMEDIATE_MASK);
+                byte opcodeByte = rdr.ReadByte();
+                BindOpcode opcode = (BindOpcode)(opcodeByte & Macros.BIND_OPCODE_MASK);
+                byte imm = (byte)(opcodeByte & Macros.BIND_IMMEDIATE_MASK);
                 switch (opcode)
                 {
                     case BindOpcode.DONE:
@@ -1165,9 +1165,9 @@ public class MachoFile : OsxFile
             ii.Lazy = true;
             while (!done && bar.Position < bar.Length)
             {
-                byte immediate = rdr.ReadByte();
-                BindOpcode opcode = (BindOpcode)(immediate & Macros.BIND_OPCODE_MASK);
-                byte imm = (byte)(immediate & Macros.BIND_IMMEDIATE_MASK);
+                byte opcodeByte = rdr.ReadByte();
+                BindOpcode opcode = (BindOpcode)(opcodeByte & Macros.BIND_OPCODE_MASK);
+                byte imm = (byte)(opcodeByte & Macros.BIND_IMMEDIATE_MASK);
                 switch (opcode)
                 {
                     case BindOpcode.SET_DYLIB_ORDINAL_IMM:
@@ -1226,9 +1226,9 @@ public class MachoFile : OsxFile
             ii.LibraryOrdinal = -3; // weak binds name no library: looked up in all images
             while (!done && bar.Position < bar.Length)
             {
-                byte immediate = rdr.ReadByte();
-                BindOpcode opcode = (BindOpcode)(immediate & Macros.BIND_OPCODE_MASK);
-                byte imm = (byte)(immediate & Macros.BIND_IMMEDIATE_MASK);
+                byte opcodeByte = rdr.ReadByte();
+                BindOpcode opcode = (BindOpcode)(opcodeByte & Macros.BIND_OPCODE_MASK);
+                byte imm = (byte)(opcodeByte & Macros.BIND_IMMEDIATE_MASK);
                 switch (opcode)
                 {
                     case BindOpcode.DONE:
