@@ -1183,7 +1183,7 @@ public class MachoFile : OsxFile
                         }
                         else
                         {
-                            ii.LibraryOrdinal = (sbyte)(0xF0 | imm);
+                            ii.LibraryOrdinal = (sbyte)(Macros.BIND_OPCODE_MASK | imm);
                         }
                         break;
                     case BindOpcode.SET_SYMBOL_TRAILING_FLAGS_IMM:
