@@ -17,7 +17,7 @@ namespace MachoInspector.FileTypes
         public IReadOnlyCollection<ChildFile> Children => FatChildren.AsReadOnly();
         public IEnumerable<MachoFile> ValidChildren => FatChildren.Select(x => x.File as MachoFile).Where(x => x != null);
 
-        internal FatFile(Stream file, bool is64Bit, bool isBe, bool leavOpen) : base(file, is64Bit, isBe, leavOpen)
+        internal FatFile(Stream file, bool is64Bit, bool isBe, bool leaveOpen) : base(file, is64Bit, isBe, leaveOpen)
         {
             FatChildren = new List<ChildFile>();
         }
