@@ -91,8 +91,8 @@ public class MachoFile : OsxFile
             _Header64.Reserved = Bswap(_Header64.Reserved);
             List<LinkeditDataCommand> tries = new();
             List<ChainBindEntry> binds = new();
-            List<ChainRebaseEntry> rebas = new();
-            ParseLoadCommands(tries, binds, rebas);
+            List<ChainRebaseEntry> rebases = new();
+            ParseLoadCommands(tries, binds, rebases);
             ParseImportExport(tries, binds);
             ParseInitTermFuncs();
             LoadSuccess = true;
@@ -179,7 +179,7 @@ public class MachoFile : OsxFile
         }
     }
 
-    private void ParseLoadCommands(List<LinkeditDataCommand> exportTries, List<ChainBindEntry> binds, List<ChainRebaseEntry> rebas)
+    private void ParseLoadCommands(List<LinkeditDataCommand> exportTries, List<ChainBindEntry> binds, List<ChainRebaseEntry> rebases)
     {
         List<DylibInfo> dylibs = new List<DylibInfo>();
         List<SegmentInfo> segs = new List<SegmentInfo>();
@@ -399,9 +399,9 @@ public class MachoFile : OsxFile
                     d.Command.CmdSize = Bswap(d.Command.CmdSize);
                     d.DataOff = Bswap(d.DataOff);
                     d.DataSize = Bswap(d.DataSize);
-                    (List<ChainBindEntry>? newBinds, List<ChainRebaseEntry>? newRebas) = ParseChainedFixups(d);
+                    (List<ChainBindEntry>? newBinds, List<ChainRebaseEntry>? newRebases) = ParseChainedFixups(d);
                     binds.AddRange(newBinds);
-                    rebas.AddRange(newRebas);
+                    rebases.AddRange(newRebases);
                 }
                 catch(Exception e)
                 {
