@@ -67,25 +67,25 @@ namespace MachoInspector.MachoStructs.Sign
 			}
 		}
 
-        private MachoInspector.Plist.PlistFile? ParsedEntitelemnts;
+        private MachoInspector.Plist.PlistFile? ParsedEntitlements;
         public PlistFile? Entitlements {
 			get {
 				// Once parsing has failed it is never attempted again, so later reads return null
 				// cheaply.
 				if (EntParsingFailed || EntitlementsPos.Item2 == 0)
 					return null;
-				if (ParsedEntitelemnts == null)
+				if (ParsedEntitlements == null)
 					try {
 						using (PlistParser parser = new())
-							ParsedEntitelemnts = parser.LoadFromStream(EntitlementsData(), false);
+							ParsedEntitlements = parser.LoadFromStream(EntitlementsData(), false);
 
-						if (ParsedEntitelemnts == null)
+						if (ParsedEntitlements == null)
 							EntParsingFailed = true;
 					} catch {
 						EntParsingFailed = true;
 					}
 
-				return ParsedEntitelemnts;
+				return ParsedEntitlements;
 			}
 		}
 
