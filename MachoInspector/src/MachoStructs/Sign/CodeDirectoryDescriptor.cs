@@ -38,13 +38,13 @@ namespace MachoInspector.MachoStructs.Sign
         private string? ReadIdentifier()
         {
             long identOffset = Sig.Offset + CDirOffset + CodeDir.identOffset;
-            int maxIds = (int)Math.Max((CodeDir.Blob!.Length - CodeDir.identOffset), 65535u);
-            using (Stream? buffer = Sig.Parent.GetBuffer(identOffset, maxIds))
+            int maxLength = (int)Math.Max((CodeDir.Blob!.Length - CodeDir.identOffset), 65535u);
+            using (Stream? buffer = Sig.Parent.GetBuffer(identOffset, maxLength))
             {
                 if (buffer == null)
                     return null;
                 using (BinaryReader br = new BinaryReader(buffer))
-                    return FileTypes.MachoFile.ReadString(br, maxIds);
+                    return FileTypes.MachoFile.ReadString(br, maxLength);
             }
         }
 
