@@ -915,7 +915,7 @@ public class MachoFile : OsxFile
                 {
                     throw new InvalidDataException("Uleb128 too long");
                 }
-                long data = (long)(b & 0x7F);
+                long data = b & 0x7F;
                 value |= data << shift;
                 shift += 7;
             } while ((b & 0x80) != 0);
@@ -1363,7 +1363,7 @@ public class MachoFile : OsxFile
         List<ulong> result = new List<ulong>();
         foreach (var section in sects)
         {
-            using (Stream? buf = GetBuffer((long)section.Offset, (long)section.Size))
+            using (Stream? buf = GetBuffer(section.Offset, (long)section.Size))
             {
                 if (buf == null)
                 {

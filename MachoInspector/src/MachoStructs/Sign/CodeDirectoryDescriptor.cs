@@ -76,8 +76,8 @@ namespace MachoInspector.MachoStructs.Sign
 
         public Stream? CDBuffer()
         {
-            Stream? buf = Sig.Parent.GetBuffer(Sig.Offset + CDirOffset, (long)CodeDir.Blob.Length);
-            if (buf == null || buf.Length < (long)CodeDir.Blob.Length)
+            Stream? buf = Sig.Parent.GetBuffer(Sig.Offset + CDirOffset, CodeDir.Blob.Length);
+            if (buf == null || buf.Length < CodeDir.Blob.Length)
             {
                 buf?.Dispose();
                 return null;
@@ -109,9 +109,9 @@ namespace MachoInspector.MachoStructs.Sign
 
             int pageSize = cd.pageSize == 0 ? 0 : 1 << cd.pageSize;
             long specialHashesLength = (long)cd.nSpecialSlots * (long)cd.hashSize;
-            if (specialHashesLength > (long)cd.hashOffset)
+            if (specialHashesLength > cd.hashOffset)
                 return false;
-            long specialHashesStart = (long)cd.hashOffset - specialHashesLength;
+            long specialHashesStart = cd.hashOffset - specialHashesLength;
             long allHashesLength = ((long)cd.nSpecialSlots + (long)cd.nCodeSlots) * (long)cd.hashSize;
             if (specialHashesStart + allHashesLength > cdData.Length)
                 return false;
@@ -143,7 +143,7 @@ namespace MachoInspector.MachoStructs.Sign
                         thisHash = hasher.ComputeHash(strm);
                         if (cd.hashType == CSHashType.SHA256_TRUNCATED)
                         {
-                            if ((long)cd.hashSize > thisHash.Length)
+                            if (cd.hashSize > thisHash.Length)
                                 return false;
                             thisHash = thisHash.AsSpan(0, (int)cd.hashSize).ToArray();
                         }
