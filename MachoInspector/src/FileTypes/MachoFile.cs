@@ -1002,7 +1002,7 @@ public class MachoFile : OsxFile
             {
                 BarrierStream bar = (BarrierStream)rdr.BaseStream;
                 long tistart = rdr.BaseStream.Position;
-                ulong flags = 0, rebase = 0, ordinal = 0;
+                ulong flags = 0, imageOffset = 0, ordinal = 0;
                 string? libName = null;
                 bar.Push(0, termInfoSize);
                 try
@@ -1015,7 +1015,7 @@ public class MachoFile : OsxFile
                     }
                     else
                     {
-                        rebase = ReadULeb128(rdr);
+                        imageOffset = ReadULeb128(rdr);
 
                         if ((flags & TrieEntry.EXPORT_SYMBOL_FLAGS_STUB_AND_RESOLVER) != 0)
                         {
@@ -1027,7 +1027,7 @@ public class MachoFile : OsxFile
                 {
                     bar.Pop();
                 }
-                entry = new TrieEntry(this, prefix, flags, ordinal, rebase, libName);
+                entry = new TrieEntry(this, prefix, flags, ordinal, imageOffset, libName);
                 if (rdr.BaseStream.Seek(tistart + termInfoSize, SeekOrigin.Begin) != tistart + termInfoSize)
                 {
                     throw new IOException();
