@@ -25,9 +25,9 @@ namespace MachoInspector.MachoStructs
             get => FileSize != 0 && (FileOff < 0 || FileOff >= (ulong)Macho.FileSize || (FileOff + FileSize) > (ulong)Macho.FileSize);
         }
 
-        public SegmentInfo(MachoFile p, Segment curSegment, long pos)
+        public SegmentInfo(MachoFile macho, Segment curSegment, long pos)
         {
-            Macho = p;
+            Macho = macho;
             EndPos = pos;
             Is64 = false;
             Name = OsxFile.GetString(curSegment.GetSegName());
@@ -41,9 +41,9 @@ namespace MachoInspector.MachoStructs
             Flags = curSegment.Flags;
         }
 
-        public SegmentInfo(MachoFile p, Segment64 curSegment, long pos)
+        public SegmentInfo(MachoFile macho, Segment64 curSegment, long pos)
         {
-            Macho = p;
+            Macho = macho;
             EndPos = pos;
             Is64 = true;
             Name = OsxFile.GetString(curSegment.GetSegName());
