@@ -36,7 +36,7 @@ public class CalrivioMachoParser : AbstractParser
             new KMachoSymbol(
                x.Name,
                x.NValue,
-               (x.NType & 0x1) != 0));
+               x.External));
 
    private IEnumerable<KMachoImport> Imports(MachoFile mf) =>
       mf?.Imports?
