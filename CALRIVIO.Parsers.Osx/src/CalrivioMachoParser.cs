@@ -106,7 +106,7 @@ public class CalrivioMachoParser : AbstractParser
    /// <summary>
    /// Preferred subject attributes, listed in priority order for picking a short certificate name.
    /// </summary>
-   private static DerObjectIdentifier[] ExpectedSymbols =
+   private static DerObjectIdentifier[] ShortNameAttributes =
       { X509Name.CN, X509Name.O, X509Name.OU, X509Name.C };
 
    private KMachoSummary MachoSummary(MachoFile mf) =>
@@ -127,7 +127,7 @@ public class CalrivioMachoParser : AbstractParser
    {
       // The first non-empty attribute wins, so a subject with both CN and O shows only the CN.
       var names =
-         ExpectedSymbols
+         ShortNameAttributes
             .Select(x =>
                n?.GetValueList(x).FirstOrDefault()).Where(x =>
                   !string.IsNullOrEmpty(x));
