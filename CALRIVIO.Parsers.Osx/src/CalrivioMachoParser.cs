@@ -61,14 +61,14 @@ public class CalrivioMachoParser : AbstractParser
       return
          mf?.Segments?
             .SelectMany(x => x.Sections)
-            .Select(t);
+            .Select(ToSection);
 
 
-      KMachoSection t(SectionInfo x)
+      KMachoSection ToSection(SectionInfo x)
       {
          var entropy =
             SectionEntropy(x);
-         var section =
+         return
             new KMachoSection(
                x.SectName,
                x.Segment.Name,
@@ -76,8 +76,6 @@ public class CalrivioMachoParser : AbstractParser
                x.Addr,
                x.Size,
                entropy);
-
-         return section;
       }
    }
 
