@@ -147,7 +147,7 @@ public class CalrivioMachoParser : AbstractParser
          cert.Cert?.SubjectDN?.ToString(),
          cert.Cert?.IssuerDN?.ToString());
 
-   private IEnumerable<KMachoSignedData> MachoSig(MachoSignature sig) =>
+   private IEnumerable<KMachoSignedData> SignedData(MachoSignature sig) =>
       sig?.Signatures
          .Select(x =>
             new KMachoSignedData(
@@ -166,7 +166,7 @@ public class CalrivioMachoParser : AbstractParser
       mf?.SigBlock is { } x
          ? new KMachoSigBlock(
             EntitlementsXml(x),
-            MachoSig(x)?.ToList())
+            SignedData(x)?.ToList())
          : null;
 
    private IEnumerable<KMachoLoadCommand> LoadCommands(MachoFile mf) =>
