@@ -111,7 +111,7 @@ public class CalrivioMachoParser : AbstractParser
       mf != null
          ? new KMachoSummary(
                mf.Header.FileType.ToString().Replace("MH_", ""),
-               (uint?)mf.Header.Magic,
+               mf.Header.Magic,
                mf.Header.CpuType.ToString().Replace("CPU_TYPE_", ""),
                mf.SelfDylib?.Name,
                mf.EntryPoint,
