@@ -28,19 +28,19 @@ namespace CALRIVIO.Parsers.Osx.Context
                     if(tail[i + 1] == 'o' && tail[i + 2] == 'l' && tail[i + 3] == 'y' )
                     {
                         // big endian encoded 32 bit values
-                        byte[] version = new byte[4];
-                        byte[] signatureType = new byte[4];
-                        Array.Copy(tail, i+4, version, 0, 4);
+                        byte[] versionBytes = new byte[4];
+                        byte[] headerSizeBytes = new byte[4];
+                        Array.Copy(tail, i+4, versionBytes, 0, 4);
                         // The fields are big-endian and BitConverter follows host order, so the
                         // bytes are reversed before conversion; on a little-endian host bytes 00
                         // 00 02 00 become 512.
-                        Array.Reverse(version);
-                        Array.Copy(tail, i + 8, signatureType, 0, 4);
-                        Array.Reverse(signatureType);
+                        Array.Reverse(versionBytes);
+                        Array.Copy(tail, i + 8, headerSizeBytes, 0, 4);
+                        Array.Reverse(headerSizeBytes);
 
-                        var v1 = BitConverter.ToUInt32(version, 0);
-                        var v2 = BitConverter.ToUInt32(signatureType, 0);
-                        if(v1 <= 4 && v2 == 512)
+                        var version = BitConverter.ToUInt32(versionBytes, 0);
+                        var headerSize = BitConverter.ToUInt32(headerSizeBytes, 0);
+                        if(version <= 4 && headerSize == 512)
                         {
                             return true;
                         }
