@@ -45,14 +45,13 @@ namespace CALRIVIO.Parsers.Osx.Model
         public string Issuer;
 
         /// <summary>
-        /// The selfSgidned parameter feeds SelfSigned; the other arguments are stored as given,
-        /// with no checks, and any of them may be null.
+        /// The arguments are stored as given, with no checks, and any of them may be null.
         /// </summary>
-        public KMachoCert(bool valid, bool selfSgidned, int? version, DateTime? validFrom, DateTime? validTo, String serialNumber,
+        public KMachoCert(bool valid, bool selfSigned, int? version, DateTime? validFrom, DateTime? validTo, String serialNumber,
             string sha1Thumbprint, string shortName, string subject, string issuer)
         {
             Valid = valid;
-            SelfSigned = selfSgidned;
+            SelfSigned = selfSigned;
             Version = version;
             ValidFrom = validFrom;
             ValidTo = validTo;
