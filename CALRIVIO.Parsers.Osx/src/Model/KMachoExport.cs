@@ -36,7 +36,7 @@ namespace CALRIVIO.Parsers.Osx.Model
         /// lowercase hex padded to at least six digits, e.g. 4096 gives "001000"; larger values are
         /// never cut.
         /// </summary>
-        public KUITableRow ToTableRowExport(LocalizationMacho ll)
+        public KUITableRow ToTableRowExport(LocalizationMacho loc)
         {
             var tableRow = new KUITableRow();
             tableRow.Add("Name", CleanupString(Name));

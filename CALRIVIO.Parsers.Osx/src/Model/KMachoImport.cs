@@ -33,7 +33,7 @@ namespace CALRIVIO.Parsers.Osx.Model
         [DataMember(Name = "name", EmitDefaultValue = false)]
         public string? Name;
 
-        public KUITableRow ToTableRow(LocalizationMacho ll)
+        public KUITableRow ToTableRow(LocalizationMacho loc)
         {
             var tableRow = new KUITableRow();
             // Lib is added as stored, without CleanupString, and may be null.

@@ -40,7 +40,7 @@ namespace CALRIVIO.Parsers.Osx.Model
         /// digits, e.g. 32 gives "000020". When a value is null, the cell gets null instead of
         /// text.
         /// </summary>
-        public KUITableRow ToTableRow(LocalizationMacho ll)
+        public KUITableRow ToTableRow(LocalizationMacho loc)
         {
             var tableRow = new KUITableRow();
             tableRow.Add("CmdName", CleanupString(Cmd)!);

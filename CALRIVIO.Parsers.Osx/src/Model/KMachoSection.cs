@@ -49,7 +49,7 @@ namespace CALRIVIO.Parsers.Osx.Model
         /// the addresses are lowercase hex padded to at least six digits, e.g. 0x1F40 becomes
         /// "001f40".
         /// </summary>
-        public KUITableRow ToTableRow(LocalizationMacho ll)
+        public KUITableRow ToTableRow(LocalizationMacho loc)
         {
             // A null Offset, RVA or Size stays null in the row instead of turning into text.
             return new()

@@ -51,7 +51,7 @@ namespace CALRIVIO.Parsers.Osx.Model
         /// The keys must match the ids in RowHeader.ToHeader; sizes and addresses are lowercase hex
         /// padded to six digits, while the section count stays decimal.
         /// </summary>
-        public KUITableRow ToTableRow(LocalizationMacho ll)
+        public KUITableRow ToTableRow(LocalizationMacho loc)
         {
             return new()
             {

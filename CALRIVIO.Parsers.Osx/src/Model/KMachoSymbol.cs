@@ -39,7 +39,7 @@ namespace CALRIVIO.Parsers.Osx.Model
         /// Value is cast to ulong? so the row takes the nullable numeric cell; External is not
         /// shown in the row.
         /// </summary>
-        public KUITableRow ToTableRow(LocalizationMacho ll)
+        public KUITableRow ToTableRow(LocalizationMacho loc)
         {
             return new()
             {
