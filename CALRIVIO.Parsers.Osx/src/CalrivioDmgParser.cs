@@ -6,8 +6,8 @@ using CALRIVIO.Parsers.Utility;
 namespace CALRIVIO.Parsers.Osx;
 
 /// <summary>
-/// Placeholder parser type with only a constructor, so it adds no parsing behaviour beyond what the
-/// base class provides.
+/// Placeholder parser for the disk images DmgContext recognizes: LoadFromStream only throws
+/// NotSupportedException.
 /// </summary>
 public class CalrivioDmgParser : AbstractParser
 {

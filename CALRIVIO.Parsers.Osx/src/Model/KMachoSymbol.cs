@@ -8,7 +8,7 @@ namespace CALRIVIO.Parsers.Osx.Model
 {
 
     /// <summary>
-    /// One exported symbol of the file, shown as a name-value row.
+    /// One entry of the file's symbol table (LC_SYMTAB), shown as a name-value row.
     /// </summary>
     [DataContract]
     public class KMachoSymbol : KRawData
