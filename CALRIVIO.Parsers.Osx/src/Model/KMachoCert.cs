@@ -68,7 +68,7 @@ namespace CALRIVIO.Parsers.Osx.Model
         /// </summary>
         private KUILayoutItem DNToUIItem(KUIPrimitive caption, string name, LocalizationMacho loc)
         {
-            var result = new KUIList
+            return new KUIList
             {
                 Name = caption,
                 Style = [ListStyle.LightText],
@@ -76,8 +76,6 @@ namespace CALRIVIO.Parsers.Osx.Model
                         new KUITuple([loc.CertDistName, CleanupString(name)])
                     ]
             };
-
-            return result;
         }
 
         /// <summary>
