@@ -36,7 +36,7 @@ public class CalrivioMachoParser : AbstractParser
             new KMachoSymbol(
                x.Name,
                x.NValue,
-               (x.NType & 0x1) != 0));
+               x.External));
 
    private IEnumerable<KMachoImport> Imports(MachoFile mf) =>
       mf?.Imports?
@@ -61,14 +61,14 @@ public class CalrivioMachoParser : AbstractParser
       return
          mf?.Segments?
             .SelectMany(x => x.Sections)
-            .Select(t);
+            .Select(ToSection);
 
 
-      KMachoSection t(SectionInfo x)
+      KMachoSection ToSection(SectionInfo x)
       {
          var entropy =
             SectionEntropy(x);
-         var section =
+         return
             new KMachoSection(
                x.SectName,
                x.Segment.Name,
@@ -76,8 +76,6 @@ public class CalrivioMachoParser : AbstractParser
                x.Addr,
                x.Size,
                entropy);
-
-         return section;
       }
    }
 
@@ -106,14 +104,14 @@ public class CalrivioMachoParser : AbstractParser
    /// <summary>
    /// Preferred subject attributes, listed in priority order for picking a short certificate name.
    /// </summary>
-   private static DerObjectIdentifier[] ExpectedSymbols =
+   private static DerObjectIdentifier[] ShortNameAttributes =
       { X509Name.CN, X509Name.O, X509Name.OU, X509Name.C };
 
    private KMachoSummary MachoSummary(MachoFile mf) =>
       mf != null
          ? new KMachoSummary(
                mf.Header.FileType.ToString().Replace("MH_", ""),
-               (uint?)mf.Header.Magic,
+               mf.Header.Magic,
                mf.Header.CpuType.ToString().Replace("CPU_TYPE_", ""),
                mf.SelfDylib?.Name,
                mf.EntryPoint,
@@ -127,7 +125,7 @@ public class CalrivioMachoParser : AbstractParser
    {
       // The first non-empty attribute wins, so a subject with both CN and O shows only the CN.
       var names =
-         ExpectedSymbols
+         ShortNameAttributes
             .Select(x =>
                n?.GetValueList(x).FirstOrDefault()).Where(x =>
                   !string.IsNullOrEmpty(x));
@@ -149,7 +147,7 @@ public class CalrivioMachoParser : AbstractParser
          cert.Cert?.SubjectDN?.ToString(),
          cert.Cert?.IssuerDN?.ToString());
 
-   private IEnumerable<KMachoSignedData> MachoSig(MachoSignature sig) =>
+   private IEnumerable<KMachoSignedData> SignedData(MachoSignature sig) =>
       sig?.Signatures
          .Select(x =>
             new KMachoSignedData(
@@ -168,7 +166,7 @@ public class CalrivioMachoParser : AbstractParser
       mf?.SigBlock is { } x
          ? new KMachoSigBlock(
             EntitlementsXml(x),
-            MachoSig(x)?.ToList())
+            SignedData(x)?.ToList())
          : null;
 
    private IEnumerable<KMachoLoadCommand> LoadCommands(MachoFile mf) =>

@@ -45,14 +45,13 @@ namespace CALRIVIO.Parsers.Osx.Model
         public string Issuer;
 
         /// <summary>
-        /// The selfSgidned parameter feeds SelfSigned; the other arguments are stored as given,
-        /// with no checks, and any of them may be null.
+        /// The arguments are stored as given, with no checks, and any of them may be null.
         /// </summary>
-        public KMachoCert(bool valid, bool selfSgidned, int? version, DateTime? validFrom, DateTime? validTo, String serialNumber,
+        public KMachoCert(bool valid, bool selfSigned, int? version, DateTime? validFrom, DateTime? validTo, String serialNumber,
             string sha1Thumbprint, string shortName, string subject, string issuer)
         {
             Valid = valid;
-            SelfSigned = selfSgidned;
+            SelfSigned = selfSigned;
             Version = version;
             ValidFrom = validFrom;
             ValidTo = validTo;
@@ -69,7 +68,7 @@ namespace CALRIVIO.Parsers.Osx.Model
         /// </summary>
         private KUILayoutItem DNToUIItem(KUIPrimitive caption, string name, LocalizationMacho loc)
         {
-            var result = new KUIList
+            return new KUIList
             {
                 Name = caption,
                 Style = [ListStyle.LightText],
@@ -77,8 +76,6 @@ namespace CALRIVIO.Parsers.Osx.Model
                         new KUITuple([loc.CertDistName, CleanupString(name)])
                     ]
             };
-
-            return result;
         }
 
         /// <summary>

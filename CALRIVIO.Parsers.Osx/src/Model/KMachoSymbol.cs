@@ -8,7 +8,7 @@ namespace CALRIVIO.Parsers.Osx.Model
 {
 
     /// <summary>
-    /// One exported symbol of the file, shown as a name-value row.
+    /// One entry of the file's symbol table (LC_SYMTAB), shown as a name-value row.
     /// </summary>
     [DataContract]
     public class KMachoSymbol : KRawData
@@ -39,7 +39,7 @@ namespace CALRIVIO.Parsers.Osx.Model
         /// Value is cast to ulong? so the row takes the nullable numeric cell; External is not
         /// shown in the row.
         /// </summary>
-        public KUITableRow ToTableRow(LocalizationMacho ll)
+        public KUITableRow ToTableRow(LocalizationMacho loc)
         {
             return new()
             {

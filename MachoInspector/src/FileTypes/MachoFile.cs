@@ -15,7 +15,7 @@ namespace MachoInspector.FileTypes;
 public class MachoFile : OsxFile
 {
     private const uint CPU_ARCH_ABI64      = 0x01000000;
-    private const uint CPU_SUBTYPE_LIB64   = 0x80000000;
+    private const uint INDIRECT_SYMBOL_LOCAL = 0x80000000;
     private const int  MAX_EXPORT_COUNT    = 0x4000;
     private const int  MAX_IMPORT_COUNT    = 0x10000;
     private const int  MAX_EXPORT_STR_LENGTH = 2000;
@@ -91,8 +91,8 @@ public class MachoFile : OsxFile
             _Header64.Reserved = Bswap(_Header64.Reserved);
             List<LinkeditDataCommand> tries = new();
             List<ChainBindEntry> binds = new();
-            List<ChainRebaseEntry> rebas = new();
-            ParseLoadCommands(tries, binds, rebas);
+            List<ChainRebaseEntry> rebases = new();
+            ParseLoadCommands(tries, binds, rebases);
             ParseImportExport(tries, binds);
             ParseInitTermFuncs();
             LoadSuccess = true;
@@ -179,7 +179,7 @@ public class MachoFile : OsxFile
         }
     }
 
-    private void ParseLoadCommands(List<LinkeditDataCommand> exportTries, List<ChainBindEntry> binds, List<ChainRebaseEntry> rebas)
+    private void ParseLoadCommands(List<LinkeditDataCommand> exportTries, List<ChainBindEntry> binds, List<ChainRebaseEntry> rebases)
     {
         List<DylibInfo> dylibs = new List<DylibInfo>();
         List<SegmentInfo> segs = new List<SegmentInfo>();
@@ -399,9 +399,9 @@ public class MachoFile : OsxFile
                     d.Command.CmdSize = Bswap(d.Command.CmdSize);
                     d.DataOff = Bswap(d.DataOff);
                     d.DataSize = Bswap(d.DataSize);
-                    (List<ChainBindEntry>? newBinds, List<ChainRebaseEntry>? newRebas) = ParseChainedFixups(d);
+                    (List<ChainBindEntry>? newBinds, List<ChainRebaseEntry>? newRebases) = ParseChainedFixups(d);
                     binds.AddRange(newBinds);
-                    rebas.AddRange(newRebas);
+                    rebases.AddRange(newRebases);
                 }
                 catch(Exception e)
                 {
@@ -915,7 +915,7 @@ public class MachoFile : OsxFile
                 {
                     throw new InvalidDataException("Uleb128 too long");
                 }
-                long data = (long)(b & 0x7F);
+                long data = b & 0x7F;
                 value |= data << shift;
                 shift += 7;
             } while ((b & 0x80) != 0);
@@ -1002,7 +1002,7 @@ public class MachoFile : OsxFile
             {
                 BarrierStream bar = (BarrierStream)rdr.BaseStream;
                 long tistart = rdr.BaseStream.Position;
-                ulong flags = 0, rebase = 0, ordinal = 0;
+                ulong flags = 0, imageOffset = 0, ordinal = 0;
                 string? libName = null;
                 bar.Push(0, termInfoSize);
                 try
@@ -1015,7 +1015,7 @@ public class MachoFile : OsxFile
                     }
                     else
                     {
-                        rebase = ReadULeb128(rdr);
+                        imageOffset = ReadULeb128(rdr);
 
                         if ((flags & TrieEntry.EXPORT_SYMBOL_FLAGS_STUB_AND_RESOLVER) != 0)
                         {
@@ -1027,7 +1027,7 @@ public class MachoFile : OsxFile
                 {
                     bar.Pop();
                 }
-                entry = new TrieEntry(this, prefix, flags, ordinal, rebase, libName);
+                entry = new TrieEntry(this, prefix, flags, ordinal, imageOffset, libName);
                 if (rdr.BaseStream.Seek(tistart + termInfoSize, SeekOrigin.Begin) != tistart + termInfoSize)
                 {
                     throw new IOException();
@@ -1079,9 +1079,9 @@ public class MachoFile : OsxFile
             ImportCommand ii = new ImportCommand() { Seg = null, Lazy = false };
             while (!done && bar.Position < bar.Length)
             {
-                byte immediate = rdr.ReadByte();
-                BindOpcode opcode = (BindOpcode)(immediate & Macros.BIND_OPCODE_MASK);
-                byte imm = (byte)(immediate & Macros.BIND_IMMEDIATE_MASK);
+                byte opcodeByte = rdr.ReadByte();
+                BindOpcode opcode = (BindOpcode)(opcodeByte & Macros.BIND_OPCODE_MASK);
+                byte imm = (byte)(opcodeByte & Macros.BIND_IMMEDIATE_MASK);
                 switch (opcode)
                 {
                     case BindOpcode.DONE:
@@ -1165,9 +1165,9 @@ public class MachoFile : OsxFile
             ii.Lazy = true;
             while (!done && bar.Position < bar.Length)
             {
-                byte immediate = rdr.ReadByte();
-                BindOpcode opcode = (BindOpcode)(immediate & Macros.BIND_OPCODE_MASK);
-                byte imm = (byte)(immediate & Macros.BIND_IMMEDIATE_MASK);
+                byte opcodeByte = rdr.ReadByte();
+                BindOpcode opcode = (BindOpcode)(opcodeByte & Macros.BIND_OPCODE_MASK);
+                byte imm = (byte)(opcodeByte & Macros.BIND_IMMEDIATE_MASK);
                 switch (opcode)
                 {
                     case BindOpcode.SET_DYLIB_ORDINAL_IMM:
@@ -1183,7 +1183,7 @@ public class MachoFile : OsxFile
                         }
                         else
                         {
-                            ii.LibraryOrdinal = (sbyte)(0xF0 | imm);
+                            ii.LibraryOrdinal = (sbyte)(Macros.BIND_OPCODE_MASK | imm);
                         }
                         break;
                     case BindOpcode.SET_SYMBOL_TRAILING_FLAGS_IMM:
@@ -1226,9 +1226,9 @@ public class MachoFile : OsxFile
             ii.LibraryOrdinal = -3; // weak binds name no library: looked up in all images
             while (!done && bar.Position < bar.Length)
             {
-                byte immediate = rdr.ReadByte();
-                BindOpcode opcode = (BindOpcode)(immediate & Macros.BIND_OPCODE_MASK);
-                byte imm = (byte)(immediate & Macros.BIND_IMMEDIATE_MASK);
+                byte opcodeByte = rdr.ReadByte();
+                BindOpcode opcode = (BindOpcode)(opcodeByte & Macros.BIND_OPCODE_MASK);
+                byte imm = (byte)(opcodeByte & Macros.BIND_IMMEDIATE_MASK);
                 switch (opcode)
                 {
                     case BindOpcode.DONE:
@@ -1321,7 +1321,7 @@ public class MachoFile : OsxFile
                             continue;
                         }
                         ulong imp_offset = sectStartInSegment + (ulong)i * elementSize;
-                        if (idx == CPU_SUBTYPE_LIB64)
+                        if (idx == INDIRECT_SYMBOL_LOCAL)
                         {
                             // Stripped symbols 
                             yield return new OldImportCommand()
@@ -1363,7 +1363,7 @@ public class MachoFile : OsxFile
         List<ulong> result = new List<ulong>();
         foreach (var section in sects)
         {
-            using (Stream? buf = GetBuffer((long)section.Offset, (long)section.Size))
+            using (Stream? buf = GetBuffer(section.Offset, (long)section.Size))
             {
                 if (buf == null)
                 {
