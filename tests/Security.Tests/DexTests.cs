@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Security.Tests;
 
-// DexParser/DexFile used the way CalrivioDexParser (006) uses them.
+// DexParser/DexFile used the way CalrivioDexParser (CALRIVIO.Parsers.Android) uses them.
 public class DexTests
 {
     static byte[] Sample() => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "sample.dex"));

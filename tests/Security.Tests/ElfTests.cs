@@ -11,7 +11,7 @@ namespace Security.Tests
         // The framework hands the stream over wherever its recogniser left it (after the 4-byte magic).
         static ElfFile? Load(byte[] bytes) => new ElfParser().LoadFromStream(new MemoryStream(bytes) { Position = 4 }, false);
 
-        // Entry points as 007 reports them: type, file offset and the section holding it.
+        // Entry points as CALRIVIO.Parsers.Linux reports them: type, file offset and the section holding it.
         static string[] Entries(ElfFile elf) => elf.EntryPoints
             .Select(e => $"{e.Type}:{e.Offs:x}:{elf.Sections.FirstOrDefault(s => (ulong)e.Offs >= s.H.sh_offset && (ulong)e.Offs < s.H.sh_offset + s.H.sh_size)?.Name}")
             .ToArray();

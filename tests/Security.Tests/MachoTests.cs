@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Security.Tests;
 
-// Library level, through MachoParser as CalrivioMachoParser (008) calls it.
+// Library level, through MachoParser as CalrivioMachoParser (CALRIVIO.Parsers.Osx) calls it.
 public class MachoTests
 {
     private const string LibSystem = "/usr/lib/libSystem.B.dylib";
@@ -21,7 +21,7 @@ public class MachoTests
         return mp.LoadFromStream(new MemoryStream(data), false);
     }
 
-    // (lib, name) pairs, as 008 reports them
+    // (lib, name) pairs, as CALRIVIO.Parsers.Osx reports them
     private static string[] Imports(MachoFile mf) =>
         mf.Imports.Where(x => x.Symbol != null).Select(x => $"{x.Symbol!.Library?.Name}|{x.Symbol.SymbolName}").Distinct().OrderBy(x => x).ToArray();
 
