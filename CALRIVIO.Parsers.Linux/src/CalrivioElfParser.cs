@@ -5,7 +5,6 @@ using CALRIVIO.Parsers.CommonModel;
 using CALRIVIO.Parsers.Linux.Localization;
 using CALRIVIO.Parsers.Linux.Model;
 using CALRIVIO.Parsers.Logging;
-using CALRIVIO.Parsers.Logging.UI;
 using CALRIVIO.Parsers.Utility;
 using CALRIVIO.UILayout;
 using CALRIVIO.UILayout.Model;

@@ -1,6 +1,5 @@
 using CALRIVIO.Parsers.CommonModel;
 using CALRIVIO.Parsers.Linux.Localization;
-using CALRIVIO.Parsers.Model;
 using CALRIVIO.Parsers.Utility;
 using CALRIVIO.UILayout;
 using CALRIVIO.UILayout.Model;
