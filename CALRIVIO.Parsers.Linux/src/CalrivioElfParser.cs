@@ -114,8 +114,7 @@ namespace CALRIVIO.Parsers.Linux
 
         // Window and step both equal the buffer length, so exactly one point comes back, covering
         // the whole section.
-        var ent = Entropy.EntropyForRange(s, s.Length, s.Length, 0L).First();
-        return ent.Item2;
+        return Entropy.EntropyForRange(s, s.Length, s.Length, 0L).First().Item2;
       }
     }
 
@@ -123,7 +122,7 @@ namespace CALRIVIO.Parsers.Linux
     {
       if (elf != null)
       {
-        var result = new KElfRawData(ElfSummary(elf),
+        return new KElfRawData(ElfSummary(elf),
                               ElfSegments(elf).ToList(),
                               ElfSections(elf).ToList(),
                               Linkers(elf).ToList(),
@@ -131,7 +130,6 @@ namespace CALRIVIO.Parsers.Linux
                               EntryPoints(elf).ToList(),
                               Symbols(elf).ToList(),
                               FileEntropy(elf).ToList());
-        return result;
       }
 
       return null;

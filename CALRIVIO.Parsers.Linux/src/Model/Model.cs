@@ -67,7 +67,7 @@ public class KElfSection : KRawData
     {
         // "x6" gives lower-case hex padded to at least six digits. For example, 0x1a40 shows as
         // "001a40", while 0x12345678 keeps all eight digits. Flags and Entropy go in unformatted.
-        KUITableRow elem = new KUITableRow
+        return new KUITableRow
         {
             { "Name", CleanupString(Name) },
             { "SecType", Type },
@@ -77,7 +77,6 @@ public class KElfSection : KRawData
             { "Flags", Flags },
             { "Entropy", Entropy }
         };
-        return elem;
     }
 
     public class RowHeader
@@ -159,7 +158,7 @@ public class KElfSegment : KRawData
 
     public KUITableRow ToTableRow(LocalizationElf ll)
     {
-        KUITableRow elem = new KUITableRow
+        return new KUITableRow
         {
             {"SegType", Type},
             { "Offset", Offset?.ToString("x6") },
@@ -167,7 +166,6 @@ public class KElfSegment : KRawData
             { "Size", Size?.ToString("x6") },
             {"Sections", Sections}
         };
-        return elem;
     }
 
     public class RowHeader
@@ -289,13 +287,12 @@ public class KElfSymbol : KRawData
 
     public KUITableRow ToTableRowExport(LocalizationElf ll)
     {
-        KUITableRow elem = new KUITableRow
+        return new KUITableRow
         {
             { "Name", CleanupString(Name)},
             { "SymType", Type},
             { "Address", Address.ToString("x6") },
         };
-        return elem;
     }
 
     /// <summary>
@@ -304,12 +301,11 @@ public class KElfSymbol : KRawData
     /// </summary>
     public KUITableRow ToTableRowImport(LocalizationElf ll)
     {
-        KUITableRow elem = new KUITableRow
+        return new KUITableRow
         {
             { "Name", CleanupString(Name)},
             { "SymType", Type}
         };
-        return elem;
     }
 
     public class RowHeaderImport
