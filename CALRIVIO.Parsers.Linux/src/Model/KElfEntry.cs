@@ -28,9 +28,9 @@ namespace CALRIVIO.Parsers.Linux.Model
     public KUITableRow ToTableRow(LocalizationElf ll)
     {
       var row = new KUITableRow();
-      row.Add("Offset", (KUIVal)Offset?.ToString("x6"));
-      row.Add("Section", (KUIVal)CleanupString(Section));
-      row.Add("EpType", (KUIVal)Type);
+      row.Add("Offset", Offset?.ToString("x6"));
+      row.Add("Section", CleanupString(Section));
+      row.Add("EpType", Type);
       return row;
     }
 
