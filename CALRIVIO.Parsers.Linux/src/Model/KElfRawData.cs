@@ -254,7 +254,6 @@ namespace CALRIVIO.Parsers.Linux.Model
                       UIExports(ll, loc),
                       UIEntropyMap(ll, loc)
                     }).Where(x => x != null)
-                      .Select(x => x)
                       .ToList()
       };
 
