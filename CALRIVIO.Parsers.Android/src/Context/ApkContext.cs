@@ -36,25 +36,25 @@ public class ApkContext : ParserContext
         
         // Open as zip
         using var zip = new ZipArchive(data.Data, ZipArchiveMode.Read, true);
-        var x = zip.GetEntry("AndroidManifest.xml");
-        if (x is null)
+        var manifest = zip.GetEntry("AndroidManifest.xml");
+        if (manifest is null)
         {
             return false;
         }
         
         // And test manifest
-        var manBuf = x.ReadPart(0x08);
+        var manBuf = manifest.ReadPart(0x08);
         // Fewer than eight bytes cannot hold the header fields read next.
         if (manBuf.Length < 0x08)
         {
             return false;
         }
 
-        var test1 = BitConverter.ToUInt16(manBuf, 0x02);
-        var test2 = BitConverter.ToUInt32(manBuf, 0x04);
+        var headerSize = BitConverter.ToUInt16(manBuf, 0x02);
+        var chunkSize = BitConverter.ToUInt32(manBuf, 0x04);
         // The header size must be at least eight, no larger than the chunk size, and the chunk
         // must fit inside the entry.
-        if (test1 < 0x08 || test1 > test2 || test2 > x.Length)
+        if (headerSize < 0x08 || headerSize > chunkSize || chunkSize > manifest.Length)
         {
             return false;
         }
