@@ -25,6 +25,6 @@ public class DexContext : ParserContext
     public override bool Recognize(ICalrivioLogger log, ScratchPad data)
     {
         var magic = data.GetHeader(4);
-        return magic.Length < 4 || magic[0] != 'd' || magic[1] != 'e' || magic[2] != 'x' || magic[3] != 0x0A ? false : true;
+        return !(magic.Length < 4 || magic[0] != 'd' || magic[1] != 'e' || magic[2] != 'x' || magic[3] != 0x0A);
     }
 }
