@@ -121,12 +121,12 @@ public class CalrivioApkParser : AbstractParser
         return AttrToLong(Sdk(apk)?.GetAttr(null, "targetSdkVersion")?.Value);
     }
 
-    private KApkCompInfo GetComponent(ApkInfo apk, Component act)
+    private KApkCompInfo GetComponent(ApkInfo apk, Component component)
     {
-        var comp = act.Name;
+        var name = component.Name;
         // Components without a name are left out of the report entirely.
-        if (comp == null) return null;
-        var type = act.Type switch
+        if (name == null) return null;
+        var type = component.Type switch
         {
             ComponentType.UNKNOWN => CompType.UNKNOWN,
             ComponentType.APPLICATION => CompType.APPLICATION,
@@ -138,13 +138,13 @@ public class CalrivioApkParser : AbstractParser
             _ => CompType.UNKNOWN
         };
         // Only activities and activity aliases are checked for being the main entry.
-        var main = (type == CompType.ACTIVITY || type == CompType.ACTIVITY_ALIAS) && apk.IsMainActivity(act);
+        var main = (type == CompType.ACTIVITY || type == CompType.ACTIVITY_ALIAS) && apk.IsMainActivity(component);
 
-        return new KApkCompInfo(type, comp,
-            act.IntentFilters.Select(x =>
+        return new KApkCompInfo(type, name,
+            component.IntentFilters.Select(x =>
                     new KApkIntentFilter(x.Acts.ToList(), x.Cats.ToList(), x.Priority)
             ).ToList(),
-            GetLabels(act), main);
+            GetLabels(component), main);
     }
 
     private IEnumerable<KApkBundledFileDex> DexFiles(List<(string, KDexRawData)> dexs)
