@@ -49,11 +49,11 @@ public class CalrivioApkParser : AbstractParser
 
     public Dictionary<string, string> GetLabels(Component comp)
     {
-        var m = new Dictionary<string, string>();
-        var name = comp.Node?.GetAttr("android", "label");
-        if (name != null)
+        var labels = new Dictionary<string, string>();
+        var label = comp.Node?.GetAttr("android", "label");
+        if (label != null)
         {
-            if (name.Value is RefValue refVal)
+            if (label.Value is RefValue refVal)
             {
                 var vals = refVal.GetAllLangValues(null, null);
                 if (vals != null)
@@ -65,15 +65,15 @@ public class CalrivioApkParser : AbstractParser
                             // and "en" share the key "en" and the later value wins. Languages
                             // shorter than two characters, including the default, map to "".
                             var lang = value.Lang.Length < 2 ? "" : value.Lang.Substring(0, 2).ToLower();
-                            if (value.Val is StringValue sVal) m[lang] = sVal.Str;
+                            if (value.Val is StringValue sVal) labels[lang] = sVal.Str;
                         }
                     }
             }
-            else if (name.Value is StringValue sVal) m[""] = sVal.Str;
+            else if (label.Value is StringValue sVal) labels[""] = sVal.Str;
         }
 
         // Drops entries whose string resolved to null.
-        return m.Where(x => x.Value != null).ToDictionary(x => x.Key, x => x.Value);
+        return labels.Where(x => x.Value != null).ToDictionary(x => x.Key, x => x.Value);
     }
 
     private IEnumerable<string> Permissions(ApkInfo apk)
