@@ -347,10 +347,10 @@ public class CalrivioApkParser : AbstractParser
 
         Log.Info(Tag, "Apk loaded");
 
-        var tmp = ApkData(apk, sig, dexs, elfs);
+        var result = ApkData(apk, sig, dexs, elfs);
         // A cancellation that arrives after the last entry still discards the finished report.
         token.ThrowIfCancellationRequested();
-        return tmp;
+        return result;
     }
 
     private ApkVerifyResult LoadSig(Stream s)
@@ -370,7 +370,7 @@ public class CalrivioApkParser : AbstractParser
             return null;
         }
 
-        var l = new CalrivioElfParser(Log);
+        var parser = new CalrivioElfParser(Log);
         KElfRawData r = null;
         Stream buffer;
         // Entries of 1 MiB or more are buffered in a temp file that is deleted on close, and
@@ -390,7 +390,7 @@ public class CalrivioApkParser : AbstractParser
         {
             CopyToWithLength(s, b, length, token);
             b.Seek(0, SeekOrigin.Begin);
-            r = l.LoadFromStream(b, true, token) as KElfRawData;
+            r = parser.LoadFromStream(b, true, token) as KElfRawData;
         }
 
         return r;
@@ -405,7 +405,7 @@ public class CalrivioApkParser : AbstractParser
             return null;
         }
 
-        var l = new CalrivioDexParser(Log);
+        var parser = new CalrivioDexParser(Log);
         KDexRawData r = null;
         Stream buffer;
         if (length >= 1024 * 1024)
@@ -422,7 +422,7 @@ public class CalrivioApkParser : AbstractParser
         {
             CopyToWithLength(s, b, length, token);
             b.Seek(0, SeekOrigin.Begin);
-            r = l.LoadFromStream(b, true, token) as KDexRawData;
+            r = parser.LoadFromStream(b, true, token) as KDexRawData;
         }
 
         return r;
