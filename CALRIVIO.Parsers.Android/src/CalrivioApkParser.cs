@@ -399,7 +399,7 @@ public class CalrivioApkParser : AbstractParser
     private KDexRawData LoadDex(Stream s, long length, CancellationToken token)
     {
         // Same 256 MiB cap and buffering rule as LoadElf.
-        if (length > 268435456)
+        if (length > CalrivioDexParser.MaxDexSize)
         {
             Log.Warning(Tag, "Dex too big");
             return null;

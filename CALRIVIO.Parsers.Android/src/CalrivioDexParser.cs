@@ -28,7 +28,7 @@ public class CalrivioDexParser : AbstractParser
 		{ "Landroid/content/BroadcastReceiver;", "receiver" },
 		{ "Landroid/app/Application;", "application" },
 	};
-	const int MaxDexSize = 256 * 1024 * 1024;
+	internal const int MaxDexSize = 256 * 1024 * 1024;
 
 	public CalrivioDexParser(ICalrivioLogger log) : base(log) { }
 
