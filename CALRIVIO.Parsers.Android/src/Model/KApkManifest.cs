@@ -100,7 +100,7 @@ namespace CALRIVIO.Parsers.Android.Model
             ret.Hint = loc.DangerousPermission;
             // The severity set here is read back as the sort rank. Changing it only changes the
             // display weight, not the grouping, as long as it stays above zero.
-            ret.AddSeverity(330)
+            ret.AddSeverity((uint)KUISuspicionLevel.Yellow)
             .AddHref("https://developer.android.com/reference/android/Manifest.permission");
             return (ret, ret.Controls.Severity.Value);
         }
