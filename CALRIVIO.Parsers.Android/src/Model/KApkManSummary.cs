@@ -38,13 +38,13 @@ public class KApkManSummary : KRawData
     /// <summary>
     /// Arguments map in order to package name, version code, version name, min SDK and target SDK.
     /// </summary>
-    public KApkManSummary(string? package, long? vc, string? vn, long? msdk, long? tsgk)
+    public KApkManSummary(string? package, long? versionCode, string? versionName, long? minSdk, long? targetSdk)
     {
         Package = package;
-        VersionCode = vc;
-        VersionName = vn;
-        MinSdk = msdk;
-        TargetSdk = tsgk;
+        VersionCode = versionCode;
+        VersionName = versionName;
+        MinSdk = minSdk;
+        TargetSdk = targetSdk;
     }
 
     /// <summary>
