@@ -12,7 +12,7 @@ namespace CALRIVIO.Parsers.Android.Model;
 public partial class KApkCert : KRawData
 {
 	[DataMember(Name = "hasFrostingBlock", EmitDefaultValue = false)]
-	public bool Frostring; // Has frosting, not verified
+	public bool Frosting; // Has frosting, not verified
 	[DataMember(Name = "valid", EmitDefaultValue = false)]
 	public bool Valid; // Validity dates and version are correct
 	[DataMember(Name = "version", EmitDefaultValue = false)]
@@ -42,7 +42,7 @@ public partial class KApkCert : KRawData
 		string issuer
 	)
 	{
-		Frostring = frosting;
+		Frosting = frosting;
 		Valid = valid;
 		Version = version;
 		ValidFrom = validFrom;
