@@ -82,7 +82,6 @@ public class CalrivioApkParser : AbstractParser
                           .Where(x => x.Name == "uses-permission")
                           .Select(x => x.GetAttr("android", "name")?.Value?.ToString())
                           .Where(x => x != null)
-                          .Select(x => x)
                ?? [];
     }
 
@@ -90,8 +89,7 @@ public class CalrivioApkParser : AbstractParser
     {
         return
             apk.Components.Select(x => GetComponent(apk, x))
-               .Where(x => x != null)
-               .Select(x => x);
+               .Where(x => x != null);
     }
 
     private ManifestNode Sdk(ApkInfo apk)

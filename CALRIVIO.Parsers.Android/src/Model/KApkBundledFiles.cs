@@ -56,7 +56,7 @@ public class KApkBundledFiles : KRawData
 			Content = new List<KUIVal>
 			{
 				UIDexs(ll, loc), UIElfs(ll, loc)
-			}.Where(x => x is not null).Select(x => x).ToList()
+			}.Where(x => x is not null).ToList()
 		}.WithNavKey();
 
 	public override KUIVal ToUI(LocalizationLoader ll) => ToUI(ll, ll.Load<LocalizationApk>());

@@ -224,7 +224,7 @@ namespace CALRIVIO.Parsers.Android.Model
                 .Concat(Services ?? new List<KApkCompInfo>())
                 .Concat(Providers ?? new List<KApkCompInfo>()).Prepend(Application)
                 .Where(x => x?.Labels != null && x.Labels.Count > 0)
-                .Select(x => x).ToList();
+                .ToList();
 
             // Without labeled components there would be no header columns to show, so the whole
             // section is omitted.
@@ -340,7 +340,6 @@ namespace CALRIVIO.Parsers.Android.Model
 
                 UIManifestXml(ll, loc)}
                 .Where(x => x != null)
-                .Select(x => x)
                 .ToList()
             }.WithNavKey();
         }
