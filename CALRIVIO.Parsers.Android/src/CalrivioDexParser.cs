@@ -61,7 +61,7 @@ public class CalrivioDexParser : AbstractParser
 	/// Returns the component kind of the nearest mapped ancestor, or null when the chain ends,
 	/// leaves this dex, or loops back on itself.
 	/// </summary>
-	string ComponentType(DexType type, HashSet<string> recursion)
+	string ComponentType(DexType type, HashSet<string> visited)
 	{
 		// exit criteria
 		if (type is null)
@@ -72,9 +72,9 @@ public class CalrivioDexParser : AbstractParser
 			return CompTypes[type.Name];
 		// Guards against cyclic superclass chains in malformed dex files, which would otherwise
 		// recurse without end.
-		if (recursion.Contains(type.Name))
+		if (visited.Contains(type.Name))
 			return null;
-		recursion.Add(type.Name);
+		visited.Add(type.Name);
 
 		// get type name and recurse on the parent type
 		DexClass dexClass = type.Dex.GetClass(type.Name);
@@ -82,7 +82,7 @@ public class CalrivioDexParser : AbstractParser
 		// stop the walk here.
 		if (dexClass is null)
 			return null;
-		return ComponentType(dexClass.Super, recursion);
+		return ComponentType(dexClass.Super, visited);
 	}
 
 	IEnumerable<KDexComponent> DexComponents(DexFile dex)
