@@ -49,11 +49,11 @@ public class CalrivioApkParser : AbstractParser
 
     public Dictionary<string, string> GetLabels(Component comp)
     {
-        var m = new Dictionary<string, string>();
-        var name = comp.Node?.GetAttr("android", "label");
-        if (name != null)
+        var labels = new Dictionary<string, string>();
+        var label = comp.Node?.GetAttr("android", "label");
+        if (label != null)
         {
-            if (name.Value is RefValue refVal)
+            if (label.Value is RefValue refVal)
             {
                 var vals = refVal.GetAllLangValues(null, null);
                 if (vals != null)
@@ -65,15 +65,15 @@ public class CalrivioApkParser : AbstractParser
                             // and "en" share the key "en" and the later value wins. Languages
                             // shorter than two characters, including the default, map to "".
                             var lang = value.Lang.Length < 2 ? "" : value.Lang.Substring(0, 2).ToLower();
-                            if (value.Val is StringValue sVal) m[lang] = sVal.Str;
+                            if (value.Val is StringValue sVal) labels[lang] = sVal.Str;
                         }
                     }
             }
-            else if (name.Value is StringValue sVal) m[""] = sVal.Str;
+            else if (label.Value is StringValue sVal) labels[""] = sVal.Str;
         }
 
         // Drops entries whose string resolved to null.
-        return m.Where(x => x.Value != null).ToDictionary(x => x.Key, x => x.Value);
+        return labels.Where(x => x.Value != null).ToDictionary(x => x.Key, x => x.Value);
     }
 
     private IEnumerable<string> Permissions(ApkInfo apk)
@@ -82,7 +82,6 @@ public class CalrivioApkParser : AbstractParser
                           .Where(x => x.Name == "uses-permission")
                           .Select(x => x.GetAttr("android", "name")?.Value?.ToString())
                           .Where(x => x != null)
-                          .Select(x => x)
                ?? [];
     }
 
@@ -90,8 +89,7 @@ public class CalrivioApkParser : AbstractParser
     {
         return
             apk.Components.Select(x => GetComponent(apk, x))
-               .Where(x => x != null)
-               .Select(x => x);
+               .Where(x => x != null);
     }
 
     private ManifestNode Sdk(ApkInfo apk)
@@ -121,12 +119,12 @@ public class CalrivioApkParser : AbstractParser
         return AttrToLong(Sdk(apk)?.GetAttr(null, "targetSdkVersion")?.Value);
     }
 
-    private KApkCompInfo GetComponent(ApkInfo apk, Component act)
+    private KApkCompInfo GetComponent(ApkInfo apk, Component component)
     {
-        var comp = act.Name;
+        var name = component.Name;
         // Components without a name are left out of the report entirely.
-        if (comp == null) return null;
-        var type = act.Type switch
+        if (name == null) return null;
+        var type = component.Type switch
         {
             ComponentType.UNKNOWN => CompType.UNKNOWN,
             ComponentType.APPLICATION => CompType.APPLICATION,
@@ -138,13 +136,13 @@ public class CalrivioApkParser : AbstractParser
             _ => CompType.UNKNOWN
         };
         // Only activities and activity aliases are checked for being the main entry.
-        var main = (type == CompType.ACTIVITY || type == CompType.ACTIVITY_ALIAS) && apk.IsMainActivity(act);
+        var main = (type == CompType.ACTIVITY || type == CompType.ACTIVITY_ALIAS) && apk.IsMainActivity(component);
 
-        return new KApkCompInfo(type, comp,
-            act.IntentFilters.Select(x =>
+        return new KApkCompInfo(type, name,
+            component.IntentFilters.Select(x =>
                     new KApkIntentFilter(x.Acts.ToList(), x.Cats.ToList(), x.Priority)
             ).ToList(),
-            GetLabels(act), main);
+            GetLabels(component), main);
     }
 
     private IEnumerable<KApkBundledFileDex> DexFiles(List<(string, KDexRawData)> dexs)
@@ -347,10 +345,10 @@ public class CalrivioApkParser : AbstractParser
 
         Log.Info(Tag, "Apk loaded");
 
-        var tmp = ApkData(apk, sig, dexs, elfs);
+        var result = ApkData(apk, sig, dexs, elfs);
         // A cancellation that arrives after the last entry still discards the finished report.
         token.ThrowIfCancellationRequested();
-        return tmp;
+        return result;
     }
 
     private ApkVerifyResult LoadSig(Stream s)
@@ -370,7 +368,7 @@ public class CalrivioApkParser : AbstractParser
             return null;
         }
 
-        var l = new CalrivioElfParser(Log);
+        var parser = new CalrivioElfParser(Log);
         KElfRawData r = null;
         Stream buffer;
         // Entries of 1 MiB or more are buffered in a temp file that is deleted on close, and
@@ -390,7 +388,7 @@ public class CalrivioApkParser : AbstractParser
         {
             CopyToWithLength(s, b, length, token);
             b.Seek(0, SeekOrigin.Begin);
-            r = l.LoadFromStream(b, true, token) as KElfRawData;
+            r = parser.LoadFromStream(b, true, token) as KElfRawData;
         }
 
         return r;
@@ -399,13 +397,13 @@ public class CalrivioApkParser : AbstractParser
     private KDexRawData LoadDex(Stream s, long length, CancellationToken token)
     {
         // Same 256 MiB cap and buffering rule as LoadElf.
-        if (length > 268435456)
+        if (length > CalrivioDexParser.MaxDexSize)
         {
             Log.Warning(Tag, "Dex too big");
             return null;
         }
 
-        var l = new CalrivioDexParser(Log);
+        var parser = new CalrivioDexParser(Log);
         KDexRawData r = null;
         Stream buffer;
         if (length >= 1024 * 1024)
@@ -422,7 +420,7 @@ public class CalrivioApkParser : AbstractParser
         {
             CopyToWithLength(s, b, length, token);
             b.Seek(0, SeekOrigin.Begin);
-            r = l.LoadFromStream(b, true, token) as KDexRawData;
+            r = parser.LoadFromStream(b, true, token) as KDexRawData;
         }
 
         return r;

@@ -100,7 +100,7 @@ namespace CALRIVIO.Parsers.Android.Model
             ret.Hint = loc.DangerousPermission;
             // The severity set here is read back as the sort rank. Changing it only changes the
             // display weight, not the grouping, as long as it stays above zero.
-            ret.AddSeverity(330)
+            ret.AddSeverity((uint)KUISuspicionLevel.Yellow)
             .AddHref("https://developer.android.com/reference/android/Manifest.permission");
             return (ret, ret.Controls.Severity.Value);
         }
@@ -224,7 +224,7 @@ namespace CALRIVIO.Parsers.Android.Model
                 .Concat(Services ?? new List<KApkCompInfo>())
                 .Concat(Providers ?? new List<KApkCompInfo>()).Prepend(Application)
                 .Where(x => x?.Labels != null && x.Labels.Count > 0)
-                .Select(x => x).ToList();
+                .ToList();
 
             // Without labeled components there would be no header columns to show, so the whole
             // section is omitted.
@@ -340,7 +340,6 @@ namespace CALRIVIO.Parsers.Android.Model
 
                 UIManifestXml(ll, loc)}
                 .Where(x => x != null)
-                .Select(x => x)
                 .ToList()
             }.WithNavKey();
         }

@@ -1,6 +1,5 @@
 using CALRIVIO.Parsers.CommonModel;
 using CALRIVIO.Parsers.Linux.Localization;
-using CALRIVIO.Parsers.Model;
 using CALRIVIO.Parsers.Utility;
 using CALRIVIO.UILayout;
 using CALRIVIO.UILayout.Model;
@@ -255,7 +254,6 @@ namespace CALRIVIO.Parsers.Linux.Model
                       UIExports(ll, loc),
                       UIEntropyMap(ll, loc)
                     }).Where(x => x != null)
-                      .Select(x => x)
                       .ToList()
       };
 
