@@ -8,7 +8,6 @@ using CALRIVIO.Parsers.Context;
 using CALRIVIO.Parsers.Linux.Context;
 using CALRIVIO.Parsers.Logging;
 using CALRIVIO.Parsers.Osx.Context;
-using CALRIVIO.Parsers.Provider;
 using CALRIVIO.UtilityEngine;
 
 namespace CalrivioNonWindowsParser;
