@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using CALRIVIO.Parsers.Context;
-using CALRIVIO.Parsers.Core;
 using CALRIVIO.Parsers.Logging;
 using CALRIVIO.UILayout;
 using CALRIVIO.UILayout.Model;

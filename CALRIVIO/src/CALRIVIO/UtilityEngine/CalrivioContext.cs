@@ -1,4 +1,3 @@
-using CALRIVIO.UtilityEngine.Server;
 namespace CALRIVIO.UtilityEngine
 {
   /// <summary>
