@@ -25,7 +25,7 @@ namespace CALRIVIO.Parsers.Linux.Model
     /// The offset shows as lowercase hex padded to six digits, e.g. 4198 becomes "001066"; a null
     /// offset gives a null cell.
     /// </summary>
-    public KUITableRow ToTableRow(LocalizationElf ll)
+    public KUITableRow ToTableRow(LocalizationElf loc)
     {
       var row = new KUITableRow();
       row.Add("Offset", Offset?.ToString("x6"));

@@ -63,7 +63,7 @@ public class KElfSection : KRawData
     /// Each key here pairs with the key of the same name in RowHeader.ToHeader. Rename both
     /// together, or the cell loses its column header.
     /// </summary>
-    public KUITableRow ToTableRow(LocalizationElf ll)
+    public KUITableRow ToTableRow(LocalizationElf loc)
     {
         // "x6" gives lower-case hex padded to at least six digits. For example, 0x1a40 shows as
         // "001a40", while 0x12345678 keeps all eight digits. Flags and Entropy go in unformatted.
@@ -156,7 +156,7 @@ public class KElfSegment : KRawData
         Sections = segSections;
     }
 
-    public KUITableRow ToTableRow(LocalizationElf ll)
+    public KUITableRow ToTableRow(LocalizationElf loc)
     {
         return new KUITableRow
         {
@@ -285,7 +285,7 @@ public class KElfSymbol : KRawData
         External = external;
     }
 
-    public KUITableRow ToTableRowExport(LocalizationElf ll)
+    public KUITableRow ToTableRowExport(LocalizationElf loc)
     {
         return new KUITableRow
         {
@@ -299,7 +299,7 @@ public class KElfSymbol : KRawData
     /// Import rows have no address cell, matching RowHeaderImport, which defines only Name and
     /// SymType. Export rows add the address in "x6" hex.
     /// </summary>
-    public KUITableRow ToTableRowImport(LocalizationElf ll)
+    public KUITableRow ToTableRowImport(LocalizationElf loc)
     {
         return new KUITableRow
         {
