@@ -31,13 +31,13 @@ namespace CALRIVIO.UtilityEngine.FileFormats
 
         public IEnumerable<CalrivioModule> Recognize(Stream data)
         {
-            var ctx = new ScratchPad(data);
+            var scratch = new ScratchPad(data);
             foreach (var rec in Recognizers)
             {
                 data.Seek(0, SeekOrigin.Begin);
                 CalrivioModule? res = null;
                 try {
-                    if (rec.Recognize(Log, ctx)) res = new CalrivioModule(Log.Level, rec);
+                    if (rec.Recognize(Log, scratch)) res = new CalrivioModule(Log.Level, rec);
                 } catch (Exception e) {
                     Log.Warning(nameof(CalrivioParserSelector), $"'{rec}' failed detecting file type", e);
                 }
